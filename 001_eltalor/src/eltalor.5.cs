@@ -60,6 +60,10 @@ namespace eltalor
 							{
 								System.IO.File.Delete(SigFile_htm);
 							}
+							if(System.IO.Directory.Exists(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files")))
+							{
+								System.IO.Directory.Delete(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files"), true);
+							}
 							//--------------------------------------------
 							intTrackStatus = 488;
 							List<string> lstTotalAccountPrincipals =  new List<string>(); //this is all the Outlook Account Principals 
@@ -103,6 +107,10 @@ namespace eltalor
 										if(System.IO.File.Exists(SigFile_htm))
 										{
 											System.IO.File.Delete(SigFile_htm);
+										}
+										if(System.IO.Directory.Exists(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files")))
+										{
+											System.IO.Directory.Delete(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files"), true);
 										}
 										
 										intTrackStatus = 502;
