@@ -29,7 +29,7 @@ namespace EltaLor.Tests
 
         static string Shuffle(string value) => (string)Engine.Call(Eltalor, "Shuffle", value, 300);
 
-        static object DesktopValue(string name) => Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop").GetValue(name);
+        static object DesktopValue(string name) => Engine.RegistryValue(Registry.CurrentUser, @"Control Panel\Desktop", name);
 
         static string Wallpaper(string package, params (int width, int height, string file)[] images)
         {
@@ -42,10 +42,10 @@ namespace EltaLor.Tests
         static void OutlookAccounts()
         {
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\16.0\Outlook\Profiles", false);
-            Registry.CurrentUser.CreateSubKey(ProfileKey + "00000002").SetValue("Account Suffix", Account);
-            Registry.CurrentUser.CreateSubKey(ProfileKey.Replace(@"\Outlook\9375", @"\Other\9375") + "00000002").SetValue("Account Suffix", Other);
+            using (var k = Registry.CurrentUser.CreateSubKey(ProfileKey + "00000002")) { k.SetValue("Account Suffix", Account); }
+            using (var k = Registry.CurrentUser.CreateSubKey(ProfileKey.Replace(@"\Outlook\9375", @"\Other\9375") + "00000002")) { k.SetValue("Account Suffix", Other); }
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\Outlook\eltalor\signature", false);
-            Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Outlook\eltalor\signature\" + Account).SetValue("firstname", "Jane");
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Outlook\eltalor\signature\" + Account)) { k.SetValue("firstname", "Jane"); }
             if (Directory.Exists(Signatures)) { Directory.Delete(Signatures, true); }
             Directory.CreateDirectory(Signatures);
         }
@@ -122,7 +122,7 @@ namespace EltaLor.Tests
             Assert.Contains("Regards, Jane ", htm);
             Assert.DoesNotContain("{{", htm);
             Assert.Contains("eltalor_new (" + Account + ")_files/logo.png", htm);
-            Assert.Equal("eltalor_new (" + Account + ")", Registry.CurrentUser.OpenSubKey(ProfileKey + "00000002").GetValue("New Signature"));
+            Assert.Equal("eltalor_new (" + Account + ")", Engine.RegistryValue(Registry.CurrentUser, ProfileKey + "00000002", "New Signature"));
         }
 
         [Fact]
@@ -132,7 +132,7 @@ namespace EltaLor.Tests
             Engine.Launch("LaunchEltaLorReplySIG", SignaturePackage("reply", "htm", "txt", "rtf"), Engine.NewItem("1", "1", "reply.zip", "signature-reply"));
 
             Assert.Contains("Regards, Jane ", File.ReadAllText(Path.Combine(Signatures, "eltalor_reply (" + Account + ").htm")));
-            Assert.Equal("eltalor_reply (" + Account + ")", Registry.CurrentUser.OpenSubKey(ProfileKey + "00000002").GetValue("Reply-Forward Signature"));
+            Assert.Equal("eltalor_reply (" + Account + ")", Engine.RegistryValue(Registry.CurrentUser, ProfileKey + "00000002", "Reply-Forward Signature"));
         }
 
         [Fact]
@@ -140,22 +140,22 @@ namespace EltaLor.Tests
         {
             OutlookAccounts();
             string otherKey = ProfileKey.Replace(@"\Outlook\9375", @"\Other\9375") + "00000002";
-            Registry.CurrentUser.OpenSubKey(otherKey, true).SetValue("New Signature", "company signature");
+            using (var k = Registry.CurrentUser.OpenSubKey(otherKey, true)) { k.SetValue("New Signature", "company signature"); }
             using (var mailSettings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Common\MailSettings"))
             {
                 mailSettings.SetValue("NewSignature", "eltalor_new (" + Other + ")");
             }
 
             Engine.Call(Eltalor, "replaceSigDefaultRegForProfiles", Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Outlook\Profiles\", "new", Account);
-            Assert.Equal("eltalor_new (" + Account + ")", Registry.CurrentUser.OpenSubKey(ProfileKey + "00000002").GetValue("New Signature"));
-            Assert.Equal("company signature", Registry.CurrentUser.OpenSubKey(otherKey).GetValue("New Signature"));
+            Assert.Equal("eltalor_new (" + Account + ")", Engine.RegistryValue(Registry.CurrentUser, ProfileKey + "00000002", "New Signature"));
+            Assert.Equal("company signature", Engine.RegistryValue(Registry.CurrentUser, otherKey, "New Signature"));
 
             Engine.Call(Eltalor, "removeDefaultSignatureRegistry", "new", Account);
             Engine.Call(Eltalor, "deleteSigDefaultRegForProfiles", Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Outlook\Profiles\", "new", Account);
             Engine.Call(Eltalor, "deleteSigDefaultRegForProfiles", Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Outlook\Profiles\", "new", Other);
-            Assert.Null(Registry.CurrentUser.OpenSubKey(ProfileKey + "00000002").GetValue("New Signature"));
-            Assert.Equal("company signature", Registry.CurrentUser.OpenSubKey(otherKey).GetValue("New Signature"));
-            Assert.Equal("eltalor_new (" + Other + ")", Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\16.0\Common\MailSettings").GetValue("NewSignature"));
+            Assert.Null(Engine.RegistryValue(Registry.CurrentUser, ProfileKey + "00000002", "New Signature"));
+            Assert.Equal("company signature", Engine.RegistryValue(Registry.CurrentUser, otherKey, "New Signature"));
+            Assert.Equal("eltalor_new (" + Other + ")", Engine.RegistryValue(Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Common\MailSettings", "NewSignature"));
         }
 
         [Fact]

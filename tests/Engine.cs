@@ -46,6 +46,12 @@ namespace EltaLor.Tests
             }
         }
 
+        /// <summary>Reads one value; the key is closed again, so Mono rereads what other processes wrote.</summary>
+        public static object RegistryValue(RegistryKey root, string key, string name)
+        {
+            using (var k = root.OpenSubKey(key)) { return k?.GetValue(name); }
+        }
+
         public static string LocalStaging()
         {
             string staging = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "eltalor");

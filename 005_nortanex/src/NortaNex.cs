@@ -32,7 +32,7 @@ using System.Security.Principal;
 
 using System.Threading;
 
-using CoreAudioApi;
+
 
 
 
