@@ -44,6 +44,29 @@ namespace ixbebex
         }
 
         /// <summary>
+        /// Returns the trimmed licenseeobjectid attribute of the first reqswpsigneds element, or
+        /// "No Data" when it is missing, blank, or the XML does not parse.
+        /// </summary>
+        public string getlicenseeobjectid(string xmldata)
+        {
+            try
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(xmldata);
+                var topXmlNode = doc.GetElementsByTagName("reqswpsigneds")[0] as XmlElement;
+                if (topXmlNode != null && topXmlNode.GetAttribute("licenseeobjectid").Trim() != "")
+                {
+                    return topXmlNode.GetAttribute("licenseeobjectid").Trim();
+                }
+                return "No Data";
+            }
+            catch
+            {
+                return "No Data";
+            }
+        }
+
+        /// <summary>
         /// Reads each child of the first reqswpsigneds element as one entry. The result tuple holds
         /// width, height, size, filename, creationtime, wpidentifier, then a nested pair of
         /// md5checksum and objecttype, all trimmed.
