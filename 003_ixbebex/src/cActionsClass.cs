@@ -52,7 +52,7 @@ namespace ixbebex
                 List<string> toRemove = installed;
                 if (target != "all")
                 {
-                    toRemove = installed.Where(v => App.IsVersionNumber(target) && Version.Parse(v) == Version.Parse(target)).ToList();
+                    toRemove = installed.Where(v => Version.TryParse(target, out Version wanted) && Version.Parse(v) == wanted).ToList();
                     if (toRemove.Count == 0)
                     {
                         report(2, "The EltaLor personalization package version \"" + target + "\" is not installed.", fLevel);
