@@ -10,7 +10,6 @@ using System.ServiceProcess;
 using System.Management;
 using System.Text.RegularExpressions;
 using System.Web;
-
 using System.Threading;
 using System.Collections.Generic;
 using System.Linq;

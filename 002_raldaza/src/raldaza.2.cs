@@ -113,11 +113,7 @@ namespace raldaza
 
         private static Version getFileVersionOfInstallUtil(string installUtilPath)
         {
-            try
-            {
-                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(installUtilPath);
-                return new Version(fvi.FileMajorPart, fvi.FileMinorPart, fvi.FileBuildPart, fvi.FilePrivatePart);
-            }
+            try { return getFileVersion(installUtilPath); }
             catch { return new Version("0.0"); }
         }
 

@@ -37,7 +37,6 @@ using System.Threading;
 
 
 
-
 using System.Drawing.Imaging;
 
 using Brushes = System.Drawing.Brushes;
