@@ -37,6 +37,13 @@ namespace EltaLor.Tests
             return File.ReadAllText(LoaderLog);
         }
 
+        /// <summary>One Outlook account, so that the signature modules have an account to run for.</summary>
+        static void OutlookAccount()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\16.0\Outlook\Profiles", false);
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000002")) { k.SetValue("Account Name", "jane.doe@contoso.example"); k.Flush(); }
+        }
+
         static string[] Tried(string log, string module) =>
             log.Split('\n').Where(l => l.Contains("The EltaLor " + module + " module will try and load package version")).Select(l => l.Split(new[] { "package version " }, StringSplitOptions.None)[1].Split(new[] { ". Level" }, StringSplitOptions.None)[0]).ToArray();
 
@@ -52,8 +59,7 @@ namespace EltaLor.Tests
             }
             Directory.CreateDirectory(Uploads);
             File.WriteAllText(Path.Combine(Uploads, "eltalor-old.png"), "png");
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\16.0\Outlook\Profiles", false);
-            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000002")) { k.SetValue("Account Name", "jane.doe@contoso.example"); k.Flush(); }
+            OutlookAccount();
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\Outlook\eltalor\signature", false);
             using (var data = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Outlook\eltalor\signature\jane.doe@contoso.example"))
             {
@@ -80,6 +86,7 @@ namespace EltaLor.Tests
         [Fact]
         public void VersionOrderPutsTheDefaultFirstAndThePendingRebootVersionFirstOnlyForTheScreens()
         {
+            OutlookAccount();
             string log = RunLauncher(TestFolders.NewFolder(), new[] { "55.1.0002.0004", "57.0.0001.0000", "59.5.0002.0003" },
                 ("eltalordefaultversion", "55.1.2.4"), ("eltalorpendingrebootdisplaypackageversion", "57.0.1.0"), ("pendingreboot", 1));
 
@@ -97,6 +104,7 @@ namespace EltaLor.Tests
                 desktop.SetValue("eltalorscrnsavel", new byte[] { 1 });
                 desktop.Flush();
             }
+            Directory.CreateDirectory(Uploads);
             string log = RunLauncher(TestFolders.NewFolder(), new[] { "59.5.0002.0003" },
                 ("disablebackground", 1), ("disablelockscreen", 1), ("disablesignature", 1), ("disablescreensaver", 1), ("disableteamsbackground", 0));
 
