@@ -87,6 +87,23 @@ namespace EltaLor.Tests
         }
 
         [Fact]
+        public void CleanUpAfterAFailureRemovesTheAddRemoveEntryOfEachPackageItRemoves()
+        {
+            string baseFolder = Path.Combine(UninstallerTests.Installed("55.1.0002.0004", "59.5.0002.0003"), "eltalor");
+            string failed = Path.Combine(baseFolder, "packages", "59.5.0002.0003");
+            string log = Path.Combine(TestFolders.NewFolder(), "install.log");
+
+            Engine.Call(Raldaza, "cleanUpAfterFailure", log, baseFolder, failed, true);
+            Assert.False(Directory.Exists(failed));
+            Assert.False(UninstallerTests.ARPEntryExists("59.5.0002.0003"));
+            Assert.True(UninstallerTests.ARPEntryExists("55.1.0002.0004"));
+
+            Engine.Call(Raldaza, "cleanUpAfterFailure", log, baseFolder, failed, false);
+            Assert.False(Directory.Exists(baseFolder));
+            Assert.False(UninstallerTests.ARPEntryExists("55.1.0002.0004"));
+        }
+
+        [Fact]
         public void ShellVerbIsRestoredFromItsBackupAndShownOnlyOnTheExtendedMenu()
         {
             Registry.LocalMachine.DeleteSubKeyTree(Shell, false);

@@ -18,7 +18,7 @@ namespace EltaLor.Tests
         const string Verb = @"SOFTWARE\Classes\SystemFileAssociations\image\shell\setdesktopwallpaper";
 
         /// <summary>An installed layout as setup leaves it, with its Add/Remove entries.</summary>
-        static string Installed(params string[] versions)
+        internal static string Installed(params string[] versions)
         {
             string root = TestFolders.MakeInstalledLayout(versions);
             foreach (string version in versions)
@@ -39,7 +39,7 @@ namespace EltaLor.Tests
             return reports;
         }
 
-        static bool ARPEntryExists(string version) => Engine.RegistryValue(Registry.LocalMachine, (string)Engine.Call(Raldaza, "getARPKeyPath", version), "UninstallString") != null;
+        internal static bool ARPEntryExists(string version) => Engine.RegistryValue(Registry.LocalMachine, (string)Engine.Call(Raldaza, "getARPKeyPath", version), "UninstallString") != null;
 
         [Fact]
         public void OneVersionIsRemovedAndTheOtherKept()

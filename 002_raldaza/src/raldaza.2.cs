@@ -146,15 +146,18 @@ namespace raldaza
 
         /// <summary>
         /// Removes this package's folder; without other packages installed, also the tasks, the
-        /// service and the base folder the install created.
+        /// service and the base folder the install created. The Add/Remove entry of each package
+        /// folder it removes goes with it.
         /// </summary>
         private static void cleanUpAfterFailure(string logToFile, string wpBasefolder, string packageDestinationPath, bool hasPreInstalledPackages)
         {
             int exCode = 900;
             cLogger.WriteToFileThreadSafe("Cleaning up after the failed installation. Level " + exCode.ToString() + ".", logToFile);
+            List<string> removedVersions = new List<string>();
             if (!string.IsNullOrEmpty(packageDestinationPath))
             {
                 delFolderContentAndFolder(packageDestinationPath);
+                removedVersions.Add(Path.GetFileName(packageDestinationPath));
             }
             if (!hasPreInstalledPackages)
             {
@@ -169,7 +172,17 @@ namespace raldaza
                     StopService("eltalorcheck");
                     removeEltaLorService();
                 }
+                string packagesFolder = Path.Combine(wpBasefolder, "packages");
+                if (Directory.Exists(packagesFolder))
+                {
+                    removedVersions.AddRange(Directory.GetDirectories(packagesFolder).Select(Path.GetFileName));
+                }
                 delFolderContentAndFolder(wpBasefolder);
+            }
+            foreach (string version in removedVersions)
+            {
+                try { localMachine().DeleteSubKeyTree(getARPKeyPath(version), false); }
+                catch { cLogger.WriteToFileThreadSafe("WARNING: Could not remove the Add/Remove Programs entry of version " + version + ". Level " + exCode.ToString() + ".", logToFile); }
             }
         }
 

@@ -78,6 +78,7 @@ namespace raldaza
                 }
                 catch { }
             }
+            StopService("eltalorcheck");
         }
 
         internal static bool DoesTaskExist(string folder, string name)
