@@ -169,7 +169,6 @@ namespace raldaza
                 }
                 if (ServiceExists("eltalorcheck"))
                 {
-                    StopService("eltalorcheck");
                     removeEltaLorService();
                 }
                 string packagesFolder = Path.Combine(wpBasefolder, "packages");
