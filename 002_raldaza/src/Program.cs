@@ -138,8 +138,8 @@ namespace raldaza
 
             //ensure windows temp folder exists
             exCode = 5;
-            // The machine-level TEMP is used rather than the user's, because cleanup below and
-            // other components look under it.
+            // The machine-level TEMP is used rather than the user's, because other components look
+            // under it.
             if (!Directory.Exists(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine)))
             {
                 Directory.CreateDirectory(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine));
@@ -150,14 +150,14 @@ namespace raldaza
             //clean up eltalor files from previous sessions
             try
             {
-                // These are leftovers from a previous uninstall run. Each failure is swallowed so
-                // a locked file never stops the install.
-                if (File.Exists(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe"))) { File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe")); }
-                if (File.Exists(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll"))) { File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll")); }
-                if (File.Exists(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"))) { File.Delete(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll")); }
+                // These are leftovers from a previous uninstall run, in the user's own temp folder.
+                // Each failure is swallowed so a locked file never stops the install.
+                if (File.Exists(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe"))) { File.Delete(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe")); }
+                if (File.Exists(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll"))) { File.Delete(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll")); }
+                if (File.Exists(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"))) { File.Delete(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll")); }
                 // Directory.Delete without recursion throws if anything else is still in the
                 // folder. The catch ignores that.
-                if (Directory.Exists(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted"))) { Directory.Delete(Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted")); }
+                if (Directory.Exists(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted"))) { Directory.Delete(Path.Combine(Path.GetTempPath(), "eltalor-can-be-deleted")); }
             }
             catch { }
 

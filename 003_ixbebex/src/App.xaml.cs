@@ -40,34 +40,34 @@ namespace ixbebex
             {
                 try
                 {
-                    if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe")))
+                    if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe")))
                     {
-                        System.IO.File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe"));
+                        System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe"));
                     }
                 }
                 catch { }
                 try
                 {
-                    if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll")))
+                    if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll")))
                     {
-                        System.IO.File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll"));
+                        System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll"));
                     }
                 }
                 catch { }
 
                 try
                 {
-                    if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll")))
+                    if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll")))
                     {
-                        System.IO.File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"));
+                        System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"));
                     }
                 }
                 catch { }
                 try
                 {
-                    if (System.IO.Directory.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted")))
+                    if (System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted")))
                     {
-                        System.IO.Directory.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted"));
+                        System.IO.Directory.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted"));
                     }
                 }
                 catch { }
@@ -113,7 +113,7 @@ namespace ixbebex
                         runQuiet = true;
                         cLogger.WriteToFileThreadSafe("The EltaLor personalization package uninstallation mode is silent because it is running in Session 0. Level " + fLevel.ToString() + ".", logToFile);
                     }
-                    else
+                    else if (!runQuiet)
                     {
                         runQuiet = false;
                         cLogger.WriteToFileThreadSafe("The EltaLor personalization package uninstallation is running in standard/visible mode. Level " + fLevel.ToString() + ".", logToFile);
@@ -151,7 +151,7 @@ namespace ixbebex
                 }
 
 
-                //copy uninstaller to temp and execute from there....
+                //copy uninstaller to the user's own temp, which other users cannot write to, and execute from there....
                 try
                 {
                     if (System.IO.Path.Combine(new[] { System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) }).ToString().ToLower().Trim().Equals(System.IO.Path.Combine(programFilesfolder(), "eltalor").ToLower().Trim()))
@@ -162,38 +162,38 @@ namespace ixbebex
                             {
                                 if (IsVersionNumber(argslocation))
                                 {
-                                    if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe")))
+                                    if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe")))
                                     {
-                                        System.IO.File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe"));
+                                        System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe"));
                                     }
-                                    if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll")))
+                                    if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll")))
                                     {
-                                        System.IO.File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll"));
+                                        System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll"));
                                     }
-                                    if (System.IO.File.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll")))
+                                    if (System.IO.File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll")))
                                     {
-                                        System.IO.File.Delete(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"));
-                                    }
-
-                                    if (!System.IO.Directory.Exists(System.IO.Path.Combine(new[] { Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine) })))
-                                    {
-                                        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(new[] { Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine) }));
+                                        System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"));
                                     }
 
-                                    if (!System.IO.Directory.Exists(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted")))
+                                    if (!System.IO.Directory.Exists(System.IO.Path.Combine(new[] { System.IO.Path.GetTempPath() })))
                                     {
-                                        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted"));
+                                        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(new[] { System.IO.Path.GetTempPath() }));
                                     }
 
-                                    System.IO.File.Copy(System.IO.Path.Combine(programFilesfolder(), "eltalor", "eltalor-uninstall.exe"), System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe"), true);
-                                    System.IO.File.Copy(System.IO.Path.Combine(programFilesfolder(), "eltalor", "Cassia.dll"), System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Cassia.dll"), true);
-                                    System.IO.File.Copy(System.IO.Path.Combine(programFilesfolder(), "eltalor", "Microsoft.Win32.TaskScheduler.dll"), System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"), true);
+                                    if (!System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted")))
+                                    {
+                                        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted"));
+                                    }
+
+                                    System.IO.File.Copy(System.IO.Path.Combine(programFilesfolder(), "eltalor", "eltalor-uninstall.exe"), System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe"), true);
+                                    System.IO.File.Copy(System.IO.Path.Combine(programFilesfolder(), "eltalor", "Cassia.dll"), System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Cassia.dll"), true);
+                                    System.IO.File.Copy(System.IO.Path.Combine(programFilesfolder(), "eltalor", "Microsoft.Win32.TaskScheduler.dll"), System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"), true);
 
                                     var process = new Process
                                     {
                                         StartInfo =
                                         {
-                                            FileName = System.IO.Path.Combine(Environment.GetEnvironmentVariable("TEMP", EnvironmentVariableTarget.Machine), "eltalor-can-be-deleted", "eltalor-uninstall.exe"),
+                                            FileName = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "eltalor-uninstall.exe"),
                                             Arguments = argslocation,
                                             UseShellExecute = false,
                                             WindowStyle = ProcessWindowStyle.Normal

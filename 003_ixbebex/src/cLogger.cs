@@ -21,25 +21,25 @@ namespace ixbebex
                 {
                     return;
                 }
-                if (File.Exists(path) == false)
-                {
-                    File.Create(path).Dispose();
-                }
-                FileInfo f = new FileInfo(path);
-                // The size check and rotation run before the write lock is taken, so two threads
-                // can both try to rotate; the failing one loses its line silently in the outer
-                // catch.
-                if (f.Length > 10485760 /* 10MB */)
-                { // delete file if more than 10MB
-                    // Rotation target is the path lowercased with every ".log" replaced by
-                    // "_.log"; File.Move fails if the target exists, so any earlier history file
-                    // is deleted first. Example: "App.log" over 10 MB moves to "app_.log".
-                    if (path.ToLower().Replace(".log","_.log").EndsWith("_.log")) { File.Delete(path.ToLower().Replace(".log", "_.log")); }
-                    File.Move(path, path.ToLower().Replace(".log","_.log")); // set a history file
-                }
+                // The size check and rotation run under the write lock too, so only one thread
+                // rotates.
                 _readWriteLock.EnterWriteLock();
                 try
                 {
+                    if (File.Exists(path) == false)
+                    {
+                        File.Create(path).Dispose();
+                    }
+                    FileInfo f = new FileInfo(path);
+                    if (f.Length > 10485760 /* 10MB */)
+                    { // delete file if more than 10MB
+                        // Rotation target is the file name with "_" before its extension, in the
+                        // same folder; File.Move fails if the target exists, so any earlier history
+                        // file is deleted first. Example: "App.log" over 10 MB moves to "App_.log".
+                        string history = Path.ChangeExtension(path, null) + "_" + Path.GetExtension(path);
+                        File.Delete(history);
+                        File.Move(path, history); // set a history file
+                    }
                     using (StreamWriter sw = File.AppendText(path))
                     {
                         sw.WriteLine(DateTime.Now.ToString() + " --> " + text);
@@ -65,19 +65,20 @@ namespace ixbebex
                 if (path.Trim() == "") {
                     return;
                 }
-                if (File.Exists(path) == false)
-                {
-                    File.Create(path).Dispose();
-                }
-                FileInfo f = new FileInfo(path);
-                if (f.Length > 10485760 /* 10MB */)
-                { // delete file if more than 10MB
-                    if (path.ToLower().Replace(".log", "_.log").EndsWith("_.log")) { File.Delete(path.ToLower().Replace(".log", "_.log")); }
-                    File.Move(path, path.ToLower().Replace(".log", "_.log")); // set a history file
-                }
                 _readWriteLock.EnterWriteLock();
                 try
                 {
+                    if (File.Exists(path) == false)
+                    {
+                        File.Create(path).Dispose();
+                    }
+                    FileInfo f = new FileInfo(path);
+                    if (f.Length > 10485760 /* 10MB */)
+                    { // delete file if more than 10MB
+                        string history = Path.ChangeExtension(path, null) + "_" + Path.GetExtension(path);
+                        File.Delete(history);
+                        File.Move(path, history); // set a history file
+                    }
                     using (StreamWriter sw = File.AppendText(path))
                     {
                         sw.WriteLine(text);

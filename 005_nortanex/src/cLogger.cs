@@ -35,34 +35,31 @@ namespace nortanex
                         return;
                     }
 
-                    if (!(File.Exists(path)))
-                    {
-                        // Create a file to write to. 
-                        File.Create(path).Dispose();
-                    }
-
-                    FileInfo fi = new FileInfo(path);
-
-                    // Past 2,000,000 bytes the file is renamed to its lower-cased "_" name, for
-                    // example "App.log" becomes "app_.log". The next append then starts a new
-                    // file.
-                    if ((fi.Length > 2000000L))
-                    {
-                        // The old backup is removed first because File.Move will not overwrite an
-                        // existing file.
-                        if (path.ToLower().Replace(".log", "_.log").EndsWith("_.log"))
-                        {
-                            File.Delete(path.ToLower().Replace(".log", "_.log"));
-                        }
-
-                        File.Move(path, path.ToLower().Replace(".log", "_.log"));
-                    }
-
-                    // Only the append itself is locked.
+                    // The create, the rotation and the append are all locked.
                     _readWriteLock.EnterWriteLock();
 
                     try
                     {
+                        if (!(File.Exists(path)))
+                        {
+                            // Create a file to write to. 
+                            File.Create(path).Dispose();
+                        }
+
+                        FileInfo fi = new FileInfo(path);
+
+                        // Past 2,000,000 bytes the file is renamed to its "_" name beside it, for
+                        // example "App.log" becomes "App_.log". The next append then starts a new
+                        // file.
+                        if ((fi.Length > 2000000L))
+                        {
+                            // The old backup is removed first because File.Move will not overwrite an
+                            // existing file.
+                            string history = Path.ChangeExtension(path, null) + "_" + Path.GetExtension(path);
+                            File.Delete(history);
+                            File.Move(path, history);
+                        }
+
                         using (StreamWriter sw = File.AppendText(path))
                         {
                             // DateTime.Now is turned into text in the current culture's default
@@ -96,28 +93,25 @@ namespace nortanex
                         return;
                     }
 
-                    if (!(File.Exists(path)))
-                    {
-                        // Create a file to write to. 
-                        File.Create(path).Dispose();
-                    }
-
-                    FileInfo fi = new FileInfo(path);
-
-                    if (fi.Length > 2000000L)
-                    {
-                        if (path.ToLower().Replace(".log", "_.log").EndsWith("_.log"))
-                        {
-                            File.Delete(path.ToLower().Replace(".log", "_.log"));
-                        }
-
-                        File.Move(path, path.ToLower().Replace(".log", "_.log"));
-                    }
-
                     _readWriteLock.EnterWriteLock();
 
                     try
                     {
+                        if (!(File.Exists(path)))
+                        {
+                            // Create a file to write to. 
+                            File.Create(path).Dispose();
+                        }
+
+                        FileInfo fi = new FileInfo(path);
+
+                        if (fi.Length > 2000000L)
+                        {
+                            string history = Path.ChangeExtension(path, null) + "_" + Path.GetExtension(path);
+                            File.Delete(history);
+                            File.Move(path, history);
+                        }
+
                         using (StreamWriter sw = File.AppendText(path))
                         {
                             sw.WriteLine(text);
@@ -193,6 +187,7 @@ namespace nortanex
                             {
                                 loggingEnabled = 1;
                             }
+                            eltaLorKey.Close();
                         }
 
                         if (loggingEnabled == 0)

@@ -22,8 +22,7 @@ namespace nortanex
 			string logToFile
 		)
 		{
-			// The outer catch swallows every exception, so a failure in the cleanup block or in
-			// the logger ends the method with no log entry.
+			// The outer catch logs the message of any exception, including one from the cleanup block.
 			try
 			{
 				// LSA only labels log lines. Each message prints the value set just before it, so
@@ -425,7 +424,7 @@ namespace nortanex
 
     			}
 
-			} catch {}
+			} catch (Exception ex) { cLogger.WriteToFileThreadSafe(ex.Message, logToFile); }
 		}
 
 		private static void LaunchEltaLorSIGWeb
@@ -434,8 +433,7 @@ namespace nortanex
 			string logToFile
 		)
 		{
-			// The outer catch swallows every exception, including any from the cleanup block, with
-			// no log entry.
+			// The outer catch logs the message of any exception, including one from the cleanup block.
 			try
 			{
 				// The log levels repeat the reply method's numbers, so only the message text shows
@@ -808,7 +806,7 @@ namespace nortanex
         			);
     			}
 
-			} catch {}
+			} catch (Exception ex) { cLogger.WriteToFileThreadSafe(ex.Message, logToFile); }
 		}
 
 		/// <summary>
@@ -822,7 +820,7 @@ namespace nortanex
 			string logToFile
 		)
 		{
-			// The outer catch swallows every exception, including any from goBackToSSDefaults.
+			// The outer catch logs the message of any exception, including one from goBackToSSDefaults.
 			try
 			{
 				// Only an exit code of 0 sets this flag.
@@ -1174,7 +1172,7 @@ namespace nortanex
 					goBackToSSDefaults();
     			}
 
-			} catch {}
+			} catch (Exception ex) { cLogger.WriteToFileThreadSafe(ex.Message, logToFile); }
 		}
 	}
 }

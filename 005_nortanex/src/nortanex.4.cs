@@ -313,7 +313,6 @@ namespace nortanex
                 if (securebaseKey != null)
                 {
                     int suffixType = 99;
-                    // This subkey handle is not closed here. Only the base key is.
                     RegistryKey rk = securebaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
                     if (rk != null)
                     {
@@ -321,6 +320,7 @@ namespace nortanex
                         {
                             suffixType = Convert.ToInt32(rk.GetValue("osaeu"));
                         }
+                        rk.Close();
                     }
                     try { securebaseKey.Close(); } catch { }
                     return suffixType;
@@ -592,6 +592,7 @@ namespace nortanex
                 string stderr = proc.StandardError.ReadToEnd().Trim();
 
                 proc.WaitForExit();
+                proc.Dispose();
                 if (IsValidEmail(stdout))
                 {
                     return stdout;
@@ -883,6 +884,7 @@ namespace nortanex
                         {
                             isPendingReboot = 0;
                         }
+                        rk.Close();
                     }
                     if (isPendingReboot == 1)
                     {
@@ -1093,12 +1095,14 @@ namespace nortanex
                         if (ts.TotalHours >= beaconFrequency)
                         {
                             cLogger.WriteToFileThreadSafe("Time (hours) since last beacon " + ts.TotalHours.ToString() + ".", logToFile);
+                            rk.Close();
                             return true;
                         }
                     }
                     else
                     {
                         cLogger.WriteToFileThreadSafe("First beacon run. History not found.", logToFile);
+                        rk.Close();
                         return true;
                     }
                 }
@@ -1163,6 +1167,7 @@ namespace nortanex
                     {
                         syncSignaturesToEO = Convert.ToInt32(rk.GetValue("autowebsignaturesync"));
                     }
+                    if (rk != null) { rk.Close(); }
                 }
                 // If the base key never opened, this line throws inside its own catch, so the
                 // value read so far is still returned.

@@ -281,6 +281,7 @@ namespace nortanex
                                     i = 280;
                                     AssignedCampaignGroup = Convert.ToInt32(key1.GetValue("eltalorcampaigngroupid").ToString().Trim());
                                 }
+                                key1.Close();
                             }
                             catch { AssignedCampaignGroup = 0; }
 
