@@ -1903,7 +1903,7 @@ namespace raldaza
                         {
                             // Marking files NotContentIndexed keeps the search indexer away from
                             // them. Failures only produce a warning.
-                            File.SetAttributes(Path.Combine(wpBasefolder, filePath), FileAttributes.NotContentIndexed);
+                            File.SetAttributes(Path.Combine(wpBasefolder, filePath), File.GetAttributes(Path.Combine(wpBasefolder, filePath)) | FileAttributes.NotContentIndexed);
                             cLogger.WriteToFileThreadSafe("Turned off indexing for item \"" + Path.Combine(wpBasefolder, filePath) + "\". Level " + exCode.ToString() + ".", logToFile);
                         }
                         catch {
@@ -1917,7 +1917,7 @@ namespace raldaza
                     {
                         try
                         {
-                            File.SetAttributes(Path.Combine(packageDestinationPath, filePath), FileAttributes.NotContentIndexed);
+                            File.SetAttributes(Path.Combine(packageDestinationPath, filePath), File.GetAttributes(Path.Combine(packageDestinationPath, filePath)) | FileAttributes.NotContentIndexed);
                             cLogger.WriteToFileThreadSafe("Turned off indexing for item \"" + Path.Combine(packageDestinationPath, filePath) + "\". Level " + exCode.ToString() + ".", logToFile);
                         }
                         catch {
@@ -1998,7 +1998,7 @@ namespace raldaza
                     stopAllProcesses();
 
                     cLogger.WriteToFileThreadSafe("Creating schedule task - EltaLor main process.", logToFile);
-                    TaskService ts = new TaskService();
+                    using TaskService ts = new TaskService();
 
                     TaskDefinition tdA = ts.NewTask();
                     tdA.Principal.RunLevel = TaskRunLevel.LUA;
@@ -2054,7 +2054,7 @@ namespace raldaza
                     stopAllProcesses();
 
                     cLogger.WriteToFileThreadSafe("Creating schedule task - EltaLor lock screen process.", logToFile);
-                    TaskService ts = new TaskService();
+                    using TaskService ts = new TaskService();
                     
                     TaskDefinition tdA = ts.NewTask();
                     // Only the lock screen task runs as SYSTEM at the highest level. Every other
@@ -2101,7 +2101,7 @@ namespace raldaza
                     tdA.Triggers.Add(eventTriggerD);
                     tdA.Actions.Add(new ExecAction(Path.Combine(programFilesfolder(), EventLogSource, "eltalorbr.exe"),"lockscreen",Path.Combine(programFilesfolder(), EventLogSource)));
 
-                    ts.RootFolder.RegisterTaskDefinition(@"EltaLor\EltaLor lock screen process", tdA, TaskCreation.CreateOrUpdate, null, null, TaskLogonType.Group, null);
+                    ts.RootFolder.RegisterTaskDefinition(@"EltaLor\EltaLor lock screen process", tdA, TaskCreation.CreateOrUpdate, "SYSTEM", null, TaskLogonType.ServiceAccount, null);
                     ts.Dispose();
                 }
                 catch (Exception ex)
@@ -2117,7 +2117,7 @@ namespace raldaza
 
                     cLogger.WriteToFileThreadSafe("Creating schedule task - EltaLor refresh process.", logToFile);
                     
-                    TaskService ts = new TaskService();
+                    using TaskService ts = new TaskService();
                     
                     TaskDefinition tdA = ts.NewTask();
                     tdA.Principal.RunLevel = TaskRunLevel.LUA;
@@ -2164,7 +2164,7 @@ namespace raldaza
 
                     cLogger.WriteToFileThreadSafe("Creating schedule task - EltaLor monitor process.", logToFile);
                     
-                    TaskService ts = new TaskService();
+                    using TaskService ts = new TaskService();
                     
                     TaskDefinition tdA = ts.NewTask();
                     tdA.Principal.RunLevel = TaskRunLevel.LUA;
@@ -2213,7 +2213,7 @@ namespace raldaza
 
                     cLogger.WriteToFileThreadSafe("Creating schedule task - EltaLor unlock event process.", logToFile);
                     
-                    TaskService ts = new TaskService();
+                    using TaskService ts = new TaskService();
                     
                     TaskDefinition tdA = ts.NewTask();
                     tdA.Principal.RunLevel = TaskRunLevel.LUA;
@@ -2259,7 +2259,7 @@ namespace raldaza
 
                     cLogger.WriteToFileThreadSafe("Creating schedule task - EltaLor logon event process.", logToFile);
                     
-                    TaskService ts = new TaskService();
+                    using TaskService ts = new TaskService();
                     
                     TaskDefinition tdA = ts.NewTask();
                     tdA.Principal.RunLevel = TaskRunLevel.LUA;
@@ -2371,7 +2371,7 @@ namespace raldaza
 
                     foreach (var username in loggedUsers)
                     {
-                        TaskService ts = new TaskService();
+                        using TaskService ts = new TaskService();
                         TaskDefinition tdA = ts.NewTask();
                         tdA.Principal.RunLevel = TaskRunLevel.LUA;
                         // InteractiveToken runs the task only while that user is logged on, and
@@ -2519,63 +2519,7 @@ namespace raldaza
                 renameSetAsBGKey("setdesktopwallpaper.eltalor.bk", "setdesktopwallpaper");
                 extendedOnlySetAsBGKey();
 
-                exCode = 801;
-                // The installed versions are counted again, now including this package. Zero means
-                // the package folder is not seen as functional, so everything is removed.
-                if (getEltaLorversions().Count > 0)
-                {
-                    try{
-                        writeToConsole("Initiating the refresh process for personalization package. Please note that this might take up to 30 seconds.", ConsoleColor.Green);
-                        cLogger.WriteToFileThreadSafe("Submitting Personalization refresh request. Level " + exCode.ToString() + ".", logToFile);
-                        // The format string has no placeholders, so string.Format returns it
-                        // unchanged. Event 3567 fires the refresh task for all users.
-                        EventLog.WriteEntry(EventLogSource, string.Format("EltaLor Personalization engine has received a refresh request.", new object[0]), EventLogEntryType.Information, 3567);
-                        
-
-                        loggedUsers = GetLoggedUsers();
-
-                        if (loggedUsers.Count > 1) {
-
-                            //provide the refresh launch in case of more that one person is logged in
-                            try
-                            {
-                                // With several sessions, the wait lets the group refresh start
-                                // before event 3566 fires the per-user tasks. The second wait
-                                // gives them time to finish before exit.
-                                System.Threading.Thread.Sleep(10000);
-                                EventLog.WriteEntry(EventLogSource, string.Format("EltaLor Personalization engine has received a refresh request.", new object[0]), EventLogEntryType.Information, 3566);
-                                System.Threading.Thread.Sleep(20000);
-                            }
-                            catch { }
-                        }
-                        
-                        cLogger.WriteToFileThreadSafe("EltaLor Personalization engine has been refreshed. Level " + exCode.ToString() + ".", logToFile);
-
-                        writeToConsole("The installation of the Personalization package has been successfully completed without encountering any issues. Please check the logs for more detailed information.", ConsoleColor.Green);
-                        // The Add/Remove Programs entry is written only after the refresh request
-                        // has gone out.
-                        addARPEntry(packageToInstall,packageDestinationPath,wpBasefolder,licenseeObjectId);
-                        exitInstaller(0);
-                    }
-                    catch {
-                        exCode = 803;
-                        // A failed refresh request still exits with 0. Files, tasks and service
-                        // stay installed.
-                        writeToConsole("Personalization refresh request failed. Please check the logs for more detailed information.", ConsoleColor.DarkYellow);
-                        cLogger.WriteToFileThreadSafe("WARNING: Personalization refresh request failed. Level " + exCode.ToString() + ".", logToFile);
-                        exitInstaller(0);
-                    }
-                }
-                else
-                {
-                    exCode = 804;
-                    writeToConsole("No functional packages identified. Uninstalling all packages if any. Please check the logs for more detailed information.", ConsoleColor.Red);
-                    cLogger.WriteToFileThreadSafe("ERROR: No functional packages identified. Uninstalling all packages if any. Level " + exCode.ToString() + ".", logToFile);
-                    cleanUpAfterFailure(logToFile, wpBasefolder, packageDestinationPath, false);
-                    exitInstaller(exCode);
-                }
-
-                //final cleanup
+                //final cleanup, before the refresh step, whose branches all exit
                 try
                 {
                     bool hasLogicFailure = false;
@@ -2633,6 +2577,62 @@ namespace raldaza
                         }
                     }
                 } catch { }
+
+                exCode = 801;
+                // The installed versions are counted again, now including this package. Zero means
+                // the package folder is not seen as functional, so everything is removed.
+                if (getEltaLorversions().Count > 0)
+                {
+                    try{
+                        writeToConsole("Initiating the refresh process for personalization package. Please note that this might take up to 30 seconds.", ConsoleColor.Green);
+                        cLogger.WriteToFileThreadSafe("Submitting Personalization refresh request. Level " + exCode.ToString() + ".", logToFile);
+                        // The format string has no placeholders, so string.Format returns it
+                        // unchanged. Event 3567 fires the refresh task for all users.
+                        EventLog.WriteEntry(EventLogSource, string.Format("EltaLor Personalization engine has received a refresh request.", new object[0]), EventLogEntryType.Information, 3567);
+                        
+
+                        loggedUsers = GetLoggedUsers();
+
+                        if (loggedUsers.Count > 1) {
+
+                            //provide the refresh launch in case of more that one person is logged in
+                            try
+                            {
+                                // With several sessions, the wait lets the group refresh start
+                                // before event 3566 fires the per-user tasks. The second wait
+                                // gives them time to finish before exit.
+                                System.Threading.Thread.Sleep(10000);
+                                EventLog.WriteEntry(EventLogSource, string.Format("EltaLor Personalization engine has received a refresh request.", new object[0]), EventLogEntryType.Information, 3566);
+                                System.Threading.Thread.Sleep(20000);
+                            }
+                            catch { }
+                        }
+                        
+                        cLogger.WriteToFileThreadSafe("EltaLor Personalization engine has been refreshed. Level " + exCode.ToString() + ".", logToFile);
+
+                        writeToConsole("The installation of the Personalization package has been successfully completed without encountering any issues. Please check the logs for more detailed information.", ConsoleColor.Green);
+                        // The Add/Remove Programs entry is written only after the refresh request
+                        // has gone out.
+                        addARPEntry(packageToInstall,packageDestinationPath,wpBasefolder,licenseeObjectId);
+                        exitInstaller(0);
+                    }
+                    catch {
+                        exCode = 803;
+                        // A failed refresh request still exits with 0. Files, tasks and service
+                        // stay installed.
+                        writeToConsole("Personalization refresh request failed. Please check the logs for more detailed information.", ConsoleColor.DarkYellow);
+                        cLogger.WriteToFileThreadSafe("WARNING: Personalization refresh request failed. Level " + exCode.ToString() + ".", logToFile);
+                        exitInstaller(0);
+                    }
+                }
+                else
+                {
+                    exCode = 804;
+                    writeToConsole("No functional packages identified. Uninstalling all packages if any. Please check the logs for more detailed information.", ConsoleColor.Red);
+                    cLogger.WriteToFileThreadSafe("ERROR: No functional packages identified. Uninstalling all packages if any. Level " + exCode.ToString() + ".", logToFile);
+                    cleanUpAfterFailure(logToFile, wpBasefolder, packageDestinationPath, false);
+                    exitInstaller(exCode);
+                }
 
                 exitInstaller(0);
             }
