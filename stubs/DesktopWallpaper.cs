@@ -70,7 +70,7 @@ namespace eltalor
 
             public DesktopSlideshowDirection GetStatus() { throw new NotSupportedException(); }
 
-            public bool Enable() { throw new NotSupportedException(); }
+            public void Enable(bool enable) { throw new NotSupportedException(); }
         }
     }
 }

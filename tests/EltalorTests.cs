@@ -15,6 +15,7 @@ namespace EltaLor.Tests
         static readonly Type Eltalor = typeof(global::eltalor.eltalor);
         const string Account = "jane.doe@contoso.example";
         const string Other = "john.roe@contoso.example";
+        const string Second = "max.poe@contoso.example";
         const string ProfileKey = @"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\";
         const string Prefix = "Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP";
         const string Suffix = "Lddgfd6kj9GWDbfhjMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP";
@@ -59,10 +60,10 @@ namespace EltaLor.Tests
                 {
                     using (var writer = new StreamWriter(zip.CreateEntry("eltalor_" + type + "." + ext).Open()))
                     {
-                        writer.Write("<p>Regards, {{firstname}} {{lastname}} <img src=\"eltalor_" + type + "_files/logo.png\"></p>");
+                        writer.Write("<p>Regards, {{firstname}} {{lastname}} <img src=\"eltalor_" + type + "_files/my%20logo.png\"></p>");
                     }
                 }
-                using (var writer = new StreamWriter(zip.CreateEntry("eltalor_" + type + "_files/logo.png").Open())) { writer.Write("png"); }
+                using (var writer = new StreamWriter(zip.CreateEntry("eltalor_" + type + "_files/my logo.png").Open())) { writer.Write("png"); }
             }
             return package;
         }
@@ -116,13 +117,31 @@ namespace EltaLor.Tests
         public void NewSignatureFillsThePlaceholdersAndBecomesTheAccountsDefault()
         {
             OutlookAccounts();
-            Engine.Launch("LaunchEltaLorNewSIG", SignaturePackage("new", "htm", "txt", "rtf"), Engine.NewItem("1", "1", "new.zip", "signature-new"));
+            // A second mail account in the same profile, and a copy to OneDrive that embeds the images.
+            using (var k = Registry.CurrentUser.CreateSubKey(ProfileKey + "00000003")) { k.SetValue("Account Suffix", Second); }
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Outlook\eltalor\signature\" + Second)) { k.SetValue("firstname", "Max"); }
+            using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EltaLor")) { k.SetValue("copysignaturetoonedrive", 1); }
+            string oneDrive = TestFolders.NewFolder();
+            Environment.SetEnvironmentVariable("OneDriveCommercial", oneDrive);
+            try
+            {
+                Engine.Launch("LaunchEltaLorNewSIG", SignaturePackage("new", "htm", "txt", "rtf"), Engine.NewItem("1", "1", "new.zip", "signature-new"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OneDriveCommercial", null);
+                using (var k = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\EltaLor")) { k.DeleteValue("copysignaturetoonedrive"); }
+            }
 
             string htm = File.ReadAllText(Path.Combine(Signatures, "eltalor_new (" + Account + ").htm"));
             Assert.Contains("Regards, Jane ", htm);
             Assert.DoesNotContain("{{", htm);
-            Assert.Contains("eltalor_new (" + Account + ")_files/logo.png", htm);
+            Assert.Contains("eltalor_new (" + Account + ")_files/my%20logo.png", htm);
             Assert.Equal("eltalor_new (" + Account + ")", Engine.RegistryValue(Registry.CurrentUser, ProfileKey + "00000002", "New Signature"));
+            Assert.Contains("Regards, Max ", File.ReadAllText(Path.Combine(Signatures, "eltalor_new (" + Second + ").htm")));
+            Assert.Equal("eltalor_new (" + Second + ")", Engine.RegistryValue(Registry.CurrentUser, ProfileKey + "00000003", "New Signature"));
+            Assert.Contains("src=\"data:image/png;base64,", File.ReadAllText(Path.Combine(oneDrive, ".eltalor", "eltalor_new (" + Account + ").htm")));
+            Assert.Contains("src=\"cid:", File.ReadAllText(Path.Combine(oneDrive, ".eltalor", "eltalor_new (" + Account + ").eb1.htm")));
         }
 
         [Fact]
@@ -162,7 +181,7 @@ namespace EltaLor.Tests
         public void WebSignatureRunsAgainOverItsOwnFiles()
         {
             OutlookAccounts();
-            string package = SignaturePackage("web", "htm", "txt");
+            string package = SignaturePackage("web", "htm", "txt", "rtf");
             Engine.Launch("LaunchEltaLorWebSIG", package, Engine.NewItem("1", "1", "web.zip", "signature-web"));
             Engine.Launch("LaunchEltaLorWebSIG", package, Engine.NewItem("1", "1", "web.zip", "signature-web"));
 

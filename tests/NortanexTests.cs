@@ -60,12 +60,17 @@ namespace EltaLor.Tests
             Directory.CreateDirectory(Uploads);
             File.WriteAllText(Path.Combine(Uploads, "eltalor-old.png"), "png");
             OutlookAccount();
+            // A second mail account in the same profile.
+            using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000003")) { k.SetValue("Account Name", "max.poe@contoso.example"); k.Flush(); }
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Office\Outlook\eltalor\signature", false);
-            using (var data = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Outlook\eltalor\signature\jane.doe@contoso.example"))
+            foreach (var (account, mail) in new[] { ("jane.doe@contoso.example", "jane@contoso.example"), ("max.poe@contoso.example", "max@contoso.example") })
             {
-                data.SetValue("mail", "jane@contoso.example");
-                data.SetValue("userprincipalname", "jane@contoso.example");
-                data.Flush();
+                using (var data = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Office\Outlook\eltalor\signature\" + account))
+                {
+                    data.SetValue("mail", mail);
+                    data.SetValue("userprincipalname", mail);
+                    data.Flush();
+                }
             }
             string eventLog = TestFolders.NewFolder();
 
@@ -80,6 +85,7 @@ namespace EltaLor.Tests
             Assert.Null(Engine.RegistryValue(Registry.CurrentUser, @"Control Panel\Desktop", "SCRNSAVE.EXE"));
             Assert.False(File.Exists(Path.Combine(Uploads, "eltalor-old.png")));
             Assert.Equal("jane@contoso.example", Engine.RegistryValue(Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000002", "Account Suffix"));
+            Assert.Equal("max@contoso.example", Engine.RegistryValue(Registry.CurrentUser, @"Software\Microsoft\Office\16.0\Outlook\Profiles\Outlook\9375CFF0413111d3B88A00104B2A6676\00000003", "Account Suffix"));
             Assert.Contains(Directory.GetFiles(eventLog, "*.log", SearchOption.AllDirectories), f => File.ReadAllText(f).Contains("InstanceID: 3562"));
         }
 

@@ -22,9 +22,8 @@ namespace eltalor
             int int_log_UniqueTraceID = 450;
             try
             {
-                // Declared outside both loops and never reset. Once one account's output differs
-                // from its previous file, every later account and template also takes the export
-                // branch.
+                // Declared outside both loops and reset at the start of each account, so only an
+                // account whose output differs from its previous file takes the export branch.
                 bool boolFileHashCodeChanged = false;
                 int_log_UniqueTraceID = 465;
                 cLogger.WriteToFileThreadSafe(
@@ -41,8 +40,8 @@ namespace eltalor
                     // RTF escapes literal braces as "\{" and "\}", so this verbatim pattern
                     // matches the escaped form "\{\{...\}\}" in RTF source.
                     string inputHtmlRegExPlainText = @"\\{\\{.*?\\}\\}";
-                    // Also declared outside the loops and never reset. One stale file forces the
-                    // export for all accounts processed after it.
+                    // Also declared outside the loops and reset for each account. A stale file
+                    // forces the export for its own account only.
                     bool boolUserDataNotAvailable = false;
                     string envAppDataRoamingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures");
                     cLogger.WriteToFileThreadSafe("Signature ROOT is set to \"" + envAppDataRoamingPath + "\". Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
@@ -88,9 +87,9 @@ namespace eltalor
                             // and extracted afresh.
                             System.IO.Compression.ZipFile.ExtractToDirectory(Path.Combine(baseDir, tpl.Item4), envAppDataRoamingPath);
                             int_log_UniqueTraceID = 492;
-                            // The package must contain "eltalor_new.htm". Without it, ReadAllText
-                            // throws and the outer catch ends the process with 10011.
-                            string strHTMLSigData = File.ReadAllText(outSigFileNameHTM);
+                            // A package without "eltalor_new.htm" counts no placeholders; the
+                            // branch at 507 then reports it and the TXT and RTF are still processed.
+                            string strHTMLSigData = File.Exists(outSigFileNameHTM) ? File.ReadAllText(outSigFileNameHTM) : "";
                             int_log_UniqueTraceID = 493;
                             // The count is taken once from the raw template and reused for every
                             // account. It only decides whether an account with no data is skipped.
@@ -98,6 +97,8 @@ namespace eltalor
                             foreach (string strOutlookAccountPrincipal in lstOutlookOutlookAccountPrincipals)
                             {
                                 int_log_UniqueTraceID = 500;
+                                boolFileHashCodeChanged = false;
+                                boolUserDataNotAvailable = false;
                                 string strOutSigSaveAsNameBase = "";
                                 string strOSHashData = "";
                                 // The previous account's iteration renamed the extracted files, so
@@ -224,13 +225,11 @@ namespace eltalor
                                                 foreach (Tuple<string, string> iTuple in lstPersonalizationDataItemsBE)
                                                 {
                                                     int_log_UniqueTraceID = 560;
-                                                    // Item1 is used inside a regex pattern and Item2 as
-                                                    // a replacement string. Regex metacharacters in a
-                                                    // name, and "$" sequences in a value, are
-                                                    // interpreted by Regex rather than taken literally.
+                                                    // Item1 is escaped inside the regex pattern and the
+                                                    // "$" in Item2 doubled, so both are taken literally.
                                                     // Example: name "Phone" replaces "{{phone}}" with
                                                     // "+1 555", ignoring case.
-                                                    strHTMLOutSigText = System.Text.RegularExpressions.Regex.Replace(strHTMLOutSigText, "{{" + iTuple.Item1 + "}}", iTuple.Item2, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                                    strHTMLOutSigText = System.Text.RegularExpressions.Regex.Replace(strHTMLOutSigText, "{{" + System.Text.RegularExpressions.Regex.Escape(iTuple.Item1) + "}}", iTuple.Item2.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + iTuple.Item1 + "\". Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                                 }
                                             }
@@ -291,7 +290,7 @@ namespace eltalor
                                                 foreach (Tuple<string, string> iTuple in lstPersonalizationDataItemsBE)
                                                 {
                                                     int_log_UniqueTraceID = 609;
-                                                    strTXTOutSigText = System.Text.RegularExpressions.Regex.Replace(strTXTOutSigText, "{{" + iTuple.Item1 + "}}", iTuple.Item2, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                                                    strTXTOutSigText = System.Text.RegularExpressions.Regex.Replace(strTXTOutSigText, "{{" + System.Text.RegularExpressions.Regex.Escape(iTuple.Item1) + "}}", iTuple.Item2.Replace("$", "$$"), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + iTuple.Item1 + "\". Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                                 }
                                             }
@@ -350,7 +349,7 @@ namespace eltalor
                                                     // "\\{", which matches the RTF escape "\{". Example:
                                                     // the RTF text "\{\{Title\}\}" is matched by the
                                                     // name "Title".
-                                                    strRTFOutSigText = System.Text.RegularExpressions.Regex.Replace(strRTFOutSigText, "\\\\{\\\\{" + iTuple.Item1 + "\\\\}\\\\}", iTuple.Item2,
+                                                    strRTFOutSigText = System.Text.RegularExpressions.Regex.Replace(strRTFOutSigText, "\\\\{\\\\{" + System.Text.RegularExpressions.Regex.Escape(iTuple.Item1) + "\\\\}\\\\}", iTuple.Item2.Replace("$", "$$"),
                                                         System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + iTuple.Item1 + "\". Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                                 }

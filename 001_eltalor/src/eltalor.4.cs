@@ -23,9 +23,8 @@ namespace eltalor
             int scaffold = 450;
             try
             {
-                // Declared outside both loops, so once any account's HTM hash differs it stays
-                // true for every later account and package. Those accounts then go through the
-                // sync branch too.
+                // Declared outside both loops and reset for each account, so only an account
+                // whose HTM hash differs goes through the sync branch.
                 bool bReplySigChanged = false;
                 scaffold = 465;
                 // A null list throws here. The catch at 522 turns that into exit code 10011.
@@ -39,8 +38,8 @@ namespace eltalor
                     // RTF stores literal braces escaped as \{ and \}, so this pattern matches
                     // placeholders written as \{\{...\}\} inside the RTF file.
                     String xmlSignatureTagRegEx = @"\\{\\{.*?\\}\\}";
-                    // Set at 143 and never reset. After one account's HTM is found older than 8
-                    // hours, every later account in this run is synced as well.
+                    // Set at 143 and reset for each account. An account whose HTM is older than 8
+                    // hours is synced even when unchanged.
                     bool forceSignatureSync = false;
                     // All fixed and per-account file names below live directly in this folder
                     // under the roaming application data path.
@@ -100,9 +99,9 @@ namespace eltalor
                             // extraction at 125.
                             System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, signaturePackageItem.Item4), signatureRoot);
                             scaffold = 492;
-                            // A package without eltalor_reply.htm throws here. That fails the
-                            // whole run with exit code 10011, even if TXT or RTF versions exist.
-                            string placeHolderFinder = System.IO.File.ReadAllText(finalHTMSigLocationRG);
+                            // A package without eltalor_reply.htm counts no placeholders; its TXT
+                            // and RTF versions are still processed for each account.
+                            string placeHolderFinder = System.IO.File.Exists(finalHTMSigLocationRG) ? System.IO.File.ReadAllText(finalHTMSigLocationRG) : "";
                             scaffold = 493;
                             // Counted once per package from the unfilled template. Example: a
                             // template with {{Name}} and {{Phone}} gives 2.
@@ -110,6 +109,8 @@ namespace eltalor
                             foreach (String outlookAccountItem in lstOutlookAccountPrincipals)
                             {
                                 scaffold = 500;
+                                bReplySigChanged = false;
+                                forceSignatureSync = false;
                                 String finalHTMLSigLocation = "";
                                 String calculatedChecksum = "";
                                 // Clears the previous extraction so the per-account
@@ -250,12 +251,11 @@ namespace eltalor
                                                 foreach (Tuple<string, string> att in lstAllSignatureAttributes)
                                                 {
                                                     scaffold = 560;
-                                                    // The name goes into the pattern unescaped, and
-                                                    // Item2 is a .NET replacement string, so a "$"
-                                                    // sequence in a value is read as a substitution
-                                                    // token. Matching ignores case, so {{NAME}} and
+                                                    // The name is escaped in the pattern and the "$" in
+                                                    // Item2 doubled, so both are taken literally.
+                                                    // Matching ignores case, so {{NAME}} and
                                                     // {{name}} are both filled.
-                                                    signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"{{" + att.Item1 + "}}", att.Item2, RegexOptions.IgnoreCase);
+                                                    signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"{{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "}}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + scaffold + ".", logToFile);
                                                 }
                                             }
@@ -325,7 +325,7 @@ namespace eltalor
                                                 {
                                                     scaffold = 609;
                                                     // Same substitution rules as the HTM version at 181.
-                                                    emailBody = System.Text.RegularExpressions.Regex.Replace(emailBody, @"{{" + att.Item1 + "}}", att.Item2, RegexOptions.IgnoreCase);
+                                                    emailBody = System.Text.RegularExpressions.Regex.Replace(emailBody, @"{{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "}}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + scaffold + ".", logToFile);
                                                 }
                                             }
@@ -393,7 +393,7 @@ namespace eltalor
                                                     // The pattern is built from escaped braces, so it
                                                     // aims at the RTF-escaped placeholder form matched
                                                     // by 27.
-                                                    signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"\\{\\{" + att.Item1 + "\\\\}\\\\}", att.Item2, RegexOptions.IgnoreCase);
+                                                    signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"\\{\\{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "\\\\}\\\\}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + scaffold + ".", logToFile);
                                                 }
                                             }

@@ -64,6 +64,10 @@ namespace eltalor
 							{
 								System.IO.Directory.Delete(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files"), true);
 							}
+							if(System.IO.File.Exists(System.IO.Path.Combine(tOutputDirectory, "eltalor_web.rtf")))
+							{
+								System.IO.File.Delete(System.IO.Path.Combine(tOutputDirectory, "eltalor_web.rtf"));
+							}
 							//--------------------------------------------
 							intTrackStatus = 488;
 							List<string> lstTotalAccountPrincipals =  new List<string>(); //this is all the Outlook Account Principals 
@@ -88,7 +92,7 @@ namespace eltalor
 								System.IO.Compression.ZipFile.ExtractToDirectory(@System.IO.Path.Combine(baseDir, @itemOutlookWebSignature.Item4), tOutputDirectory);
 								//--------------------------------------------	
 								intTrackStatus = 492;
-								string fileContent = System.IO.File.ReadAllText(SigFile_htm);
+								string fileContent = System.IO.File.Exists(SigFile_htm) ? System.IO.File.ReadAllText(SigFile_htm) : "";
 								
 								intTrackStatus = 493;
 								intNoOfHTMPlaceholdersInSignature = Regex.Matches(fileContent, PlaceHolderRegEx).Count;
@@ -96,6 +100,8 @@ namespace eltalor
 								foreach (string EmailIdentifier_2 in lstMergedOutlookAccounts)
 								{
 										intTrackStatus = 500;
+										boolOutlookClassicRequiresSignatureRefresh = false;
+										boolFileNotUpdatedinLast8Hours = false;
 										string signaturefilePath = "";
 										string signaturechecksum = "";
 										
@@ -111,6 +117,10 @@ namespace eltalor
 										if(System.IO.Directory.Exists(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files")))
 										{
 											System.IO.Directory.Delete(System.IO.Path.Combine(tOutputDirectory, "eltalor_web_files"), true);
+										}
+										if(System.IO.File.Exists(System.IO.Path.Combine(tOutputDirectory, "eltalor_web.rtf")))
+										{
+											System.IO.File.Delete(System.IO.Path.Combine(tOutputDirectory, "eltalor_web.rtf"));
 										}
 										
 										intTrackStatus = 502;
@@ -129,7 +139,7 @@ namespace eltalor
 											
 											accountindex = accountindex + 1;
 											
-											if(accountindex >= lstTotalAccountPrincipals.Count)
+											if(accountindex >= lstMergedOutlookAccounts.Count)
 											{
 												cLogger.WriteToFileThreadSafe("None of the Outlook accounts have signature placeholder data. Level " + intTrackStatus.ToString() + ".", logToFile);
 												cLogger.WriteToFileThreadSafe("Please run the <EltaLor Signature Data Sync Process>.", logToFile);
@@ -210,7 +220,7 @@ namespace eltalor
 													{
 														intTrackStatus = 560;
 														
-														htmlContent = Regex.Replace(htmlContent, @"{{" + lstSignatureData[i].Item1 + @"}}", lstSignatureData[i].Item2, RegexOptions.IgnoreCase);
+														htmlContent = Regex.Replace(htmlContent, @"{{" + Regex.Escape(lstSignatureData[i].Item1) + @"}}", lstSignatureData[i].Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
 														
 														cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + lstSignatureData[i].Item1 + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 													}
@@ -281,7 +291,7 @@ namespace eltalor
 													for (int i = 0; i < lstSignatureData.Count; i++)
 													{
 														intTrackStatus = 609;
-														textContent = Regex.Replace(textContent, @"{{" + lstSignatureData[i].Item1 + @"}}", lstSignatureData[i].Item2, RegexOptions.IgnoreCase);
+														textContent = Regex.Replace(textContent, @"{{" + Regex.Escape(lstSignatureData[i].Item1) + @"}}", lstSignatureData[i].Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
 														
 														cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + lstSignatureData[i].Item1 + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 													}

@@ -89,7 +89,7 @@ namespace eltalor
 
                                             if (key2 == null)
                                             {
-                                                localKey.CreateSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName + "." + eltalorversion.ToUpper());
+                                                localKey.CreateSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName + "." + eltalorversion.ToUpper()).Dispose();
                                             }
 
                                             // The key is reopened writable after CreateSubKey, so
@@ -155,6 +155,7 @@ namespace eltalor
                             }
                         }
                     }
+                    localKey.Close();
                 }
             }
             catch
@@ -282,7 +283,7 @@ namespace eltalor
 
                 if (localKey != null)
                 {
-                    Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
+                    using Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
 
                     if (key != null)
                     {
@@ -291,6 +292,7 @@ namespace eltalor
                             allowSigChange = Convert.ToInt32(key.GetValue("allowsignaturechange"));
                         }
                     }
+                    localKey.Close();
 
                 }
 
@@ -514,7 +516,7 @@ namespace eltalor
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
 
                 if (key.GetValue("ScreenSaveTimeOut") != null)
                 {
@@ -537,7 +539,7 @@ namespace eltalor
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop");
 
                 if (key.GetValue("ScreenSaverIsSecure") != null)
                 {
@@ -564,7 +566,7 @@ namespace eltalor
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Policies\Microsoft\Windows\Control Panel\Desktop");
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Policies\Microsoft\Windows\Control Panel\Desktop");
 
                 if (key.GetValue("ScreenSaveTimeOut") != null)
                 {
@@ -591,7 +593,7 @@ namespace eltalor
         {
             try
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Policies\Microsoft\Windows\Control Panel\Desktop");
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Policies\Microsoft\Windows\Control Panel\Desktop");
 
                 if (key.GetValue("ScreenSaverIsSecure") != null)
                 {
@@ -671,10 +673,10 @@ namespace eltalor
 
                     if (key != null)
                     {
-                        // Only keys whose path ends in this account subkey are read. The
-                        // comparison is case-insensitive because registry names are. The search
-                        // still descends below matching keys.
-                        if (key.Name.ToLower().EndsWith(@"\9375CFF0413111d3B88A00104B2A6676\00000002".ToLower()))
+                        // Only the numbered account subkeys of this key are read, one per mail
+                        // account. The comparison is case-insensitive because registry names are.
+                        // The search still descends below matching keys.
+                        if (System.Text.RegularExpressions.Regex.IsMatch(key.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             try
                             {
@@ -771,7 +773,7 @@ namespace eltalor
 
                     if (key != null)
                     {
-                        if (key.Name.ToLower().EndsWith(@"\9375CFF0413111d3B88A00104B2A6676\00000002".ToLower()))
+                        if (System.Text.RegularExpressions.Regex.IsMatch(key.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             try
                             {
@@ -1001,6 +1003,15 @@ namespace eltalor
 
                         try
                         {
+                            if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV2") != null)
+                            {
+                                key.DeleteValue("global_AccountsNeedResyncingWithOwnershipV2");
+                            }
+                        }
+                        catch { }
+
+                        try
+                        {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV3") != null)
                             {
                                 key.DeleteValue("global_AccountsNeedResyncingWithOwnershipV3");
@@ -1144,7 +1155,7 @@ namespace eltalor
 
                 if (localKey != null)
                 {
-                    Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
+                    using Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
 
                     if (key != null)
                     {
@@ -1209,7 +1220,7 @@ namespace eltalor
 
                 if (localKey != null)
                 {
-                    Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
+                    using Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
 
                     if (key != null)
                     {
@@ -1218,6 +1229,7 @@ namespace eltalor
                             returnValue = Convert.ToInt32(key.GetValue("copysignaturetoonedrive"));
                         }
                     }
+                    localKey.Close();
                 }
 
                 return returnValue;
@@ -1260,7 +1272,7 @@ namespace eltalor
 
                 if (localKey != null)
                 {
-                    Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
+                    using Microsoft.Win32.RegistryKey key = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
 
                     if (key != null)
                     {
@@ -1269,6 +1281,7 @@ namespace eltalor
                             allowSigChange = Convert.ToInt32(key.GetValue("forceoutlooksignaturesynctocloud"));
                         }
                     }
+                    localKey.Close();
 
 
                 }
@@ -1308,18 +1321,21 @@ namespace eltalor
                 {
                 }
 
-                if (sigtype.ToLower().Equals("new"))
+                using (key)
                 {
-                    if (key.GetValue("eltalor_new_hash") != null)
+                    if (sigtype.ToLower().Equals("new"))
                     {
-                        return key.GetValue("eltalor_new_hash").ToString();
+                        if (key.GetValue("eltalor_new_hash") != null)
+                        {
+                            return key.GetValue("eltalor_new_hash").ToString();
+                        }
                     }
-                }
-                else
-                {
-                    if (key.GetValue("eltalor_reply_hash") != null)
+                    else
                     {
-                        return key.GetValue("eltalor_reply_hash").ToString();
+                        if (key.GetValue("eltalor_reply_hash") != null)
+                        {
+                            return key.GetValue("eltalor_reply_hash").ToString();
+                        }
                     }
                 }
 
@@ -1363,6 +1379,7 @@ namespace eltalor
                 {
                     key.SetValue("eltalor_reply_hash", hash);
                 }
+                key.Close();
 
             }
             catch
@@ -1507,7 +1524,7 @@ namespace eltalor
                     // inlined.
                     if (!imageUrl.ToLower().StartsWith("http"))
                     {
-                        string base64Image = GetImageAsBase64Url(sigRoot, imageUrl);
+                        string base64Image = GetImageAsBase64Url(sigRoot, Uri.UnescapeDataString(imageUrl));
                         // Replace changes every occurrence of the src text in the whole document,
                         // not only the one in that tag.
                         htmlContent = htmlContent.Replace(imageUrl, base64Image);

@@ -158,7 +158,9 @@ namespace eltalor
 
             DesktopSlideshowDirection GetStatus();
 
-            bool Enable();
+            void Enable(
+                [MarshalAs(UnmanagedType.Bool)]
+                bool enable);
         }
 
         private static class NativeMethods
@@ -226,7 +228,7 @@ namespace eltalor
                     // are embedded.
                     if (img.ToLower().StartsWith("http")==false)
                     {
-                        var imgdata = GetCloudSignatureAssetsAsTuple(sigRoot, img);
+                        var imgdata = GetCloudSignatureAssetsAsTuple(sigRoot, Uri.UnescapeDataString(img));
                         if (imgdata.Item1!=""&& imgdata.Item2 != "")
                         {
                             // String.Replace rewrites every occurrence of the reference, including
@@ -381,6 +383,8 @@ namespace eltalor
                     {
                         rgbColorValue = challengeKey.GetValue("bgrgbcolor").ToString();
                     }
+                    if (challengeKey != null) { challengeKey.Close(); }
+                    localKey.Close();
                 }
 
                 return rgbColorValue;

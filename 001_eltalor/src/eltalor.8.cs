@@ -225,7 +225,7 @@ namespace eltalor
                 {
                     if (key != null)
                     {
-                        if (key.Name.ToLower().EndsWith(@"\9375CFF0413111d3B88A00104B2A6676\00000002".ToLower()) && key.GetValue("Account Suffix") != null && key.GetValue("Account Suffix").ToString().ToLower().Trim() == account.ToLower().Trim())
+                        if (System.Text.RegularExpressions.Regex.IsMatch(key.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase) && key.GetValue("Account Suffix") != null && key.GetValue("Account Suffix").ToString().ToLower().Trim() == account.ToLower().Trim())
                         {
                             string valueName = signatureType.ToLower().Equals("new") ? "New Signature" : "Reply-Forward Signature";
                             string signatureName = "eltalor_" + signatureType.ToLower() + " (" + account + ")";

@@ -495,7 +495,7 @@ namespace nortanex
         
         /// <summary>
         /// Walks the whole tree under subKey recursively. Signature values are only examined in
-        /// keys whose path ends with the fixed suffix below, compared ignoring case. Every error is
+        /// the numbered account keys matched below, compared ignoring case. Every error is
         /// swallowed at each level, so an unreadable branch is skipped and the walk continues.
         /// </summary>
         static void deleteSigDefaultRegForProfiles(Microsoft.Win32.RegistryKey baseKey, string subKey, string signatureType)
@@ -506,7 +506,7 @@ namespace nortanex
                 {
                     if (key != null)
                     {
-                        if (key.Name.ToLower().EndsWith(@"\9375CFF0413111d3B88A00104B2A6676\00000002".ToLower()))
+                        if (System.Text.RegularExpressions.Regex.IsMatch(key.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             foreach (string v in key.GetValueNames())
                             {

@@ -33,10 +33,10 @@ namespace nortanex
                 {
                     if (loopthroughsKey != null)
                     {
-                        // Only keys whose full path ends with this account-settings path are
-                        // treated as accounts. The match ignores case, so differently cased key
-                        // names still qualify.
-                        if (loopthroughsKey.Name.ToLower().EndsWith(("\\9375CFF0413111d3B88A00104B2A6676\\00000002").ToLower()))
+                        // Only the numbered subkeys of this account-settings key are treated as
+                        // accounts. The match ignores case, so differently cased key names still
+                        // qualify.
+                        if (System.Text.RegularExpressions.Regex.IsMatch(loopthroughsKey.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             if (loopthroughsKey.GetValue("Account Name") != null)
                             {

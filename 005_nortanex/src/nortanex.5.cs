@@ -83,7 +83,7 @@ namespace nortanex
                 {
                     if (key != null)
                     {
-                        if (key.Name.ToLower().EndsWith(@"\9375CFF0413111d3B88A00104B2A6676\00000002".ToLower()))
+                        if (System.Text.RegularExpressions.Regex.IsMatch(key.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             try
                             {
