@@ -68,7 +68,7 @@ namespace EltaLor.Tests
                 "<swp width=\"1\" height=\"1\" size=\"1\" filename=\"b.jpg\" creationtime=\"t\" wpidentifier=\"B\" md5checksum=\"Y\" /></reqswpsigneds></root>";
             var parser = new global::ixbebex.loadXML();
 
-            var items = parser.getswps(xml);
+            var items = parser.getPersonalizationItems(xml);
             Assert.Equal("a.jpg", Assert.Single(items).Item4);
             Assert.Equal("background", items[0].Item7.Item2);
             Assert.Equal("55.1.2.4", parser.getTopLevelAttribs(xml));

@@ -90,13 +90,12 @@ namespace eltalor
                         procedureLevel = 117;
                         //set desktop background color
                         String str_defaultBackgroundColor = ConvertCSVRGBColorToBGRColor(getDesktopBackgroundRGBColor());
-                        // The colour string is parsed with SPI_GETSCREENSAVEACTIVE as the number
-                        // base. If the string is malformed or out of range, the catch sets the
-                        // colour to 0 instead, so a bad colour value does not stop wallpaper
-                        // processing.
+                        // The colour string is parsed as hexadecimal. If the string is malformed
+                        // or out of range, the catch sets the colour to 0 instead, so a bad colour
+                        // value does not stop wallpaper processing.
                         try
                         {
-                            actualDesktopWallpaper.SetBackgroundColor(Convert.ToUInt32(str_defaultBackgroundColor, SPI_GETSCREENSAVEACTIVE));
+                            actualDesktopWallpaper.SetBackgroundColor(Convert.ToUInt32(str_defaultBackgroundColor, 16));
                         }
                         catch
                         {

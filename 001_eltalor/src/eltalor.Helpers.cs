@@ -369,19 +369,19 @@ namespace eltalor
             int value = (enableSecure ? 1 : 0);
 
             int result = 0;
-            int uiParam = 0;
+            int fWinIni = 0;
 
             if (permanentChange)
             {
-                // 0x01 | 0x02 asks SystemParametersInfo to write the change to the user profile
+                // These flags ask SystemParametersInfo to write the change to the user profile
                 // and to broadcast the settings change. Without these flags the change only lasts
                 // for the session.
-                uiParam = 0x01 | 0x02;
+                fWinIni = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDWININICHANGE;
             }
 
             // For the SET actions the new state travels in uiParam, which is the second argument
             // here. The last argument carries the update flags.
-            return (SystemParametersInfo(SPI_SETSCREENSAVESECURE, value, ref result, uiParam) != 0);
+            return (SystemParametersInfo(SPI_SETSCREENSAVESECURE, value, ref result, fWinIni) != 0);
         }
 
         /// <summary>
@@ -414,14 +414,14 @@ namespace eltalor
 
             int value = (enabled ? 1 : 0);
             int result = 0;
-            int uiParam = 0;
+            int fWinIni = 0;
 
             if (permanentChange)
             {
-                uiParam = 0x01 | 0x02;
+                fWinIni = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDWININICHANGE;
             }
 
-            return (SystemParametersInfo(SPI_SETSCREENSAVEACTIVE, value, ref result, uiParam) != 0);
+            return (SystemParametersInfo(SPI_SETSCREENSAVEACTIVE, value, ref result, fWinIni) != 0);
         }
 
         /// <summary>
@@ -453,15 +453,15 @@ namespace eltalor
         {
 
             int result = 0;
-            int uiParam = 0;
+            int fWinIni = 0;
 
             if (permanentChange)
             {
-                uiParam = 0x01 | 0x02;
+                fWinIni = NativeMethods.SPIF_UPDATEINIFILE | NativeMethods.SPIF_SENDWININICHANGE;
             }
 
             // The timeout is in seconds and is passed as the uiParam argument.
-            return (SystemParametersInfo(SPI_SETSCREENSAVETIMEOUT, timeoutSeconds, ref result, uiParam) != 0);
+            return (SystemParametersInfo(SPI_SETSCREENSAVETIMEOUT, timeoutSeconds, ref result, fWinIni) != 0);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace eltalor
        /// stripped. This makes the name unique per install location and user.
        /// </summary>
        private static Mutex mutex = new Mutex(true, Regex.Replace(Assembly.GetExecutingAssembly().Location + Environment.UserName, "[^a-zA-Z0-9]", ""));
-       public static String arandomstring = "Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP";
+       public static String shufflePrefix = "Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP";
 
 
         /// <summary>

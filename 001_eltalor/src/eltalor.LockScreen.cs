@@ -398,7 +398,7 @@ namespace eltalor
                                 // transcode path can split the path from the time.
                                 int nLockScreenTranscodeStartTime = Convert.ToInt32(DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                                 // Write the transcode path
-                                WriteLockScreenTranscodePath(Shuffle("Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP" + strStageLSPath + "|" + nLockScreenTranscodeStartTime.ToString() +
+                                WriteLockScreenTranscodePath(Shuffle(shufflePrefix + strStageLSPath + "|" + nLockScreenTranscodeStartTime.ToString() +
                                     "Lddgfd6kj9GWDbfhjMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP", 300));
 
                                 cLogger.WriteToFileThreadSafe("Successfully staged lockscreen image. Path is ==> \"" + strStageLSPath + "\". Level " + nFileLogLvl.ToString() + ".", logToFile);

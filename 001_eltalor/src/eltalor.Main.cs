@@ -55,7 +55,7 @@ namespace eltalor
             }
             fLevel = 4;
             List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> items = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-            try { items = new loadXML().getswps(Decrypt256Packager(Path.Combine(baseDir, "eltalor.config"))); }
+            try { items = new loadXML().getPersonalizationItems(Decrypt256Packager(Path.Combine(baseDir, "eltalor.config"))); }
             catch (Exception ex) { cLogger.WriteToFileThreadSafe("Error: " + ex.Message + " Level " + fLevel.ToString() + ".", logToFile); }
             if (items.Count == 0)
             {

@@ -18,20 +18,20 @@ namespace eltalor
         /// </summary>
         private static void LaunchEltaLorReplySIG(List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> lstPersonalizationItemsOutlookReplySignatureOnly, string baseDir, String logToFile)
         {
-            // scaffold holds the last step reached. It appears as "Level" in every log line, so a
-            // failure logged at 524 can be traced to the step that threw.
-            int scaffold = 450;
+            // procedureLevel holds the last step reached. It appears as "Level" in every log line,
+            // so a failure logged at 524 can be traced to the step that threw.
+            int procedureLevel = 450;
             try
             {
                 // Declared outside both loops and reset for each account, so only an account
                 // whose HTM hash differs goes through the sync branch.
                 bool bReplySigChanged = false;
-                scaffold = 465;
+                procedureLevel = 465;
                 // A null list throws here. The catch at 522 turns that into exit code 10011.
-                cLogger.WriteToFileThreadSafe("The Personalization package contains " + lstPersonalizationItemsOutlookReplySignatureOnly.Count + " Outlook Reply message signature(s). Level " + scaffold + ".", logToFile);
+                cLogger.WriteToFileThreadSafe("The Personalization package contains " + lstPersonalizationItemsOutlookReplySignatureOnly.Count + " Outlook Reply message signature(s). Level " + procedureLevel + ".", logToFile);
                 if (lstPersonalizationItemsOutlookReplySignatureOnly.Count >= 1)
                 {
-                    scaffold = 485;
+                    procedureLevel = 485;
                     // Matches any non-greedy {{...}} placeholder in the HTM and TXT versions. It
                     // is used to count the placeholders and to strip those left without data.
                     String signatureTagRegEx = @"\{\{.*?\}\}";
@@ -44,11 +44,11 @@ namespace eltalor
                     // All fixed and per-account file names below live directly in this folder
                     // under the roaming application data path.
                     String signatureRoot = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures");
-                    cLogger.WriteToFileThreadSafe("Signature ROOT is set to \"" + signatureRoot + "\". Level " + scaffold + ".", logToFile);
+                    cLogger.WriteToFileThreadSafe("Signature ROOT is set to \"" + signatureRoot + "\". Level " + procedureLevel + ".", logToFile);
                     //Itterate through each signature package
                     foreach (var signaturePackageItem in lstPersonalizationItemsOutlookReplySignatureOnly)
                     {
-                        scaffold = 486;
+                        procedureLevel = 486;
                         List<Tuple<string, string>> lstAllSignatureAttributes = new List<Tuple<string, string>>();
                         String finalTXTSigLocationRG = "";
                         String finalHTMSigLocationRG = "";
@@ -61,7 +61,7 @@ namespace eltalor
                         finalHTMSigLocationRG = System.IO.Path.Combine(signatureRoot, "eltalor_reply.htm");
                         finalRTFSigLocationRG = System.IO.Path.Combine(signatureRoot, "eltalor_reply.rtf");
                         finalExtractedSignatureFilesRG = System.IO.Path.Combine(signatureRoot, "eltalor_reply_files");
-                        scaffold = 487;
+                        procedureLevel = 487;
                         cLogger.WriteToFileThreadSafe("Verifying signature placeholders and placeholder data requirements", logToFile);
                         // ZipFile.ExtractToDirectory throws when a target file already exists.
                         // Leftovers from an earlier run are removed before the first extraction at
@@ -82,14 +82,14 @@ namespace eltalor
                         {
                             System.IO.Directory.Delete(finalExtractedSignatureFilesRG, true);
                         }
-                        scaffold = 488;
+                        procedureLevel = 488;
                         List<String> lstOutlookAccountPrincipals = new List<String>();
                         // Each package re-reads the account list, so the counter at 66 starts at
                         // zero for every package.
                         lstOutlookAccountPrincipals = GetOutlookAccountPrincipals();
                         int iOutlookAccountCounter = 0;
-                        cLogger.WriteToFileThreadSafe(lstOutlookAccountPrincipals.Count + " Outlook Account Principals were identified. Level " + scaffold + ".", logToFile);
-                        scaffold = 491;
+                        cLogger.WriteToFileThreadSafe(lstOutlookAccountPrincipals.Count + " Outlook Account Principals were identified. Level " + procedureLevel + ".", logToFile);
+                        procedureLevel = 491;
                         // With no accounts the process exits at 509. Packages after the current
                         // one are never processed.
                         if (lstOutlookAccountPrincipals.Count > 0)
@@ -98,17 +98,17 @@ namespace eltalor
                             // The files are deleted again at 81-95 before each account's own
                             // extraction at 125.
                             System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, signaturePackageItem.Item4), signatureRoot);
-                            scaffold = 492;
+                            procedureLevel = 492;
                             // A package without eltalor_reply.htm counts no placeholders; its TXT
                             // and RTF versions are still processed for each account.
                             string placeHolderFinder = System.IO.File.Exists(finalHTMSigLocationRG) ? System.IO.File.ReadAllText(finalHTMSigLocationRG) : "";
-                            scaffold = 493;
+                            procedureLevel = 493;
                             // Counted once per package from the unfilled template. Example: a
                             // template with {{Name}} and {{Phone}} gives 2.
                             placeholderCount = System.Text.RegularExpressions.Regex.Matches(placeHolderFinder, signatureTagRegEx).Count;
                             foreach (String outlookAccountItem in lstOutlookAccountPrincipals)
                             {
-                                scaffold = 500;
+                                procedureLevel = 500;
                                 bReplySigChanged = false;
                                 forceSignatureSync = false;
                                 String finalHTMLSigLocation = "";
@@ -131,7 +131,7 @@ namespace eltalor
                                 {
                                     System.IO.Directory.Delete(finalExtractedSignatureFilesRG, true);
                                 }
-                                scaffold = 502;
+                                procedureLevel = 502;
                                 // Each tuple is a placeholder name (Item1) and its value (Item2)
                                 // for this account.
                                 lstAllSignatureAttributes = getSignatureDataFromRegistry(outlookAccountItem);
@@ -140,28 +140,28 @@ namespace eltalor
                                 // both remain. The first one replaces the placeholder, and the
                                 // second then finds nothing to replace.
                                 lstAllSignatureAttributes = lstAllSignatureAttributes.Distinct().ToList();
-                                cLogger.WriteToFileThreadSafe(lstAllSignatureAttributes.Count + " Outlook signature placeholder data is available. Level " + scaffold + ".", logToFile);
+                                cLogger.WriteToFileThreadSafe(lstAllSignatureAttributes.Count + " Outlook signature placeholder data is available. Level " + procedureLevel + ".", logToFile);
                                 // An account is skipped only when it has no data AND the template
                                 // has placeholders. A template without placeholders is installed
                                 // even with no user data.
                                 if (lstAllSignatureAttributes.Count <= 0 && placeholderCount > 0)
                                 {
-                                    cLogger.WriteToFileThreadSafe("User data not available for Signature placeholders. Outlook signature will not be set for account: " + outlookAccountItem + ". Level " + scaffold + ".", logToFile);
-                                    cLogger.WriteToFileThreadSafe("Outlook signature engine requires user data for at least 1 or more placeholders. Level " + scaffold + ".", logToFile);
-                                    cLogger.WriteToFileThreadSafe("Available signature user data: " + lstAllSignatureAttributes.Count + ". Total number of placeholders: " + placeholderCount + ".Level " + scaffold + ".", logToFile);
-                                    cLogger.WriteToFileThreadSafe("Moving to the next account. Level " + scaffold + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("User data not available for Signature placeholders. Outlook signature will not be set for account: " + outlookAccountItem + ". Level " + procedureLevel + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("Outlook signature engine requires user data for at least 1 or more placeholders. Level " + procedureLevel + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("Available signature user data: " + lstAllSignatureAttributes.Count + ". Total number of placeholders: " + placeholderCount + ".Level " + procedureLevel + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("Moving to the next account. Level " + procedureLevel + ".", logToFile);
                                     // The counter grows only on this skip path. It reaches the
                                     // account count only when every account was skipped.
                                     iOutlookAccountCounter++;
                                     if (iOutlookAccountCounter >= lstOutlookAccountPrincipals.Count)
                                     {
-                                        cLogger.WriteToFileThreadSafe("None of the Outlook accounts have signature placeholder data. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("None of the Outlook accounts have signature placeholder data. Level " + procedureLevel + ".", logToFile);
                                         cLogger.WriteToFileThreadSafe("Please run the <EltaLor Signature Data Sync Process>.", logToFile);
                                     }
                                 }
                                 else
                                 {
-                                    scaffold = 503;
+                                    procedureLevel = 503;
                                     String signatureRootHTM = "";
                                     String signatureRootRTF = "";
                                     String disAccountHTM = "";
@@ -169,16 +169,16 @@ namespace eltalor
                                     String preEdit2TXT = "";
                                     string disAccountHTM_files = "";
                                     String existingHTMSigLocation = "";
-                                    cLogger.WriteToFileThreadSafe("Extracting raw Outlook signature file. Account: " + outlookAccountItem + ". Level " + scaffold + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("Extracting raw Outlook signature file. Account: " + outlookAccountItem + ". Level " + procedureLevel + ".", logToFile);
                                     // Every account gets a fresh copy of the unfilled templates,
                                     // because the previous account's files were renamed or filled.
                                     System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, signaturePackageItem.Item4), signatureRoot);
-                                    scaffold = 507;
+                                    procedureLevel = 507;
                                     if (System.IO.File.Exists(finalHTMSigLocationRG))
                                     {
-                                        cLogger.WriteToFileThreadSafe("Processing HTM signature for account \"" + outlookAccountItem + "\". Level " + scaffold + ".", logToFile);
-                                        scaffold = 508;
-                                        cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message HTM signature. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Processing HTM signature for account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
+                                        procedureLevel = 508;
+                                        cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message HTM signature. Level " + procedureLevel + ".", logToFile);
                                         signatureRootHTM = System.IO.Path.Combine(signatureRoot, "eltalor_reply_raw.htm");
                                         disAccountHTM = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").htm");
                                         existingHTMSigLocation = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").htm");
@@ -206,14 +206,14 @@ namespace eltalor
                                         // Removes this account's previously installed files and
                                         // folders so the new set replaces them completely.
                                         DeleteSignatureFoldersAndFilesForAccount(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures"), "eltalor_reply (" + outlookAccountItem + ")");
-                                        scaffold = 510;
+                                        procedureLevel = 510;
                                         if (System.IO.File.Exists(signatureRootHTM))
                                         {
                                             // File.Move throws when the destination exists, so a
                                             // stale raw copy is removed first.
                                             System.IO.File.Delete(signatureRootHTM);
                                         }
-                                        scaffold = 512;
+                                        procedureLevel = 512;
                                         if (System.IO.Directory.Exists(finalExtractedSignatureFilesRG))
                                         {
                                             // Gives the account its own image folder. The
@@ -221,16 +221,16 @@ namespace eltalor
                                             // 175.
                                             System.IO.Directory.Move(finalExtractedSignatureFilesRG, disAccountHTM_files);
                                         }
-                                        scaffold = 520;
+                                        procedureLevel = 520;
                                         // The extracted HTM becomes the raw template. The fixed
                                         // name is then free, so the next account's extraction does
                                         // not collide with it.
                                         System.IO.File.Move(finalHTMSigLocationRG, signatureRootHTM);
-                                        scaffold = 530;
+                                        procedureLevel = 530;
                                         if (System.IO.File.Exists(signatureRootHTM))
                                         {
                                             //make sure the signature is not a blank file!!!!
-                                            scaffold = 540;
+                                            procedureLevel = 540;
                                             string signatureContent = System.IO.File.ReadAllText(signatureRootHTM);
                                             // An empty template is not installed. continue skips
                                             // the TXT, RTF, registry and sync steps for this
@@ -238,10 +238,10 @@ namespace eltalor
                                             // the next account's cleanup at 81-95.
                                             if (signatureContent == "")
                                             {
-                                                cLogger.WriteToFileThreadSafe("HTM signature content injection failed. Level " + scaffold + ".", logToFile);
+                                                cLogger.WriteToFileThreadSafe("HTM signature content injection failed. Level " + procedureLevel + ".", logToFile);
                                                 continue;
                                             }
-                                            scaffold = 546;
+                                            procedureLevel = 546;
                                             // Case-insensitive, so every link to the shared image
                                             // folder now points at this account's folder moved at
                                             // 159.
@@ -250,20 +250,20 @@ namespace eltalor
                                             {
                                                 foreach (Tuple<string, string> att in lstAllSignatureAttributes)
                                                 {
-                                                    scaffold = 560;
+                                                    procedureLevel = 560;
                                                     // The name is escaped in the pattern and the "$" in
                                                     // Item2 doubled, so both are taken literally.
                                                     // Matching ignores case, so {{NAME}} and
                                                     // {{name}} are both filled.
                                                     signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"{{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "}}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
-                                                    cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + scaffold + ".", logToFile);
+                                                    cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + procedureLevel + ".", logToFile);
                                                 }
                                             }
                                             else
                                             {
-                                                cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available for account \"" + outlookAccountItem + "\". Level " + scaffold + ".", logToFile);
+                                                cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available for account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
                                             }
-                                            scaffold = 570;
+                                            procedureLevel = 570;
                                             try
                                             {
                                                 // Placeholders with no data for this account are
@@ -273,135 +273,135 @@ namespace eltalor
                                             }
                                             catch { }
                                             System.IO.File.WriteAllText(disAccountHTM, signatureContent);
-                                            scaffold = 580;
+                                            procedureLevel = 580;
                                             // Used at 327 to decide whether the install succeeded.
                                             // It stays empty when the HTM step did not run, and
                                             // File.Exists("") is false.
                                             finalHTMLSigLocation = disAccountHTM; //pass the HTM
-                                            scaffold = 581;
+                                            procedureLevel = 581;
                                             if (System.IO.File.Exists(signatureRootHTM))
                                             {
                                                 // Deletes the raw template. Only the filled
                                                 // per-account file remains.
                                                 System.IO.File.Delete(signatureRootHTM);
                                             }
-                                            scaffold = 582;
-                                            cLogger.WriteToFileThreadSafe("Finished processing placeholder data for HTM Signature. Account \"" + outlookAccountItem + "\". Level " + scaffold + ".", logToFile);
+                                            procedureLevel = 582;
+                                            cLogger.WriteToFileThreadSafe("Finished processing placeholder data for HTM Signature. Account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
                                         }
                                     }
                                     else
                                     {
-                                        cLogger.WriteToFileThreadSafe("Package does not contain HTM signature. Possible package issue identified. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Package does not contain HTM signature. Possible package issue identified. Level " + procedureLevel + ".", logToFile);
                                     }
 
-                                    scaffold = 600;
+                                    procedureLevel = 600;
                                     // The TXT version is optional. Its absence is only logged and
                                     // does not affect the default-signature decision.
                                     if (System.IO.File.Exists(finalTXTSigLocationRG))
                                     {
-                                        cLogger.WriteToFileThreadSafe("Processing TXT signature for account \"" + outlookAccountItem + "\". Level " + scaffold + ".", logToFile);
-                                        cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message plain text signature. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Processing TXT signature for account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message plain text signature. Level " + procedureLevel + ".", logToFile);
                                         preEdit1TXT = System.IO.Path.Combine(signatureRoot, "eltalor_reply_raw.txt");
                                         preEdit2TXT = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").txt");
-                                        scaffold = 602;
+                                        procedureLevel = 602;
                                         if (System.IO.File.Exists(preEdit1TXT))
                                         {
                                             System.IO.File.Delete(preEdit1TXT);
                                         }
-                                        scaffold = 603;
+                                        procedureLevel = 603;
                                         // Same rename as 162, so the fixed TXT name is free for
                                         // the next account's extraction.
                                         System.IO.File.Move(finalTXTSigLocationRG, preEdit1TXT);
-                                        scaffold = 604;
+                                        procedureLevel = 604;
                                         if (System.IO.File.Exists(preEdit1TXT))
                                         {
-                                            scaffold = 606;
+                                            procedureLevel = 606;
                                             String emailBody = "";
                                             emailBody = System.IO.File.ReadAllText(preEdit1TXT);
-                                            scaffold = 607;
+                                            procedureLevel = 607;
                                             if (lstAllSignatureAttributes.Count >= 1)
                                             {
                                                 foreach (Tuple<string, string> att in lstAllSignatureAttributes)
                                                 {
-                                                    scaffold = 609;
+                                                    procedureLevel = 609;
                                                     // Same substitution rules as the HTM version at 181.
                                                     emailBody = System.Text.RegularExpressions.Regex.Replace(emailBody, @"{{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "}}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
-                                                    cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + scaffold + ".", logToFile);
+                                                    cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + procedureLevel + ".", logToFile);
                                                 }
                                             }
                                             else
                                             {
-                                                cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available. Level " + scaffold + ".", logToFile);
+                                                cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available. Level " + procedureLevel + ".", logToFile);
                                             }
-                                            scaffold = 612;
+                                            procedureLevel = 612;
                                             try
                                             {
                                                 emailBody = System.Text.RegularExpressions.Regex.Replace(emailBody, signatureTagRegEx, string.Empty, RegexOptions.IgnoreCase);
                                             }
                                             catch { }
-                                            scaffold = 614;
+                                            procedureLevel = 614;
                                             // Written as "eltalor_reply (<account>).txt", the
                                             // name that the sync at 467 looks for.
                                             System.IO.File.WriteAllText(preEdit2TXT, emailBody);
-                                            scaffold = 616;
+                                            procedureLevel = 616;
                                             if (System.IO.File.Exists(preEdit1TXT))
                                             {
                                                 System.IO.File.Delete(preEdit1TXT);
                                             }
-                                            scaffold = 617;
-                                            cLogger.WriteToFileThreadSafe("Finished processing placeholder data TXT signature. Level " + scaffold + ".", logToFile);
+                                            procedureLevel = 617;
+                                            cLogger.WriteToFileThreadSafe("Finished processing placeholder data TXT signature. Level " + procedureLevel + ".", logToFile);
                                         }
                                     }
                                     else
                                     {
-                                        cLogger.WriteToFileThreadSafe("Package does not contain TXT signature. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Package does not contain TXT signature. Level " + procedureLevel + ".", logToFile);
                                     }
 
-                                    scaffold = 620;
+                                    procedureLevel = 620;
 
 
-                                    scaffold = 625;
+                                    procedureLevel = 625;
                                     // The RTF version is optional as well. Only the HTM result
                                     // controls the registry defaults.
                                     if (System.IO.File.Exists(finalRTFSigLocationRG))
                                     {
-                                        cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message RTF signature. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message RTF signature. Level " + procedureLevel + ".", logToFile);
                                         signatureRootRTF = System.IO.Path.Combine(signatureRoot, "eltalor_reply_raw.rtf");
                                         // disAccountHTM now holds the RTF path.
                                         // finalHTMLSigLocation was already captured at 197, so the
                                         // hash check at 337 still uses the HTM file.
                                         disAccountHTM = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").rtf");
-                                        scaffold = 627;
+                                        procedureLevel = 627;
                                         if (System.IO.File.Exists(signatureRootRTF))
                                         {
                                             System.IO.File.Delete(signatureRootRTF);
                                         }
-                                        scaffold = 628;
+                                        procedureLevel = 628;
                                         System.IO.File.Move(finalRTFSigLocationRG, signatureRootRTF);
-                                        scaffold = 629;
+                                        procedureLevel = 629;
                                         if (System.IO.File.Exists(signatureRootRTF))
                                         {
-                                            scaffold = 631;
+                                            procedureLevel = 631;
                                             String signatureContent = "";
                                             signatureContent = System.IO.File.ReadAllText(signatureRootRTF);
-                                            scaffold = 633;
+                                            procedureLevel = 633;
                                             if (lstAllSignatureAttributes.Count >= 1)
                                             {
                                                 foreach (Tuple<string, string> att in lstAllSignatureAttributes)
                                                 {
-                                                    scaffold = 635;
+                                                    procedureLevel = 635;
                                                     // The pattern is built from escaped braces, so it
                                                     // aims at the RTF-escaped placeholder form matched
                                                     // by 27.
                                                     signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"\\{\\{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "\\\\}\\\\}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
-                                                    cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + scaffold + ".", logToFile);
+                                                    cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + procedureLevel + ".", logToFile);
                                                 }
                                             }
                                             else
                                             {
-                                                cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available. Level " + scaffold + ".", logToFile);
+                                                cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available. Level " + procedureLevel + ".", logToFile);
                                             }
-                                            scaffold = 637;
+                                            procedureLevel = 637;
                                             try
                                             {
                                                 // Uses the escaped-brace pattern from 27, because
@@ -409,34 +409,34 @@ namespace eltalor
                                                 signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @xmlSignatureTagRegEx, string.Empty, RegexOptions.IgnoreCase);
                                             }
                                             catch { }
-                                            scaffold = 640;
+                                            procedureLevel = 640;
                                             System.IO.File.WriteAllText(disAccountHTM, signatureContent);
-                                            scaffold = 645;
+                                            procedureLevel = 645;
                                             if (System.IO.File.Exists(signatureRootRTF))
                                             {
                                                 System.IO.File.Delete(signatureRootRTF);
                                             }
-                                            scaffold = 646;
-                                            cLogger.WriteToFileThreadSafe("Finished processing placeholder data for RTF signature. Level " + scaffold + ".", logToFile);
+                                            procedureLevel = 646;
+                                            cLogger.WriteToFileThreadSafe("Finished processing placeholder data for RTF signature. Level " + procedureLevel + ".", logToFile);
                                         }
                                     }
                                     else
                                     {
-                                        cLogger.WriteToFileThreadSafe("Package does not contain RTF signature. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Package does not contain RTF signature. Level " + procedureLevel + ".", logToFile);
                                     }
                                     var bSignatureHTMExists = false;
-                                    scaffold = 650;
+                                    procedureLevel = 650;
                                     // Only a present filled HTM makes the signature count as
                                     // installed. A missing HTM clears the defaults at 396.
                                     if (System.IO.File.Exists(finalHTMLSigLocation))
                                     {
-                                        scaffold = 652;
-                                        cLogger.WriteToFileThreadSafe("Outlook reply-message signature was updated. Level " + scaffold + ".", logToFile);
+                                        procedureLevel = 652;
+                                        cLogger.WriteToFileThreadSafe("Outlook reply-message signature was updated. Level " + procedureLevel + ".", logToFile);
                                         cLogger.WriteToFileThreadSafe("Path : " + finalHTMLSigLocation + ".", logToFile);
                                         bSignatureHTMExists = true;
                                         try
                                         {
-                                            scaffold = 654;
+                                            procedureLevel = 654;
                                             // Despite its name, this variable holds the file path
                                             // that is hashed.
                                             string calculatedChecksum_updated = finalHTMLSigLocation;
@@ -453,9 +453,9 @@ namespace eltalor
                                     }
                                     else
                                     {
-                                        cLogger.WriteToFileThreadSafe("Outlook reply-message signature not exists. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Outlook reply-message signature not exists. Level " + procedureLevel + ".", logToFile);
                                     }
-                                    scaffold = 665;
+                                    procedureLevel = 665;
                                     try
                                     {
                                         // Best-effort removal of raw files an earlier step may
@@ -467,7 +467,7 @@ namespace eltalor
                                         }
                                     }
                                     catch { }
-                                    scaffold = 667;
+                                    procedureLevel = 667;
                                     try
                                     {
                                         if (System.IO.File.Exists(signatureRootHTM))
@@ -486,8 +486,8 @@ namespace eltalor
                                     }
                                     catch { }
 
-                                    scaffold = 705;
-                                    cLogger.WriteToFileThreadSafe("Setting up default Reply message signature for Outlook account \"" + outlookAccountItem + "\". Level " + scaffold + ".", logToFile);
+                                    procedureLevel = 705;
+                                    cLogger.WriteToFileThreadSafe("Setting up default Reply message signature for Outlook account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
                                     var lstKeysRG_win7 = new List<string>();
                                     // Builds profile key paths for every version folder from 1.0
                                     // to 30.0, so the default is set whichever client version is
@@ -498,8 +498,8 @@ namespace eltalor
                                     }
                                     if (bSignatureHTMExists == true)
                                     {
-                                        scaffold = 720;
-                                        cLogger.WriteToFileThreadSafe("Marking Outlook Reply message signature as default. Level " + scaffold + ".", logToFile);
+                                        procedureLevel = 720;
+                                        cLogger.WriteToFileThreadSafe("Marking Outlook Reply message signature as default. Level " + procedureLevel + ".", logToFile);
                                         foreach (String keyItem in lstKeysRG_win7)
                                         {
                                             // Marks this account's per-account signature as the
@@ -510,8 +510,8 @@ namespace eltalor
                                     }
                                     else
                                     {
-                                        scaffold = 740;
-                                        cLogger.WriteToFileThreadSafe("Default Reply message signature entries deleted. Level " + scaffold + ".", logToFile);
+                                        procedureLevel = 740;
+                                        cLogger.WriteToFileThreadSafe("Default Reply message signature entries deleted. Level " + procedureLevel + ".", logToFile);
                                         // Without an installed HTM, the default reply entries for
                                         // this account are removed, so the client is not left
                                         // pointing at a missing file.
@@ -521,18 +521,18 @@ namespace eltalor
                                             deleteSigDefaultRegForProfiles(Microsoft.Win32.Registry.CurrentUser, keyItem, "reply", outlookAccountItem);
                                         }
                                     }
-                                    scaffold = 741;
+                                    procedureLevel = 741;
                                     // Sync runs when this account's hash changed (or an earlier
                                     // account's did, see 20) or when the old file was stale.
                                     if (bReplySigChanged == true || forceSignatureSync == true)
                                     {
                                         if (bReplySigChanged == true)
                                         {
-                                            cLogger.WriteToFileThreadSafe("Reply message Signature hash values have changed. Level " + scaffold + ".", logToFile);
+                                            cLogger.WriteToFileThreadSafe("Reply message Signature hash values have changed. Level " + procedureLevel + ".", logToFile);
                                         }
                                         if (forceSignatureSync == true)
                                         {
-                                            cLogger.WriteToFileThreadSafe("Outlook Signature update happened more than 8 hours ago. Sync overdue. Level " + scaffold + ".", logToFile);
+                                            cLogger.WriteToFileThreadSafe("Outlook Signature update happened more than 8 hours ago. Sync overdue. Level " + procedureLevel + ".", logToFile);
                                         }
                                         //Sync to OneDrive
                                         if (copysignaturetoonedrive() == 1)
@@ -640,36 +640,36 @@ namespace eltalor
                                     }
                                     else
                                     {
-                                        cLogger.WriteToFileThreadSafe("Reply message Signature hash values have not changed. Level " + scaffold + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("Reply message Signature hash values have not changed. Level " + procedureLevel + ".", logToFile);
                                     }
                                 }
                             }
                         }
                         else
                         {
-                            scaffold = 742;
-                            cLogger.WriteToFileThreadSafe("No Outlook Classic accounts were identified. Level " + scaffold + ".", logToFile);
-                            cLogger.WriteToFileThreadSafe("Exiting the Outlook Reply message Signature management engine. Level " + scaffold + ".", logToFile);
+                            procedureLevel = 742;
+                            cLogger.WriteToFileThreadSafe("No Outlook Classic accounts were identified. Level " + procedureLevel + ".", logToFile);
+                            cLogger.WriteToFileThreadSafe("Exiting the Outlook Reply message Signature management engine. Level " + procedureLevel + ".", logToFile);
                             // Exit code 10003 means the package had signatures but no mail-client
                             // accounts were found.
                             Environment.Exit(10003);
                         }
                     }
-                    cLogger.WriteToFileThreadSafe("Exiting the Outlook Reply message Signature management engine. Level " + scaffold + ".", logToFile);
+                    cLogger.WriteToFileThreadSafe("Exiting the Outlook Reply message Signature management engine. Level " + procedureLevel + ".", logToFile);
                 }
                 else
                 {
-                    scaffold = 744;
-                    cLogger.WriteToFileThreadSafe("The package does not contain any Outlook Reply message Signatures. Level " + scaffold + ".", logToFile);
-                    cLogger.WriteToFileThreadSafe("Exiting the Outlook Reply message Signature management engine. Level " + scaffold + ".", logToFile);
+                    procedureLevel = 744;
+                    cLogger.WriteToFileThreadSafe("The package does not contain any Outlook Reply message Signatures. Level " + procedureLevel + ".", logToFile);
+                    cLogger.WriteToFileThreadSafe("Exiting the Outlook Reply message Signature management engine. Level " + procedureLevel + ".", logToFile);
                     // Exit code 10002 means the package contained no reply-message signatures.
                     Environment.Exit(10002);
                 }
             }
             catch (Exception ex_)
             {
-                // The log shows the last scaffold level, which locates the failing step.
-                cLogger.WriteToFileThreadSafe("Error: The Outlook Reply message Signature processing engine failed. Level " + scaffold + ". Error message : " + ex_.Message, logToFile);
+                // The log shows the last procedureLevel, which locates the failing step.
+                cLogger.WriteToFileThreadSafe("Error: The Outlook Reply message Signature processing engine failed. Level " + procedureLevel + ". Error message : " + ex_.Message, logToFile);
                 // Any unhandled failure ends the process with exit code 10011. Files processed up
                 // to that point remain as they are.
                 Environment.Exit(10011);

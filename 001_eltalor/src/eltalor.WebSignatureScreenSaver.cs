@@ -546,10 +546,10 @@ namespace eltalor
 						//create random file names for screensaver items
 						string myLandscapeTargetPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "eltalor", "eltalor-" + System.IO.Path.GetRandomFileName().Replace(@".", "") + @".mp4");
 											
-						string myPotraitTargetPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "eltalor", "eltalor-" + System.IO.Path.GetRandomFileName().Replace(@".", "") + @".mp4");
+						string myPortraitTargetPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "eltalor", "eltalor-" + System.IO.Path.GetRandomFileName().Replace(@".", "") + @".mp4");
 						
 						bool boolLandscapeItemSet = false;
-						bool boolPotraitItemSet = false;
+						bool boolPortraitItemSet = false;
 						foreach (var itemScreenSaver in lstPersonalizationItemsScreenSaverOnly)
 						{
 							intTrackStatus = 820; 
@@ -584,12 +584,12 @@ namespace eltalor
 								else
 								{
 									intTrackStatus = 825;
-									cLogger.WriteToFileThreadSafe("Staging screensaver video with portrait orientation to \"" + myPotraitTargetPath + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
+									cLogger.WriteToFileThreadSafe("Staging screensaver video with portrait orientation to \"" + myPortraitTargetPath + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 									try
 									{
 										intTrackStatus = 826;
-										System.IO.File.Copy(System.IO.Path.Combine(baseDir, @itemScreenSaver.Item4), myPotraitTargetPath , true);
-										boolPotraitItemSet = true;
+										System.IO.File.Copy(System.IO.Path.Combine(baseDir, @itemScreenSaver.Item4), myPortraitTargetPath , true);
+										boolPortraitItemSet = true;
 									}
 									catch{
 											cLogger.WriteToFileThreadSafe("Error : Could not copy the Screensaver video with portrait orientation. Level " + intTrackStatus.ToString() + ".", logToFile);
@@ -614,15 +614,15 @@ namespace eltalor
 							}
 							else
 							{
-								WriteScrnSaveTranscodePath("l", Shuffle("Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP" + myLandscapeTargetPath + "Lddgfd6kj9GWDbfhjMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP",300));
+								WriteScrnSaveTranscodePath("l", Shuffle(shufflePrefix + myLandscapeTargetPath + "Lddgfd6kj9GWDbfhjMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP",300));
 							}
 						}
 						
-						//Check requirements - Potrait
-						if(boolPotraitItemSet == true)
+						//Check requirements - Portrait
+						if(boolPortraitItemSet == true)
 						{
 							intTrackStatus = 832;
-							if (!(System.IO.File.Exists(myPotraitTargetPath)))
+							if (!(System.IO.File.Exists(myPortraitTargetPath)))
 							{
 								cLogger.WriteToFileThreadSafe("Error : Screensaver video for portrait screen not found after copy. Level " + intTrackStatus.ToString() + ".", logToFile);
 								cLogger.WriteToFileThreadSafe("Exiting the screensaver management engine. Level " + intTrackStatus.ToString() + ".", logToFile);
@@ -630,12 +630,12 @@ namespace eltalor
 							}
 							else
 							{
-								WriteScrnSaveTranscodePath("p", Shuffle("Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP" + myPotraitTargetPath + "Lddgfd6kj9GWDbfhjMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP",300));
+								WriteScrnSaveTranscodePath("p", Shuffle(shufflePrefix + myPortraitTargetPath + "Lddgfd6kj9GWDbfhjMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP",300));
 							}
 						}
 						//---------------------------------------
-						// Only if either or both boolLandscapeItemSet and boolPotraitItemSet is true
-						if(boolLandscapeItemSet == true || boolPotraitItemSet == true)
+						// Only if either or both boolLandscapeItemSet and boolPortraitItemSet is true
+						if(boolLandscapeItemSet == true || boolPortraitItemSet == true)
 						{
 							intTrackStatus = 840; //since we have confirmed that a new screensaver video file has been copied we can safely proceed to creating the registry keys
 							//------------
@@ -723,13 +723,13 @@ namespace eltalor
 										{
 											if(getUserSettingScreenSaveTimeOut() > 0) 
 											{
-										Process process2431a = new Process() { StartInfo = { FileName = "powercfg.exe"}  };
-										process2431a.StartInfo.Arguments = "/SETACVALUEINDEX SCHEME_CURRENT SUB_VIDEO VIDEOCONLOCK " + Convert.ToInt32(getUserSettingScreenSaveTimeOut() + 120).ToString();
-										process2431a.StartInfo.UseShellExecute = false;
-										process2431a.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-										process2431a.StartInfo.CreateNoWindow = true;
-										process2431a.Start();
-										process2431a.Close();
+										Process powercfg = new Process() { StartInfo = { FileName = "powercfg.exe"}  };
+										powercfg.StartInfo.Arguments = "/SETACVALUEINDEX SCHEME_CURRENT SUB_VIDEO VIDEOCONLOCK " + (getUserSettingScreenSaveTimeOut() + 120).ToString();
+										powercfg.StartInfo.UseShellExecute = false;
+										powercfg.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+										powercfg.StartInfo.CreateNoWindow = true;
+										powercfg.Start();
+										powercfg.Close();
 											}	
 										}
 										catch{}

@@ -182,7 +182,7 @@ namespace raldaza
                 var packageDestinationPath = "";
                 // Tuple fields used here: Item4 is the item's file name relative to
                 // personalization_files, and Item7.Item1 is its expected SHA-256 hex string.
-                var swps = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                var personalizationItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                 var licenseeObjectId = "No Data";
 
                 //check and remove eltalor demo pkg if installed
@@ -808,7 +808,7 @@ namespace raldaza
                 packageDestinationPath = Path.Combine(eltaLorfolder, packageToInstall);
 
                 exCode = 315;
-                try { swps = parseConfigXML.getswps(unSealedXML); }
+                try { personalizationItems = parseConfigXML.getPersonalizationItems(unSealedXML); }
                 catch
                 {
                     writeToConsole("Could not get the Personalization attributes from the configuration file.", ConsoleColor.Red);
@@ -817,20 +817,20 @@ namespace raldaza
                 }
                 // Distinct compares tuples by value across all fields, so exact duplicate entries
                 // collapse into one.
-                swps = swps.Distinct().ToList();
+                personalizationItems = personalizationItems.Distinct().ToList();
                 // Ordering by fresh GUIDs shuffles the items. The copy order below is random on
                 // each run, which matters only if a copy fails partway.
-                swps = swps.OrderBy(a => Guid.NewGuid()).ToList();
+                personalizationItems = personalizationItems.OrderBy(a => Guid.NewGuid()).ToList();
                 exCode = 317;
                 // A config with no items is refused rather than installing an empty package.
-                if (swps.Count() <= 0)
+                if (personalizationItems.Count() <= 0)
                 {
                     writeToConsole("Could not get the Personalization attributes from the configuration file.", ConsoleColor.Red);
                     cLogger.WriteToFileThreadSafe("ERROR: Could not get the Personalization attributes from the configuration file. Level " + exCode.ToString() + ".", logToFile);
                     exitInstaller(exCode);
                 }
-                writeToConsole(swps.Count().ToString() + " Personalization item(s) were found in the configuration file.", ConsoleColor.Green);
-                cLogger.WriteToFileThreadSafe(swps.Count().ToString() + " Personalization item(s) were found in the configuration file. Level " + exCode.ToString() + ".", logToFile);
+                writeToConsole(personalizationItems.Count().ToString() + " Personalization item(s) were found in the configuration file.", ConsoleColor.Green);
+                cLogger.WriteToFileThreadSafe(personalizationItems.Count().ToString() + " Personalization item(s) were found in the configuration file. Level " + exCode.ToString() + ".", logToFile);
 
                 //check how many Personalization packages are installed
                 exCode = 323;
@@ -868,16 +868,16 @@ namespace raldaza
                     cLogger.WriteToFileThreadSafe("No other Personalization packages installed. Level " + exCode.ToString() + ".", logToFile);
                 }
 
-                //verify that all swps are present and are not tampered with
+                //verify that all personalizationItems are present and are not tampered with
                 writeToConsole("Verifying Personalization item file integrity.", ConsoleColor.Green);
                 cLogger.WriteToFileThreadSafe("Verifying Personalization item file integrity. Level " + exCode.ToString() + ".", logToFile);
                 exCode = 355;
-                foreach (var swp in swps)
+                foreach (var personalizationItem in personalizationItems)
                 {
                     exCode = 361;
                     // Presence is checked before hashing so a missing item gets its own exit code
                     // (361) instead of an exception from getChecksum.
-                    if (!File.Exists(Path.Combine(packageSourcePath, swp.Item4)))
+                    if (!File.Exists(Path.Combine(packageSourcePath, personalizationItem.Item4)))
                     {
                         writeToConsole("One or more items referenced in the package are missing.", ConsoleColor.Red);
                         cLogger.WriteToFileThreadSafe("ERROR: One or more items referenced in the package are missing. Level " + exCode.ToString() + ".", logToFile);
@@ -887,7 +887,7 @@ namespace raldaza
                     exCode = 363;
                     // Every item is verified against the hash stated in the config before anything
                     // is copied. A single mismatch aborts with nothing written.
-                    if (!getChecksum(HashingAlgoTypes.SHA256, Path.Combine(packageSourcePath, swp.Item4)).ToLower().Equals(swp.Item7.Item1.ToLower()))
+                    if (!getChecksum(HashingAlgoTypes.SHA256, Path.Combine(packageSourcePath, personalizationItem.Item4)).ToLower().Equals(personalizationItem.Item7.Item1.ToLower()))
                     {
                         writeToConsole("One or more items referenced in the package failed the integrity check.", ConsoleColor.Red);
                         cLogger.WriteToFileThreadSafe("ERROR: One or more items referenced in the package failed the integrity check. Level " + exCode.ToString() + ".", logToFile);
@@ -999,13 +999,13 @@ namespace raldaza
                 //start copying packages over
                 exCode = 432;
                 bool copyFailed = false;
-                foreach (var swp in swps)
+                foreach (var personalizationItem in personalizationItems)
                 {
                     exCode = 437;
                     // File.Copy without overwrite throws if the target exists. The folder was just
                     // recreated empty, so a throw here means a real copy problem. The first
                     // failure stops the loop.
-                    try { File.Copy(Path.Combine(packageSourcePath, swp.Item4), Path.Combine(packageDestinationPath, swp.Item4)); }
+                    try { File.Copy(Path.Combine(packageSourcePath, personalizationItem.Item4), Path.Combine(packageDestinationPath, personalizationItem.Item4)); }
                     catch { 
                         cLogger.WriteToFileThreadSafe("ERROR: One or more personalization files could not be copied to the destination location. Level " + exCode.ToString() + ".", logToFile);
                         copyFailed = true;
@@ -1013,7 +1013,7 @@ namespace raldaza
                     }
 
                     exCode = 439;
-                    if (!File.Exists(Path.Combine(packageDestinationPath, swp.Item4)))
+                    if (!File.Exists(Path.Combine(packageDestinationPath, personalizationItem.Item4)))
                     {
                         cLogger.WriteToFileThreadSafe("ERROR: One or more personalization files could not be copied to the destination location. Level " + exCode.ToString() + ".", logToFile);
                         copyFailed = true;

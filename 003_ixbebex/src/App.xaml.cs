@@ -333,9 +333,9 @@ namespace ixbebex
                 }
 
                 #region Business Logic
-                cActionsClass insa = new cActionsClass();
-                insa.evtMainProcess += InsActionsClass_evtMainProcess;
-                insa.runActions(argslocation);
+                cActionsClass actions = new cActionsClass();
+                actions.evtMainProcess += InsActionsClass_evtMainProcess;
+                actions.runActions(argslocation);
                 #endregion Business Logic
             }
             catch (Exception fex)

@@ -23,7 +23,7 @@ namespace ixbebex
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(xmldata);
                 // The absolute path matches only a reqswpsigneds element directly under a root
-                // element named root, unlike getswps, which takes the first reqswpsigneds
+                // element named root, unlike getPersonalizationItems, which takes the first reqswpsigneds
                 // anywhere.
                 var topXmlNode = doc.SelectSingleNode("/root/reqswpsigneds") as XmlElement;
                 string packageversion = "";
@@ -71,7 +71,7 @@ namespace ixbebex
         /// width, height, size, filename, creationtime, wpidentifier, then a nested pair of
         /// md5checksum and objecttype, all trimmed.
         /// </summary>
-        public List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> getswps(string xmldata)
+        public List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> getPersonalizationItems(string xmldata)
         {
             try
             {
@@ -86,16 +86,14 @@ namespace ixbebex
                 {
                     try
                     {
-                        // The variable names are swapped relative to the attributes they read; the
-                        // values land in the right fields.
-                        XmlAttribute heightattrib = XN.Attributes["width"]; string width = ""; if (heightattrib != null) { try { width = heightattrib.Value; } catch { } }
-                        XmlAttribute widthattrib = XN.Attributes["height"]; string height = ""; if (widthattrib != null) { try { height = widthattrib.Value; } catch { } }
+                        XmlAttribute widthattrib = XN.Attributes["width"]; string width = ""; if (widthattrib != null) { try { width = widthattrib.Value; } catch { } }
+                        XmlAttribute heightattrib = XN.Attributes["height"]; string height = ""; if (heightattrib != null) { try { height = heightattrib.Value; } catch { } }
                         XmlAttribute sizeattrib = XN.Attributes["size"]; string size = ""; if (sizeattrib != null) { try { size = sizeattrib.Value; } catch { } }
                         XmlAttribute filenameattrib = XN.Attributes["filename"]; string filename = ""; if (filenameattrib != null) { try { filename = filenameattrib.Value; } catch { } }
                         XmlAttribute creationtimeattrib = XN.Attributes["creationtime"]; string creationtime = ""; if (creationtimeattrib != null) { try { creationtime = creationtimeattrib.Value; } catch { } }
                         XmlAttribute wpidentifierattrib = XN.Attributes["wpidentifier"]; string wpidentifier = ""; if (wpidentifierattrib != null) { try { wpidentifier = wpidentifierattrib.Value; } catch { } }
                         XmlAttribute md5checksumattrib = XN.Attributes["md5checksum"]; string md5checksum = ""; if (md5checksumattrib != null) { try { md5checksum = md5checksumattrib.Value; } catch { } }
-                        XmlAttribute objecttypeattrib = XN.Attributes["objecttype"]; string objecttype = ""; if (objecttype != null) { try { objecttype = objecttypeattrib.Value; } catch { } }
+                        XmlAttribute objecttypeattrib = XN.Attributes["objecttype"]; string objecttype = ""; if (objecttypeattrib != null) { try { objecttype = objecttypeattrib.Value; } catch { } }
 
                         // An entry is kept only when all eight attributes are non-blank; any
                         // missing one drops the whole child silently.

@@ -89,7 +89,7 @@ namespace nortanex
 				// uses the 3xx range, the lock screen module the 63xx range and the signature
 				// module the 4xx range, so a Level value in the log identifies both module and
 				// step.
-				int wperrorlvl = 355;  //Mark3 
+				int wperrorlvl = 355;
 
 				foreach (System.Version wpfinalver in wpFinalSelectedPackageVersionList)
 
@@ -105,7 +105,7 @@ namespace nortanex
 					// lookup.
 					String launchDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"packages", wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
-					wperrorlvl = 356;  //Mark3
+					wperrorlvl = 356;
 
 
 
@@ -113,7 +113,7 @@ namespace nortanex
 
 					{
 
-						wperrorlvl = 357;  //Mark3
+						wperrorlvl = 357;
 
 
 
@@ -123,7 +123,7 @@ namespace nortanex
 
 						{
 
-							wperrorlvl = 363;  //Mark3
+							wperrorlvl = 363;
 
 
 
@@ -134,7 +134,7 @@ namespace nortanex
 
 							{
 
-								wperrorlvl = 366;  //Mark3
+								wperrorlvl = 366;
 
 								// UseShellExecute must be false for CreateNoWindow to take effect.
 								// The working directory is the package folder, so relative paths
@@ -160,7 +160,7 @@ ec = wpsecproc.ExitCode;
 
 								wpsecproc.Close();
 
-								wperrorlvl = 368;  //Mark3
+								wperrorlvl = 368;
 
 
 
@@ -176,7 +176,7 @@ ec = wpsecproc.ExitCode;
 									// package version is tried.
 									eltalorSelBG(wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
-									wperrorlvl = 372;  //Mark3
+									wperrorlvl = 372;
 
 									cLogger.WriteToFileThreadSafe("The EltaLor Desktop background module has successfully loaded package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -190,7 +190,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 378;  //Mark3
+									wperrorlvl = 378;
 
 									cLogger.WriteToFileThreadSafe("Error: Could not find a desktop background image for one or more Screens. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -206,7 +206,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 380;  //Mark3
+									wperrorlvl = 380;
 
 									cLogger.WriteToFileThreadSafe("Error: Another instance of EltaLor launcher is already running in the users context. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -222,7 +222,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 382;  //Mark3
+									wperrorlvl = 382;
 
 									cLogger.WriteToFileThreadSafe("Error: Temporary staging location is missing. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -238,7 +238,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 384;  //Mark3
+									wperrorlvl = 384;
 
 									cLogger.WriteToFileThreadSafe("Error: Incorrect launch method. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -252,7 +252,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 386;  //Mark3
+									wperrorlvl = 386;
 
 									cLogger.WriteToFileThreadSafe("Error: Configuration file is missing or cannot be read. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -268,7 +268,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 388;  //Mark3
+									wperrorlvl = 388;
 
 									cLogger.WriteToFileThreadSafe("Error: One or more items referenced in the package are missing. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -284,7 +284,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 389;  //Mark3
+									wperrorlvl = 389;
 
 									cLogger.WriteToFileThreadSafe("The package does not contain any desktop background images. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -300,7 +300,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 390;  //Mark3
+									wperrorlvl = 390;
 
 									cLogger.WriteToFileThreadSafe("Error: The initialization of the Component Object Model (COM) failed multiple times. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -316,7 +316,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 392;  //Mark3
+									wperrorlvl = 392;
 
 									cLogger.WriteToFileThreadSafe("Error: The desktop background processing engine failed with an exception. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -330,7 +330,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 393;  //Mark3
+									wperrorlvl = 393;
 
 									cLogger.WriteToFileThreadSafe("Unknown error. Please review \"eltalor-" + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -344,7 +344,7 @@ ec = wpsecproc.ExitCode;
 
 							{
 
-								wperrorlvl = 395;  //Mark3
+								wperrorlvl = 395;
 
 								cLogger.WriteToFileThreadSafe("Required binary and/or configuration files not found for package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -356,7 +356,7 @@ ec = wpsecproc.ExitCode;
 
 						{
 
-							wperrorlvl = 396;  //Mark3
+							wperrorlvl = 396;
 
 							cLogger.WriteToFileThreadSafe("The EltaLor Desktop background module could not find package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + " or the EltaLor binary. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -364,17 +364,17 @@ ec = wpsecproc.ExitCode;
 
 					}
 
-					catch (Exception eltalorS10460)
+					catch (Exception ex)
 
 					{
 
 						// Any exception while checking or running one package is logged with its
 						// message, and the loop then goes on to the next version.
-						wperrorlvl = 398;  //Mark3
+						wperrorlvl = 398;
 
 						cLogger.WriteToFileThreadSafe("The EltaLor Desktop background module failed to load package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
-						cLogger.WriteToFileThreadSafe(eltalorS10460.Message, logToFile);
+						cLogger.WriteToFileThreadSafe(ex.Message, logToFile);
 
 					}
 
@@ -388,7 +388,7 @@ ec = wpsecproc.ExitCode;
 
 				{
 
-					wperrorlvl = 399;  //Mark3
+					wperrorlvl = 399;
 
 					cLogger.WriteToFileThreadSafe("The EltaLor Desktop background module exited without loading any packages. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -434,7 +434,7 @@ ec = wpsecproc.ExitCode;
 
 				bool LSloaded = false;
 
-				int wperrorlvl = 6355;  //Mark3 
+				int wperrorlvl = 6355;
 
 				foreach (System.Version wpfinalver in wpFinalSelectedPackageVersionList)
 
@@ -446,7 +446,7 @@ ec = wpsecproc.ExitCode;
 
 					String launchDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"packages", wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
-					wperrorlvl = 6356;  //Mark3
+					wperrorlvl = 6356;
 
 
 
@@ -454,7 +454,7 @@ ec = wpsecproc.ExitCode;
 
 					{
 
-						wperrorlvl = 6357;  //Mark3
+						wperrorlvl = 6357;
 
 
 
@@ -462,7 +462,7 @@ ec = wpsecproc.ExitCode;
 
 						{
 
-							wperrorlvl = 6363;  //Mark3
+							wperrorlvl = 6363;
 
 
 
@@ -470,7 +470,7 @@ ec = wpsecproc.ExitCode;
 
 							{
 
-								wperrorlvl = 6366;  //Mark3
+								wperrorlvl = 6366;
 
 								// The "lockscreen" argument selects the lock screen mode of the
 								// same helper binary found in each package.
@@ -490,7 +490,7 @@ ec = wpsecproc.ExitCode;
 
 								wpsecproc.Close();
 
-								wperrorlvl = 6368;  //Mark3
+								wperrorlvl = 6368;
 
 
 
@@ -502,7 +502,7 @@ ec = wpsecproc.ExitCode;
 									// flag false and moves on to the next version.
 									eltalorSelLS(wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
-									wperrorlvl = 6372;  //Mark3
+									wperrorlvl = 6372;
 
 									cLogger.WriteToFileThreadSafe("The EltaLor lock screen module has successfully loaded package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -516,7 +516,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6380;  //Mark3
+									wperrorlvl = 6380;
 
 									cLogger.WriteToFileThreadSafe("Error: Another instance of EltaLor launcher is already running in the users context. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -532,7 +532,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6382;  //Mark3
+									wperrorlvl = 6382;
 
 									cLogger.WriteToFileThreadSafe("Error: Temporary staging location is missing. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -548,7 +548,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6384;  //Mark3
+									wperrorlvl = 6384;
 
 									cLogger.WriteToFileThreadSafe("Error: Incorrect launch method. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -562,7 +562,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6386;  //Mark3
+									wperrorlvl = 6386;
 
 									cLogger.WriteToFileThreadSafe("Error: Configuration file is missing or cannot be read. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -578,7 +578,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6387;  //Mark3
+									wperrorlvl = 6387;
 
 									cLogger.WriteToFileThreadSafe("Error: One or more items referenced in the package are missing. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -594,7 +594,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6384;  //Mark3
+									wperrorlvl = 6384;
 
 									cLogger.WriteToFileThreadSafe("Error: Could not find the width or height of the main screen. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -608,7 +608,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6388;  //Mark3
+									wperrorlvl = 6388;
 
 									cLogger.WriteToFileThreadSafe("Unable to locate a suitable lock screen image for the main monitor’s screen orientation. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -624,7 +624,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6389;  //Mark3
+									wperrorlvl = 6389;
 
 									cLogger.WriteToFileThreadSafe("The package does not contain any lock screen images. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -640,7 +640,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6392;  //Mark3
+									wperrorlvl = 6392;
 
 									cLogger.WriteToFileThreadSafe("Error: The lock screen processing engine failed with an exception. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -654,7 +654,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 6393;  //Mark3
+									wperrorlvl = 6393;
 
 									cLogger.WriteToFileThreadSafe("Unknown error. Please review \"eltalor-" + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -668,7 +668,7 @@ ec = wpsecproc.ExitCode;
 
 							{
 
-								wperrorlvl = 6395;  //Mark3
+								wperrorlvl = 6395;
 
 								cLogger.WriteToFileThreadSafe("Required binary and/or configuration files not found for package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -680,7 +680,7 @@ ec = wpsecproc.ExitCode;
 
 						{
 
-							wperrorlvl = 6396;  //Mark3
+							wperrorlvl = 6396;
 
 							cLogger.WriteToFileThreadSafe("The EltaLor lock screen processing module could not find package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + " or the EltaLor binary. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -688,15 +688,15 @@ ec = wpsecproc.ExitCode;
 
 					}
 
-					catch (Exception eltalorS349243)
+					catch (Exception ex)
 
 					{
 
-						wperrorlvl = 6398;  //Mark3
+						wperrorlvl = 6398;
 
 						cLogger.WriteToFileThreadSafe("The EltaLor lock screen module failed to load package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
-						cLogger.WriteToFileThreadSafe(eltalorS349243.Message, logToFile);
+						cLogger.WriteToFileThreadSafe(ex.Message, logToFile);
 
 					}
 
@@ -710,7 +710,7 @@ ec = wpsecproc.ExitCode;
 
 				{
 
-					wperrorlvl = 6399;  //Mark3
+					wperrorlvl = 6399;
 
 					cLogger.WriteToFileThreadSafe("The EltaLor lock screen module exited without loading any packages. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -754,7 +754,7 @@ ec = wpsecproc.ExitCode;
 
 				#region eltalor get and launch binaries for Signatures, for new Outlook version
 
-				int wperrorlvl = 454;  //Mark3 
+				int wperrorlvl = 454;
 
 				bool Signloaded = false;
 
@@ -766,11 +766,11 @@ ec = wpsecproc.ExitCode;
 
 
 
-					wperrorlvl = 455;  //Mark3
+					wperrorlvl = 455;
 
 					String launchDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"packages", wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
-					wperrorlvl = 456;  //Mark3
+					wperrorlvl = 456;
 
 
 
@@ -778,7 +778,7 @@ ec = wpsecproc.ExitCode;
 
 					{
 
-						wperrorlvl = 457;  //Mark3
+						wperrorlvl = 457;
 
 
 
@@ -786,7 +786,7 @@ ec = wpsecproc.ExitCode;
 
 						{
 
-							wperrorlvl = 463;  //Mark3
+							wperrorlvl = 463;
 
 
 
@@ -794,7 +794,7 @@ ec = wpsecproc.ExitCode;
 
 							{
 
-								wperrorlvl = 466;  //Mark3
+								wperrorlvl = 466;
 
 								// The "signature-new" argument selects the new Outlook signature
 								// mode of the helper.
@@ -820,7 +820,7 @@ ec = wpsecproc.ExitCode;
 									// here leaves the flag false and moves on to the next package.
 									eltalorSelSIGN(wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
-									wperrorlvl = 468;  //Mark3
+									wperrorlvl = 468;
 
 									cLogger.WriteToFileThreadSafe("The EltaLor Outlook New mail signature module has successfully loaded package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -834,7 +834,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 471;  //Mark3
+									wperrorlvl = 471;
 
 									cLogger.WriteToFileThreadSafe("Error: Another instance of EltaLor launcher is already running in the users context. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -850,7 +850,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 472;  //Mark3
+									wperrorlvl = 472;
 
 									cLogger.WriteToFileThreadSafe("Error: Temporary staging location is missing. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -866,7 +866,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 474;  //Mark3
+									wperrorlvl = 474;
 
 									cLogger.WriteToFileThreadSafe("Error: Incorrect launch method. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -880,7 +880,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 476;  //Mark3
+									wperrorlvl = 476;
 
 									cLogger.WriteToFileThreadSafe("Error: Configuration file is missing or cannot be read. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -896,7 +896,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 478;  //Mark3
+									wperrorlvl = 478;
 
 									cLogger.WriteToFileThreadSafe("Error: One or more items referenced in the package are missing. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -912,7 +912,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 480;  //Mark3
+									wperrorlvl = 480;
 
 									cLogger.WriteToFileThreadSafe("The package does not contain any Outlook New mail Signatures. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -926,7 +926,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 481;  //Mark3
+									wperrorlvl = 481;
 
 									cLogger.WriteToFileThreadSafe("No Outlook accounts were identified. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -940,7 +940,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 480;  //Mark3
+									wperrorlvl = 480;
 
 									cLogger.WriteToFileThreadSafe("User data not available for Signature placeholders. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -954,7 +954,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 482;  //Mark3
+									wperrorlvl = 482;
 
 									cLogger.WriteToFileThreadSafe("Error: The Outlook New mail Signature processing engine failed. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -968,7 +968,7 @@ ec = wpsecproc.ExitCode;
 
 								{
 
-									wperrorlvl = 484;  //Mark3
+									wperrorlvl = 484;
 
 									cLogger.WriteToFileThreadSafe("Unknown error. Please review \"eltalor-" + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -982,7 +982,7 @@ ec = wpsecproc.ExitCode;
 
 							{
 
-								wperrorlvl = 486;  //Mark3
+								wperrorlvl = 486;
 
 								cLogger.WriteToFileThreadSafe("Required binary and/or configuration files not found for package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -994,7 +994,7 @@ ec = wpsecproc.ExitCode;
 
 						{
 
-							wperrorlvl = 488;  //Mark3
+							wperrorlvl = 488;
 
 							cLogger.WriteToFileThreadSafe("The EltaLor Outlook New mail signature module could not find package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + " or the EltaLor binary. Level " + wperrorlvl.ToString() + ".", logToFile);
 
@@ -1002,15 +1002,15 @@ ec = wpsecproc.ExitCode;
 
 					}
 
-					catch (Exception eltalorS354972)
+					catch (Exception ex)
 
 					{
 
-						wperrorlvl = 490;  //Mark3
+						wperrorlvl = 490;
 
 						cLogger.WriteToFileThreadSafe("The EltaLor Outlook New mail signature module failed to load package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
-						cLogger.WriteToFileThreadSafe(eltalorS354972.Message, logToFile);
+						cLogger.WriteToFileThreadSafe(ex.Message, logToFile);
 
 					}
 
@@ -1025,7 +1025,7 @@ ec = wpsecproc.ExitCode;
 
 				{
 
-					wperrorlvl = 494;  //Mark3
+					wperrorlvl = 494;
 
 					cLogger.WriteToFileThreadSafe("The EltaLor Outlook New mail signature module exited without loading any packages. Level " + wperrorlvl.ToString() + ".", logToFile);
 

@@ -909,7 +909,7 @@ namespace nortanex
         {
             try
             {
-                string junkvar = Domain.GetComputerDomain().Name;
+                _ = Domain.GetComputerDomain().Name;
                 return true;
             }
             catch (ActiveDirectoryObjectNotFoundException)

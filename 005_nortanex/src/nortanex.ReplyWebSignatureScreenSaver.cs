@@ -25,10 +25,10 @@ namespace nortanex
 			// The outer catch logs the message of any exception, including one from the cleanup block.
 			try
 			{
-				// LSA only labels log lines. Each message prints the value set just before it, so
-				// when a step moves, its assignment has to move with it or the log shows the wrong
-				// level.
-				int LSA = 454;
+				// procedureLevel only labels log lines. Each message prints the value set just
+				// before it, so when a step moves, its assignment has to move with it or the log
+				// shows the wrong level.
+				int procedureLevel = 454;
 
 				// Set only by an exit code of 0. It decides whether the cleanup after the loop
 				// runs.
@@ -40,13 +40,13 @@ namespace nortanex
 
 					cLogger.WriteToFileThreadSafe(
             			"The EltaLor Outlook Reply mail signature module will try and load package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-            			"Level " + LSA.ToString() + ".", // LSA = 454
+            			"Level " + procedureLevel.ToString() + ".",
             			logToFile
         			);
         
 					// 455 and 456 are overwritten before any message uses them, so they never show
 					// up in the log.
-					LSA = 455;			// Level
+					procedureLevel = 455;
         
 					// Building the specific working directory
 					String SingleEltaLorWorkingDirectory = Path.Combine(
@@ -55,21 +55,21 @@ namespace nortanex
             			v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0')  // version sub-directory
         			);
 
-					LSA = 456;			// Level
+					procedureLevel = 456;
         
 					// This inner try keeps one bad package from ending the loop. An exception is
 					// logged at 490 and the loop moves on to the next version.
 					try
 					{
 						// Also overwritten before any log line, by 463 or 488.
-						LSA = 457;				// Level
+						procedureLevel = 457;
         
             			// Checking if the folder exists or not
             			if (Directory.Exists(SingleEltaLorWorkingDirectory)) {
 
             				// The folder alone is not enough. Both eltalor.exe and
             				// eltalor.config must be present before the helper is started.
-            				LSA = 463;		// Level
+            				procedureLevel = 463;
 
             				// Combine the directory with file name (to get the complete path)
 							string file_descriptor_WindowsPermissionts = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
@@ -79,7 +79,7 @@ namespace nortanex
 
             					// The helper runs with no shell and no window. It starts inside
             					// its package folder so its relative paths point at that package.
-            					LSA = 466;		// Level
+            					procedureLevel = 466;
 
 	                			// If Start throws, Close is never reached. The exception goes to
 	                			// the per-package catch below.
@@ -122,11 +122,11 @@ namespace nortanex
 	                				// The registry entry is written before the success message is
 	                				// logged. If it throws, the catch logs a 490 failure and the
 	                				// loop goes on to the next version.
-	                				LSA = 468;			// Level
+	                				procedureLevel = 468;
 
 					                cLogger.WriteToFileThreadSafe(
 			            				"The EltaLor Outlook Reply message signature module has successfully loaded package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-			            				"Level " + LSA.ToString() + ".",	// LSA = 468
+			            				"Level " + procedureLevel.ToString() + ".",
 			            				logToFile
 			        				);
 
@@ -141,21 +141,21 @@ namespace nortanex
 				                {
                						// 22567, 22568, 22570 and 22571 are all treated as a problem
                						// with this one package, so the loop tries the next version.
-               						LSA = 471;			// Level
+               						procedureLevel = 471;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Another instance of EltaLor launcher is already running in the users context. Level " + LSA.ToString() + ".",   // LSA = 471
+                    					"Error: Another instance of EltaLor launcher is already running in the users context. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." + 
-                						" Level " + LSA.ToString() + ".",	// LSA = 471
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",		// LSA = 471
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -164,16 +164,16 @@ namespace nortanex
                						// A missing staging location is handled like the other
                						// per-package errors: it is logged and the next version is
                						// tried.
-               						LSA = 472;			// Level
+               						procedureLevel = 472;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Temporary staging location is missing. Level " + LSA.ToString() + ".",   // LSA = 472
+                    					"Error: Temporary staging location is missing. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." +
-                						" Level " + LSA.ToString() + ".",
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
@@ -181,7 +181,7 @@ namespace nortanex
 					                // same padded format used for the folder.
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -189,18 +189,18 @@ namespace nortanex
 				                {
 				                	// Let's exit the loop
 				                    	
-									LSA = 474;			// Level
+									procedureLevel = 474;
                
                						// An incorrect launch method stops the loop. Later versions
                						// are not tried, and the cleanup block still runs because
                						// nothing was loaded.
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Incorrect launch method. Level " + LSA.ToString() + ".",		// LSA = 474
+                    					"Error: Incorrect launch method. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 
@@ -211,43 +211,43 @@ namespace nortanex
 				                else if (nProcessExitCode == 22570) // Configuration file missing or can't be read
 				                {
                						// The next version is tried after a configuration error.
-               						LSA = 476;			// Level
+               						procedureLevel = 476;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Configuration file is missing or cannot be read. Level " + LSA.ToString() + ".",   // LSA = 476
+                    					"Error: Configuration file is missing or cannot be read. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." +
-                						" Level " + LSA.ToString() + ".",
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
 				                else if (nProcessExitCode == 22571) // Required item missing or can't be read
 				                {
                						// The next version is tried after a missing-item error.
-               						LSA = 478;			// Level
+               						procedureLevel = 478;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: One or more items referenced in the package are missing. Level " + LSA.ToString() + ".",  // LSA = 478
+                    					"Error: One or more items referenced in the package are missing. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." +
-                						" Level " + LSA.ToString() + ".",
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -255,15 +255,15 @@ namespace nortanex
 				                {
 				                	// 10002 writes no "Continuing" line, but the loop still moves
 				                	// on to the next version. 480 is used again for 10007 below.
-				                	LSA = 480;			// Level
+				                	procedureLevel = 480;
 				                
 				                	cLogger.WriteToFileThreadSafe(
-				                    	"The package does not contain any Outlook Reply message Signatures. Level " + LSA.ToString() + ".",
+				                    	"The package does not contain any Outlook Reply message Signatures. Level " + procedureLevel.ToString() + ".",
 				                    	logToFile
 				                );
 				                cLogger.WriteToFileThreadSafe(
 				                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-				                        	"Level " + LSA.ToString() + ".",
+				                        	"Level " + procedureLevel.ToString() + ".",
 				                    	logToFile
 				                );
 				                }
@@ -271,17 +271,17 @@ namespace nortanex
 				                {
 				                	// Let's exit the loop
 
-				                	LSA = 481;			// Level
+				                	procedureLevel = 481;
 
 									// With no Outlook accounts, trying another package would not
 									// help, so the loop stops here. The cleanup block then runs.
 									cLogger.WriteToFileThreadSafe(
-				                    	"No Outlook accounts were identified. Level " + LSA.ToString() + ".",
+				                    	"No Outlook accounts were identified. Level " + procedureLevel.ToString() + ".",
 				                    	logToFile
 				                );
 				                cLogger.WriteToFileThreadSafe(
 				                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-				                        	"Level " + LSA.ToString() + ".",
+				                        	"Level " + procedureLevel.ToString() + ".",
 				                    	logToFile
 				                );
 
@@ -293,15 +293,15 @@ namespace nortanex
 				                {
 				                	// Same level as the 10002 branch, so the log text is the only
 				                	// way to tell these two cases apart.
-				                	LSA = 480;			// Level
+				                	procedureLevel = 480;
 				                
 									cLogger.WriteToFileThreadSafe(
-					                    "User data not available for Signature placeholders. Level " + LSA.ToString() + ".",
+					                    "User data not available for Signature placeholders. Level " + procedureLevel.ToString() + ".",
 					                    logToFile
 					                );
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -309,16 +309,16 @@ namespace nortanex
 				                {
                						// After an engine failure the loop goes on to the next
                						// version.
-               						LSA = 482;			// Level
+               						procedureLevel = 482;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: The Outlook Reply message Signature processing engine failed. Level " + LSA.ToString() + ".",  // LSA = 482
+                    					"Error: The Outlook Reply message Signature processing engine failed. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -326,11 +326,11 @@ namespace nortanex
 				                {
                						// Any code not listed above is logged and the next version is
                						// tried.
-               						LSA = 484;			// Level
+               						procedureLevel = 484;
                
                						cLogger.WriteToFileThreadSafe(
                     					"Unknown error. Please review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-                    					"Level " + LSA.ToString() + ".",		// LSA = 484
+                    					"Level " + procedureLevel.ToString() + ".",
                    						logToFile
                						);
 				                }
@@ -339,11 +339,11 @@ namespace nortanex
 				            {
            						// Reached when the folder exists but one of the two required files
            						// is missing.
-           						LSA = 486;			// Level
+           						procedureLevel = 486;
 				            
                					cLogger.WriteToFileThreadSafe(
                     				"Required binary and/or configuration files not found for package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-                					"Level " + LSA.ToString() + ".",	// LSA = 486
+                					"Level " + procedureLevel.ToString() + ".",
                     				logToFile
                					);
 				            }
@@ -351,11 +351,11 @@ namespace nortanex
 			    		else
 			    		{
            					// Reached when the version folder itself does not exist.
-           					LSA = 488;				// Level
+           					procedureLevel = 488;
 
 					        cLogger.WriteToFileThreadSafe(
 			            		"The EltaLor Outlook Reply message signature module could not find package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + " or the EltaLor binary. " +
-			            		"Level " + LSA.ToString() + ".",	// LSA = 488
+			            		"Level " + procedureLevel.ToString() + ".",
 			            		logToFile
 			        		);
 			    		}
@@ -364,11 +364,11 @@ namespace nortanex
 					{
            				// Only the message is logged, not the stack trace. The loop then continues
            				// with the next version.
-           				LSA = 490;				// Level
+           				procedureLevel = 490;
 
 				        cLogger.WriteToFileThreadSafe(
 			            	"The EltaLor Outlook Reply message signature module failed to load package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-			            	"Level " + LSA.ToString() + ".",	// LSA = 490
+			            	"Level " + procedureLevel.ToString() + ".",
 			            	logToFile
 			        	);
 
@@ -384,15 +384,15 @@ namespace nortanex
     			if (bLoadedPackage == false) {
 
     				// Every message in this block uses level 494.
-    				LSA = 494;				// Level
+    				procedureLevel = 494;
 
                 	cLogger.WriteToFileThreadSafe(
-		                "The EltaLor Outlook Reply mail signature module exited without loading any packages. Level " + LSA.ToString() + ".",
+		                "The EltaLor Outlook Reply mail signature module exited without loading any packages. Level " + procedureLevel.ToString() + ".",
 		                logToFile
 		            );
 
 		        	cLogger.WriteToFileThreadSafe(
-		                "Removing EltaLor Reply mail Outlook signature files for the user. Level " + LSA.ToString() + ".",
+		                "Removing EltaLor Reply mail Outlook signature files for the user. Level " + procedureLevel.ToString() + ".",
 		                logToFile
 		            );
 
@@ -438,7 +438,7 @@ namespace nortanex
 			{
 				// The log levels repeat the reply method's numbers, so only the message text shows
 				// which module wrote a line.
-				int LSA = 454;
+				int procedureLevel = 454;
 
 				bool bLoadedPackage = false;
 
@@ -447,12 +447,12 @@ namespace nortanex
 
 					cLogger.WriteToFileThreadSafe(
             			"The EltaLor Outlook Web mail signature module will try and load package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-            			"Level " + LSA.ToString() + ".", // LSA = 454
+            			"Level " + procedureLevel.ToString() + ".",
             			logToFile
         			);
         
 					// 455 and 456 never reach the log.
-					LSA = 455;			// Level
+					procedureLevel = 455;
         
 					// Building the specific working directory
 					String SingleEltaLorWorkingDirectory = Path.Combine(
@@ -461,20 +461,20 @@ namespace nortanex
             			v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0')  // version sub-directory
         			);
 
-					LSA = 456;			// Level
+					procedureLevel = 456;
         
 					// A failure in one package, including a failure reading the file version, is
 					// logged at 490 and the loop continues.
 					try
 					{
 						// Overwritten by 463 or 488 before any log line.
-						LSA = 457;				// Level
+						procedureLevel = 457;
         
             			// Checking if the folder exists or not
             			if (Directory.Exists(SingleEltaLorWorkingDirectory)) {
 
             				// Both the binary and the config must exist before the version check.
-            				LSA = 463;		// Level
+            				procedureLevel = 463;
 
             				// Combine the directory with file name (to get the complete path)
 							string file_descriptor_WindowsPermissionts = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
@@ -490,7 +490,7 @@ namespace nortanex
             					// "55.1.2.4" is when Web signature was introduced
             					if (eltalor_filever >= new Version("55.1.2.4")) {
 
-	            					LSA = 466;		// Level
+	            					procedureLevel = 466;
 
 									// If Start throws, Close is skipped and the per-package catch
 									// handles it.
@@ -530,11 +530,11 @@ namespace nortanex
 		                				// The registry entry is written before the success
 		                				// message. If it throws, the result is logged as a 490
 		                				// failure.
-		                				LSA = 468;			// Level
+		                				procedureLevel = 468;
 
 						                cLogger.WriteToFileThreadSafe(
 				            				"The EltaLor Outlook Web message signature module has successfully loaded package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-				            				"Level " + LSA.ToString() + ".",	// LSA = 468
+				            				"Level " + procedureLevel.ToString() + ".",
 				            				logToFile
 				        				);
 
@@ -547,43 +547,43 @@ namespace nortanex
 		                			else if (nProcessExitCode == 22567) // Another instance already running
 					                {
 	               						// The next version is tried.
-	               						LSA = 471;			// Level
+	               						procedureLevel = 471;
 	               
 	               						cLogger.WriteToFileThreadSafe(
-	                    					"Error: Another instance of EltaLor launcher is already running in the users context. Level " + LSA.ToString() + ".",   // LSA = 471
+	                    					"Error: Another instance of EltaLor launcher is already running in the users context. Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 	               						cLogger.WriteToFileThreadSafe(
 	                    					"Continuing to the next package.." + 
-	                						" Level " + LSA.ToString() + ".",	// LSA = 471
+	                						" Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",		// LSA = 471
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 					                }
 					                else if (nProcessExitCode == 22568) // Staging location not available
 					                {
 	               						// The next version is tried.
-	               						LSA = 472;			// Level
+	               						procedureLevel = 472;
 	               
 	               						cLogger.WriteToFileThreadSafe(
-	                    					"Error: Temporary staging location is missing. Level " + LSA.ToString() + ".",   // LSA = 472
+	                    					"Error: Temporary staging location is missing. Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 	               						cLogger.WriteToFileThreadSafe(
 	                    					"Continuing to the next package.." +
-	                						" Level " + LSA.ToString() + ".",
+	                						" Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 					                }
@@ -591,16 +591,16 @@ namespace nortanex
 					                {
 					                	// Let's exit the loop
 					                    	
-										LSA = 474;			// Level
+										procedureLevel = 474;
 	               
 	               						// The loop stops and the web signature data is removed.
 	               						cLogger.WriteToFileThreadSafe(
-	                    					"Error: Incorrect launch method. Level " + LSA.ToString() + ".",		// LSA = 474
+	                    					"Error: Incorrect launch method. Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 
@@ -610,43 +610,43 @@ namespace nortanex
 					                else if (nProcessExitCode == 22570) // Configuration file missing or can't be read
 					                {
 	               						// The next version is tried.
-	               						LSA = 476;			// Level
+	               						procedureLevel = 476;
 	               
 	               						cLogger.WriteToFileThreadSafe(
-	                    					"Error: Configuration file is missing or cannot be read. Level " + LSA.ToString() + ".",   // LSA = 476
+	                    					"Error: Configuration file is missing or cannot be read. Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 	               						cLogger.WriteToFileThreadSafe(
 	                    					"Continuing to the next package.." +
-	                						" Level " + LSA.ToString() + ".",
+	                						" Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 					                }
 					                else if (nProcessExitCode == 22571) // Required item missing or can't be read
 					                {
 	               						// The next version is tried.
-	               						LSA = 478;			// Level
+	               						procedureLevel = 478;
 	               
 	               						cLogger.WriteToFileThreadSafe(
-	                    					"Error: One or more items referenced in the package are missing. Level " + LSA.ToString() + ".",  // LSA = 478
+	                    					"Error: One or more items referenced in the package are missing. Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 	               						cLogger.WriteToFileThreadSafe(
 	                    					"Continuing to the next package.." +
-	                						" Level " + LSA.ToString() + ".",
+	                						" Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 					                }
@@ -654,15 +654,15 @@ namespace nortanex
 					                {
 					                	// No "Continuing" line is written, but the loop still
 					                	// moves on.
-					                	LSA = 480;			// Level
+					                	procedureLevel = 480;
 					                
 					                	cLogger.WriteToFileThreadSafe(
-					                    	"The package does not contain any Outlook Web message Signatures. Level " + LSA.ToString() + ".",
+					                    	"The package does not contain any Outlook Web message Signatures. Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 					                }
@@ -670,16 +670,16 @@ namespace nortanex
 					                {
 					                	// Let's exit the loop
 
-					                	LSA = 481;			// Level
+					                	procedureLevel = 481;
 
 										// The loop stops and the web data is removed.
 										cLogger.WriteToFileThreadSafe(
-					                    	"No Outlook accounts were identified (User defined or Outlook Classic). Level " + LSA.ToString() + ".",
+					                    	"No Outlook accounts were identified (User defined or Outlook Classic). Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 
@@ -689,53 +689,53 @@ namespace nortanex
 									else if (nProcessExitCode == 10007) // User data for placeholders not available
 					                {
 					                	// 480 is shared with 10002.
-					                	LSA = 480;			// Level
+					                	procedureLevel = 480;
 					                
 										cLogger.WriteToFileThreadSafe(
-						                    "User data not available for Signature placeholders. Level " + LSA.ToString() + ".",
+						                    "User data not available for Signature placeholders. Level " + procedureLevel.ToString() + ".",
 						                    logToFile
 						                );
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 					                }
 					                else if (nProcessExitCode == 10011) // Signature processing engine failed
 					                {
 	               						// The next version is tried.
-	               						LSA = 482;			// Level
+	               						procedureLevel = 482;
 	               
 	               						cLogger.WriteToFileThreadSafe(
-	                    					"Error: The Outlook Web message Signature processing engine failed. Level " + LSA.ToString() + ".",  // LSA = 482
+	                    					"Error: The Outlook Web message Signature processing engine failed. Level " + procedureLevel.ToString() + ".",
 	                    					logToFile
 	               						);
 	               
 						                cLogger.WriteToFileThreadSafe(
 						                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-						                        	"Level " + LSA.ToString() + ".",
+						                        	"Level " + procedureLevel.ToString() + ".",
 						                    	logToFile
 						                );
 					                }
 					                else
 					                {
 	               						// Unknown codes are logged and the loop continues.
-	               						LSA = 484;			// Level
+	               						procedureLevel = 484;
 	               
 	               						cLogger.WriteToFileThreadSafe(
 	                    					"Unknown error. Please review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-	                    					"Level " + LSA.ToString() + ".",		// LSA = 484
+	                    					"Level " + procedureLevel.ToString() + ".",
 	                   						logToFile
 	               						);
 					                }
 					            } else {
 					            	// This 486 means the version is too old. The 486 below means
 					            	// the required files are missing.
-					            	LSA = 486;			// Level
+					            	procedureLevel = 486;
 
 	               					cLogger.WriteToFileThreadSafe(
 	                    				"The package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + " does not support Web signatures. " +
-	                					"Level " + LSA.ToString() + ".",		// LSA = 486
+	                					"Level " + procedureLevel.ToString() + ".",
 	                    				logToFile
 	               					);
 					            }
@@ -744,11 +744,11 @@ namespace nortanex
 				            {
            						// This shares level 486 with the too-old branch above, so only the
            						// message text tells the two apart.
-           						LSA = 486;			// Level
+           						procedureLevel = 486;
 				            
                					cLogger.WriteToFileThreadSafe(
                     				"Required binary and/or configuration files not found for package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-                					"Level " + LSA.ToString() + ".",	// LSA = 486
+                					"Level " + procedureLevel.ToString() + ".",
                     				logToFile
                					);
 				            }
@@ -756,11 +756,11 @@ namespace nortanex
 			    		else
 			    		{
            					// The version folder is missing.
-           					LSA = 488;				// Level
+           					procedureLevel = 488;
 
 					        cLogger.WriteToFileThreadSafe(
 			            		"The EltaLor Outlook Web message signature module could not find package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + " or the EltaLor binary. " +
-			            		"Level " + LSA.ToString() + ".",	// LSA = 488
+			            		"Level " + procedureLevel.ToString() + ".",
 			            		logToFile
 			        		);
 			    		}
@@ -768,11 +768,11 @@ namespace nortanex
 					catch (Exception ex)
 					{
            				// Only the exception message is logged.
-           				LSA = 490;				// Level
+           				procedureLevel = 490;
 
 				        cLogger.WriteToFileThreadSafe(
 			            	"The EltaLor Outlook Web message signature module failed to load package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-			            	"Level " + LSA.ToString() + ".",	// LSA = 490
+			            	"Level " + procedureLevel.ToString() + ".",
 			            	logToFile
 			        	);
 
@@ -788,15 +788,15 @@ namespace nortanex
     			if (bLoadedPackage == false) {
 
     				// Every cleanup message uses level 494.
-    				LSA = 494;				// Level
+    				procedureLevel = 494;
 
                 	cLogger.WriteToFileThreadSafe(
-		                "The EltaLor Outlook Web mail signature module exited without loading any packages. Level " + LSA.ToString() + ".",
+		                "The EltaLor Outlook Web mail signature module exited without loading any packages. Level " + procedureLevel.ToString() + ".",
 		                logToFile
 		            );
 
 		        	cLogger.WriteToFileThreadSafe(
-		                "Removing EltaLor Web mail Outlook signature files for the user. Level " + LSA.ToString() + ".",
+		                "Removing EltaLor Web mail Outlook signature files for the user. Level " + procedureLevel.ToString() + ".",
 		                logToFile
 		            );
 
@@ -827,19 +827,19 @@ namespace nortanex
 				bool bLoadedPackage = false;
 
 				// The first value logged is 554.
-				int LSA = 554;
+				int procedureLevel = 554;
 				
 				// The first version that returns 0 wins.
 				foreach (Version v in wpFinalSelectedPackageVersionList) {
 
 					cLogger.WriteToFileThreadSafe(
             			"The EltaLor Screensaver module will try and load package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-            			"Level " + LSA.ToString() + ".", // LSA = 554
+            			"Level " + procedureLevel.ToString() + ".",
             			logToFile
         			);
         
 					// 555 and 556 never reach the log.
-					LSA = 555;			// Level
+					procedureLevel = 555;
         
 					// Building the specific working directory
 					String SingleEltaLorWorkingDirectory = Path.Combine(
@@ -848,19 +848,19 @@ namespace nortanex
             			v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0')  // version sub-directory
         			);
 
-					LSA = 556;			// Level
+					procedureLevel = 556;
         
 					// A failure in one package is logged at 592 and the loop continues.
 					try
 					{
 						// Overwritten by 563 or 590 before any log line.
-						LSA = 557;				// Level
+						procedureLevel = 557;
         
             			// Checking if the folder exists or not
             			if (Directory.Exists(SingleEltaLorWorkingDirectory)) {
 
             				// Both the binary and the config must exist.
-            				LSA = 563;		// Level
+            				procedureLevel = 563;
 
             				// Combine the directory with file name (to get the complete path)
 							string file_descriptor_WindowsPermissionts = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
@@ -870,7 +870,7 @@ namespace nortanex
 
             					// The helper starts hidden, without a shell, inside its package
             					// folder.
-            					LSA = 566;		// Level
+            					procedureLevel = 566;
 
 	                			// If Start throws, the catch handles it and Close is skipped.
 	                			Process procEltaLor = new Process();
@@ -907,11 +907,11 @@ namespace nortanex
 
 	                				// The registry entry is written before the success message. If
 	                				// it throws, the result is logged as a 592 failure.
-	                				LSA = 568;			// Level
+	                				procedureLevel = 568;
 
 					                cLogger.WriteToFileThreadSafe(
 			            				"The EltaLor Screensaver module has successfully loaded package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-			            				"Level " + LSA.ToString() + ".",	// LSA = 568
+			            				"Level " + procedureLevel.ToString() + ".",
 			            				logToFile
 			        				);
 
@@ -924,43 +924,43 @@ namespace nortanex
 	                			else if (nProcessExitCode == 22567) // Another instance already running
 				                {
                						// The next version is tried.
-               						LSA = 570;			// Level
+               						procedureLevel = 570;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Another instance of EltaLor launcher is already running in the users context. Level " + LSA.ToString() + ".",   // LSA = 570
+                    					"Error: Another instance of EltaLor launcher is already running in the users context. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." + 
-                						" Level " + LSA.ToString() + ".",	// LSA = 570
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",		// LSA = 570
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
 				                else if (nProcessExitCode == 22568) // Staging location not available
 				                {
                						// The next version is tried.
-               						LSA = 572;			// Level
+               						procedureLevel = 572;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Temporary staging location is missing. Level " + LSA.ToString() + ".",   // LSA = 572
+                    					"Error: Temporary staging location is missing. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." +
-                						" Level " + LSA.ToString() + ".",
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -968,16 +968,16 @@ namespace nortanex
 				                {
 				                	// Let's exit the loop
 				                    	
-									LSA = 574;			// Level
+									procedureLevel = 574;
                
                						// The loop stops and the screensaver is reset to defaults.
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Incorrect launch method. Level " + LSA.ToString() + ".",		// LSA = 574
+                    					"Error: Incorrect launch method. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 
@@ -987,59 +987,59 @@ namespace nortanex
 				                else if (nProcessExitCode == 22570) // Configuration file missing or can't be read
 				                {
                						// The next version is tried.
-               						LSA = 576;			// Level
+               						procedureLevel = 576;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: Configuration file is missing or cannot be read. Level " + LSA.ToString() + ".",   // LSA = 576
+                    					"Error: Configuration file is missing or cannot be read. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." +
-                						" Level " + LSA.ToString() + ".",
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
 				                else if (nProcessExitCode == 22571) // Required item missing or can't be read
 				                {
                						// The next version is tried.
-               						LSA = 578;			// Level
+               						procedureLevel = 578;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: One or more items referenced in the package are missing. Level " + LSA.ToString() + ".",  // LSA = 578
+                    					"Error: One or more items referenced in the package are missing. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
                						cLogger.WriteToFileThreadSafe(
                     					"Continuing to the next package.." +
-                						" Level " + LSA.ToString() + ".",
+                						" Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
 				                else if (nProcessExitCode == 10001) // Screensaver file not found after copy
 				                {
 				                	// The next version is tried.
-				                	LSA = 580;			// Level
+				                	procedureLevel = 580;
 
 									cLogger.WriteToFileThreadSafe(
-                    					"Error : Screensaver file not found after copy. Level " + LSA.ToString() + ".",
+                    					"Error : Screensaver file not found after copy. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
 
                						cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 					                
@@ -1047,31 +1047,31 @@ namespace nortanex
 								else if (nProcessExitCode == 10002) // No screensaver items in the package
 				                {
 				                	// The next version is tried.
-				                	LSA = 582;			// Level
+				                	procedureLevel = 582;
 				                
 				                	cLogger.WriteToFileThreadSafe(
-				                    	"No Screensaver items were found in the Personalization package. Level " + LSA.ToString() + ".",
+				                    	"No Screensaver items were found in the Personalization package. Level " + procedureLevel.ToString() + ".",
 				                    	logToFile
 				                );
 				                cLogger.WriteToFileThreadSafe(
 				                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-				                        	"Level " + LSA.ToString() + ".",
+				                        	"Level " + procedureLevel.ToString() + ".",
 				                    	logToFile
 				                );
 				                }
 				                else if (nProcessExitCode == 10011) // Screensaver processing engine failed
 				                {
                						// The next version is tried.
-               						LSA = 584;			// Level
+               						procedureLevel = 584;
                
                						cLogger.WriteToFileThreadSafe(
-                    					"Error: ScreenSaver processing engine failed. Level " + LSA.ToString() + ".",  // LSA = 584
+                    					"Error: ScreenSaver processing engine failed. Level " + procedureLevel.ToString() + ".",
                     					logToFile
                						);
                
 					                cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 				                }
@@ -1080,18 +1080,18 @@ namespace nortanex
 				                	// This reuses 574, the level of the incorrect-launch branch,
 				                	// so the message text is what tells them apart. The loop stops
 				                	// here.
-				                	LSA = 574;
+				                	procedureLevel = 574;
 				                	
 				                	// Let's exit the loop
 
 				                	cLogger.WriteToFileThreadSafe(
-					                    "A required EltaLor application file is missing. Level " + LSA.ToString() + ".",
+					                    "A required EltaLor application file is missing. Level " + procedureLevel.ToString() + ".",
 					                    logToFile
 					                );
 					                
         					        cLogger.WriteToFileThreadSafe(
 					                    	"Also review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-					                        	"Level " + LSA.ToString() + ".",
+					                        	"Level " + procedureLevel.ToString() + ".",
 					                    	logToFile
 					                );
 
@@ -1101,11 +1101,11 @@ namespace nortanex
 				                else
 				                {
                						// Unknown codes are logged and the loop continues.
-               						LSA = 586;			// Level
+               						procedureLevel = 586;
                
                						cLogger.WriteToFileThreadSafe(
                     					"Unknown error. Please review \"eltalor-" + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ".log\". " +
-                    					"Level " + LSA.ToString() + ".",		// LSA = 586
+                    					"Level " + procedureLevel.ToString() + ".",
                    						logToFile
                						);
 				                }
@@ -1113,11 +1113,11 @@ namespace nortanex
 				            else
 				            {
            						// The version folder exists but a required file is missing.
-           						LSA = 588;			// Level
+           						procedureLevel = 588;
 				            
                					cLogger.WriteToFileThreadSafe(
                     				"Required binary and/or configuration files not found for package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-                					"Level " + LSA.ToString() + ".",	// LSA = 588
+                					"Level " + procedureLevel.ToString() + ".",
                     				logToFile
                					);
 				            }
@@ -1125,11 +1125,11 @@ namespace nortanex
 			    		else
 			    		{
            					// The version folder is missing.
-           					LSA = 590;				// Level
+           					procedureLevel = 590;
 
 					        cLogger.WriteToFileThreadSafe(
 			            		"The EltaLor Screensaver module could not find package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + " or the EltaLor binary. " +
-			            		"Level " + LSA.ToString() + ".",	// LSA = 590
+			            		"Level " + procedureLevel.ToString() + ".",
 			            		logToFile
 			        		);
 			    		}
@@ -1137,11 +1137,11 @@ namespace nortanex
 					catch (Exception ex)
 					{
            				// Only the exception message is logged.
-           				LSA = 592;				// Level
+           				procedureLevel = 592;
 
 				        cLogger.WriteToFileThreadSafe(
 			            	"The EltaLor Screensaver module failed to load package version " + v.Major.ToString() + "." + v.Minor.ToString() + "." + v.Build.ToString().PadLeft(4, '0') + "." + v.Revision.ToString().PadLeft(4, '0') + ". " +
-			            	"Level " + LSA.ToString() + ".",	// LSA = 592
+			            	"Level " + procedureLevel.ToString() + ".",
 			            	logToFile
 			        	);
 
@@ -1156,15 +1156,15 @@ namespace nortanex
     			if (bLoadedPackage == false) {
 
     				// Every message in this block uses level 594.
-    				LSA = 594;				// Level
+    				procedureLevel = 594;
 
                 	cLogger.WriteToFileThreadSafe(
-		                "The EltaLor Screensaver module exited without loading any packages. Level " + LSA.ToString() + ".",
+		                "The EltaLor Screensaver module exited without loading any packages. Level " + procedureLevel.ToString() + ".",
 		                logToFile
 		            );
 
 		        	cLogger.WriteToFileThreadSafe(
-		                "Removing EltaLor Screensaver files and settings for the user. Level " + LSA.ToString() + ".",
+		                "Removing EltaLor Screensaver files and settings for the user. Level " + procedureLevel.ToString() + ".",
 		                logToFile
 		            );
 
