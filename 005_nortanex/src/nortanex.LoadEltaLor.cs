@@ -233,25 +233,27 @@ namespace nortanex
                     }
                     
                     //Lets get campaigns if any
-                    var eltalorCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();    //Item1=pkgversion, Item2=CamapignStartTime, Item3=CamapignEndTime, Item4=CampaignPriority, Item5=CampaignGroupID, Item6=CampaignGroupName, Item7=CampaignNumber
-                    // These are the stages of the campaign filter. sll1 holds campaigns whose
-                    // package is installed. sll2 keeps those in their date window. sll3 keeps
-                    // those in the user's group. sll4 is sll3 sorted.
-                    var sll1 = new List<Tuple<Version, string, string, int, int, string, int>>();
-                    var sll2 = new List<Tuple<Version, string, string, int, int, string, int>>();
-                    var sll3 = new List<Tuple<Version, string, string, int, int, string, int>>();
+                    var eltalorCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();    //Item1=pkgversion, Item2=CampaignStartTime, Item3=CampaignEndTime, Item4=CampaignPriority, Item5=CampaignGroupID, Item6=CampaignGroupName, Item7=CampaignNumber
+                    // These are the stages of the campaign filter. installedCampaigns holds
+                    // campaigns whose package is installed. scheduledCampaigns keeps those in their
+                    // date window. groupCampaigns keeps those in the user's group. sortedCampaigns
+                    // is groupCampaigns sorted.
+                    var installedCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();
+                    var scheduledCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();
+                    var groupCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();
                     // These hold versions that appear in campaigns but were filtered out, either
                     // for an inactive schedule or for another group. They are later taken out of
                     // the fallback list of installed versions.
-                    var SH_C_VersionList = new List<Version>();
-                    var sll4 = new List<Tuple<Version, string, string, int, int, string, int>>();
-                    var SH_SLD_VersionList = new List<Version>();
-                    // SH_BGM9162 holds the final ordered campaign tuples, and SH_BGM9163 holds
-                    // their versions plus the default version. SH_BGM9164 holds installed versions
-                    // that no filtered-out campaign names.
-                    var SH_BGM9162 = new List<Tuple<Version, string, string, int, int, string, int>>();
-                    var SH_BGM9163 = new List<Version>();
-                    var SH_BGM9164 = new List<Version>();
+                    var unscheduledCampaignVersions = new List<Version>();
+                    var sortedCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();
+                    var otherGroupCampaignVersions = new List<Version>();
+                    // shortlistedCampaigns holds the final ordered campaign tuples, and
+                    // shortlistedVersions holds their versions plus the default version.
+                    // fallbackVersions holds installed versions that no filtered-out campaign
+                    // names.
+                    var shortlistedCampaigns = new List<Tuple<Version, string, string, int, int, string, int>>();
+                    var shortlistedVersions = new List<Version>();
+                    var fallbackVersions = new List<Version>();
                     string deCampText = "";
                     //get EltaLor Campaigns
                     i = 267;
@@ -341,7 +343,7 @@ namespace nortanex
                                     if (installedEltaLorVersion.Contains(campaignEnLst.Item1))
                                     {
                                         cLogger.WriteToFileThreadSafe("EltaLor Personalization package version " + campaignEnLst.Item1 + " associated with Campaign number " + campaignEnLst.Item7 + " is installed locally on this device. Level " + i.ToString() + ".", logToFile);
-                                        sll1.Add(campaignEnLst);
+                                        installedCampaigns.Add(campaignEnLst);
                                     }
                                     else
                                     {
@@ -351,19 +353,19 @@ namespace nortanex
                                 }
 
                                 i = 302;
-                                sll1 = sll1.Distinct().ToList();
+                                installedCampaigns = installedCampaigns.Distinct().ToList();
                                 
                                 i = 310;
-                                if (sll1.Count > 0)
+                                if (installedCampaigns.Count > 0)
                                 {
                                     cLogger.WriteToFileThreadSafe("The following packages were shortlisted (Process 1). Level " + i.ToString() + ".", logToFile);
-                                    foreach (var campaignEnLst in sll1)
+                                    foreach (var campaignEnLst in installedCampaigns)
                                     {
                                         cLogger.WriteToFileThreadSafe(campaignEnLst.Item1 + " | " + campaignEnLst.Item2 + " | " + campaignEnLst.Item3 + " | " + campaignEnLst.Item4 + " | " + campaignEnLst.Item5 + " | " + campaignEnLst.Item6 + " | " + campaignEnLst.Item7 + "|", logToFile);
                                     }
 
                                     cLogger.WriteToFileThreadSafe("Shortlisting process 2 just started. Level " + i.ToString() + ".", logToFile);
-                                    foreach (var campaignEnLst in sll1)
+                                    foreach (var campaignEnLst in installedCampaigns)
                                     {
                                         i = 312;
                                         // The end date is inclusive for the whole day. With Item3
@@ -375,7 +377,7 @@ namespace nortanex
                                         {
                                             i = 313;
                                             cLogger.WriteToFileThreadSafe("EltaLor Personalization package version " + campaignEnLst.Item1 + " associated with Campaign number " + campaignEnLst.Item7 + " has a campaign schedule. Start date : " + campaignEnLst.Item2 + ", End date : " + campaignEnLst.Item3 + ". Level " + i.ToString() + ".", logToFile);
-                                            sll2.Add(campaignEnLst);
+                                            scheduledCampaigns.Add(campaignEnLst);
                                         }
                                         else
                                         {
@@ -384,28 +386,28 @@ namespace nortanex
                                             // another campaign for the same version is active,
                                             // that version is excluded from the fallback list but
                                             // can still be chosen through the active campaign.
-                                            SH_C_VersionList.Add(campaignEnLst.Item1);  //we are adding this version to the non campaign version list
+                                            unscheduledCampaignVersions.Add(campaignEnLst.Item1);  //we are adding this version to the non campaign version list
                                             cLogger.WriteToFileThreadSafe("EltaLor Personalization package version " + campaignEnLst.Item1 + " associated with Campaign number " + campaignEnLst.Item7 + " has no campaign schedule. Level " + i.ToString() + ".", logToFile);
                                         }
                                     }
 
-                                    // we need to check the duplications in the  SH_C_VersionList list
-                                    SH_C_VersionList = SH_C_VersionList.Distinct().ToList();
+                                    // we need to check the duplications in the  unscheduledCampaignVersions list
+                                    unscheduledCampaignVersions = unscheduledCampaignVersions.Distinct().ToList();
 
-                                    // we need to check the duplications in the sll2 list
-                                    sll2 = sll2.Distinct().ToList();
+                                    // we need to check the duplications in the scheduledCampaigns list
+                                    scheduledCampaigns = scheduledCampaigns.Distinct().ToList();
 
                                     i = 320;
-                                    if (sll2.Count > 0)
+                                    if (scheduledCampaigns.Count > 0)
                                     {
                                         cLogger.WriteToFileThreadSafe("The following packages were shortlisted (Process 2). Level " + i.ToString() + ".", logToFile);
-                                        foreach (var campaignEnLst in sll2)
+                                        foreach (var campaignEnLst in scheduledCampaigns)
                                         {
                                             cLogger.WriteToFileThreadSafe(campaignEnLst.Item1 + " | " + campaignEnLst.Item2 + " | " + campaignEnLst.Item3 + " | " + campaignEnLst.Item4 + " | " + campaignEnLst.Item5 + " | " + campaignEnLst.Item6 + " | " + campaignEnLst.Item7 + "|", logToFile);
                                         }
 
                                         cLogger.WriteToFileThreadSafe("Shortlisting process 3 just started. Level " + i.ToString() + ".", logToFile);
-                                        foreach (var campaignEnLst in sll2)
+                                        foreach (var campaignEnLst in scheduledCampaigns)
                                         {
                                             i = 321;
                                             // A campaign applies only when its group ID equals the
@@ -415,7 +417,7 @@ namespace nortanex
                                                 //this campaign applies to this campaign group
                                                 i = 322;
                                                 cLogger.WriteToFileThreadSafe("EltaLor Personalization package version " + campaignEnLst.Item1 + " associated with Campaign number " + campaignEnLst.Item7 + " has the current users campaign group " + campaignEnLst.Item5 + " associated with it. Level " + i.ToString() + ".", logToFile);
-                                                sll3.Add(campaignEnLst);
+                                                groupCampaigns.Add(campaignEnLst);
                                             }
                                             else
                                             {
@@ -423,16 +425,16 @@ namespace nortanex
                                                 // group is kept out of the fallback list. This stops
                                                 // users in other groups from getting that campaign's
                                                 // content.
-                                                SH_SLD_VersionList.Add(campaignEnLst.Item1);    //We are adding this version to the campaign version not applicable to the current users
+                                                otherGroupCampaignVersions.Add(campaignEnLst.Item1);    //We are adding this version to the campaign version not applicable to the current users
                                                 cLogger.WriteToFileThreadSafe("EltaLor Personalization package version " + campaignEnLst.Item1 + " associated with Campaign number " + campaignEnLst.Item7 + " does not have the current users campaign group " + campaignEnLst.Item5 + " associated with it. Level " + i.ToString() + ".", logToFile);
                                             }
                                         }
 
-                                        // we need to check the duplications in the  SH_SLD_VersionList list
-                                        SH_SLD_VersionList = SH_SLD_VersionList.Distinct().ToList();
+                                        // we need to check the duplications in the  otherGroupCampaignVersions list
+                                        otherGroupCampaignVersions = otherGroupCampaignVersions.Distinct().ToList();
 
-                                        // we need to check the duplications in the sll3 list
-                                        sll3 = sll3.Distinct().ToList();
+                                        // we need to check the duplications in the groupCampaigns list
+                                        groupCampaigns = groupCampaigns.Distinct().ToList();
                                     }
                                     else
                                     {
@@ -446,28 +448,28 @@ namespace nortanex
 
                                 //we need to go for the priority issue now but it needs to be done in the shortlisted ones only
                                 i = 333;
-                                if (sll3.Count > 0)
+                                if (groupCampaigns.Count > 0)
                                 {
                                     cLogger.WriteToFileThreadSafe("The following packages were shortlisted (Process 3). Level " + i.ToString() + ".", logToFile);
-                                    foreach (var campaignEnLst in sll3)
+                                    foreach (var campaignEnLst in groupCampaigns)
                                     {
                                         cLogger.WriteToFileThreadSafe(campaignEnLst.Item1 + " | " + campaignEnLst.Item2 + " | " + campaignEnLst.Item3 + " | " + campaignEnLst.Item4 + " | " + campaignEnLst.Item5 + " | " + campaignEnLst.Item6 + " | " + campaignEnLst.Item7 + "|", logToFile);
                                     }
                                     i = 335;
-                                    cLogger.WriteToFileThreadSafe(sll3.Count + " campaign(s) have been shortlisted. Campaign will be sorted based on Priority and they by Package Version. Level " + i.ToString() + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe(groupCampaigns.Count + " campaign(s) have been shortlisted. Campaign will be sorted based on Priority and they by Package Version. Level " + i.ToString() + ".", logToFile);
                                     // A lower priority number comes first, and ties are broken by
                                     // the newest package version. The modules treat list order as
                                     // preference.
-                                    sll4 = sll3.OrderBy(o => o.Item4).ThenByDescending(o => o.Item1).ToList();
+                                    sortedCampaigns = groupCampaigns.OrderBy(o => o.Item4).ThenByDescending(o => o.Item1).ToList();
                                 }
                                 
                                 i = 345;
                                 cLogger.WriteToFileThreadSafe("The following packages were shortlisted (Process 4). Level " + i.ToString() + ".", logToFile);
-                                foreach (var campaignEnLst in sll4)
+                                foreach (var campaignEnLst in sortedCampaigns)
                                 {
                                     i = 346;
                                     cLogger.WriteToFileThreadSafe("Package version " + campaignEnLst.Item1 + ". Level " + i.ToString() + ".", logToFile);
-                                    SH_BGM9162.Add(campaignEnLst); //here we are adding to the bg shortlisted item
+                                    shortlistedCampaigns.Add(campaignEnLst); //here we are adding to the bg shortlisted item
                                 }
                                 
 
@@ -492,11 +494,11 @@ namespace nortanex
 
                     //We are now going to check if pkg was set and if we should select the pkgversion for a default
                     i = 347;
-                    // When no campaign was shortlisted, SH_BGM9163 stays empty here, and only the
+                    // When no campaign was shortlisted, shortlistedVersions stays empty here, and only the
                     // default and fallback versions can fill it.
-                    if (sll4.Count > 0)
+                    if (sortedCampaigns.Count > 0)
                     {
-                        SH_BGM9163 = SH_BGM9162.Select(x => x.Item1).ToList();
+                        shortlistedVersions = shortlistedCampaigns.Select(x => x.Item1).ToList();
                     }
 
                     //Now let's check if we have a version without campaign but asked to update everyone
@@ -512,9 +514,9 @@ namespace nortanex
                         if (installedEltaLorVersion.Contains(pkgdefaultversion))
                         {
                             cLogger.WriteToFileThreadSafe("EltaLor default package version available locally. Level " + i.ToString() + ".", logToFile);
-                            if (!SH_BGM9163.Contains(pkgdefaultversion))
+                            if (!shortlistedVersions.Contains(pkgdefaultversion))
                             {
-                                SH_BGM9163.Add(pkgdefaultversion);
+                                shortlistedVersions.Add(pkgdefaultversion);
                                 cLogger.WriteToFileThreadSafe("EltaLor default package version has been added to the shortlist. Level " + i.ToString() + ".", logToFile);
                             }
                             else
@@ -536,7 +538,7 @@ namespace nortanex
                     //Let's display all the versions we have picked up so far
                     i = 349;
                     cLogger.WriteToFileThreadSafe("The following package versions have been shortlisted ==> Campaign selection (if any) + Default version (if any) . Level " + i.ToString() + ".", logToFile);
-                    foreach (var pkg in SH_BGM9163)
+                    foreach (var pkg in shortlistedVersions)
                     {
                         cLogger.WriteToFileThreadSafe("Package version " + pkg + ". Level " + i.ToString() + ".", logToFile);
                     }
@@ -544,20 +546,20 @@ namespace nortanex
                     i = 350;
                     // The fallback holds installed versions that no filtered-out campaign names.
                     // They keep the newest-first order.
-                    var total_noncampaingversions = SH_C_VersionList.Union(SH_SLD_VersionList).ToList();
-                    SH_BGM9164 = installedEltaLorVersion.Except(total_noncampaingversions).ToList();
+                    var excludedVersions = unscheduledCampaignVersions.Union(otherGroupCampaignVersions).ToList();
+                    fallbackVersions = installedEltaLorVersion.Except(excludedVersions).ToList();
                     //Now we need to order descending
-                    SH_BGM9164 = SH_BGM9164.OrderByDescending(x => x).ToList();
+                    fallbackVersions = fallbackVersions.OrderByDescending(x => x).ToList();
 
-                    //Now lets add this to the SH_BGM9163
-                    SH_BGM9163 = SH_BGM9163.Union(SH_BGM9164).ToList().ToList();
+                    //Now lets add this to the shortlistedVersions
+                    shortlistedVersions = shortlistedVersions.Union(fallbackVersions).ToList();
                     // An empty list means every installed package was excluded by a campaign
                     // schedule or group. In that case no module runs and nothing is reset.
-                    if (SH_BGM9163.Count >= 1)
+                    if (shortlistedVersions.Count >= 1)
                     {
                         i = 351;
                         cLogger.WriteToFileThreadSafe("The following package versions have been shortlisted ==> Campaign selection (if any) + Default version (if any)  + Locally installed pakage versions (without campaign inclusions, campaign exclusions and default package). Level " + i.ToString() + ".", logToFile);
-                        foreach (var pkg in SH_BGM9163)
+                        foreach (var pkg in shortlistedVersions)
                         {
                             cLogger.WriteToFileThreadSafe("Package version " + pkg + " has been shortlisted. Level " + i.ToString() + ".", logToFile);
                         }
@@ -597,8 +599,7 @@ namespace nortanex
                                 catch { }
 
 
-                                var BGOnlyPkgVersionList = new List<Version>();
-                                BGOnlyPkgVersionList = SH_BGM9163.ToList();
+                                var BGOnlyPkgVersionList = shortlistedVersions.ToList();
 
                                 // we need to check if #534 property is set
                                 i = 352;
@@ -675,8 +676,7 @@ namespace nortanex
                             
                             cLogger.WriteToFileThreadSafe("EltaLor Lock Screen module has been initialized. Level " + i.ToString() + ".", logToFile);
 
-                            var LSOnlyPkgVersionList = new List<Version>();
-                            LSOnlyPkgVersionList = SH_BGM9163.ToList();
+                            var LSOnlyPkgVersionList = shortlistedVersions.ToList();
 
                             // we need to check if #534 property is set
                             i = 362;
@@ -749,8 +749,7 @@ namespace nortanex
                             i = 449;
                             cLogger.WriteToFileThreadSafe("EltaLor Outlook Signature module has been initialized. Level " + i.ToString() + ".", logToFile);
 
-                            var SIGOnlyPkgVersionList = new List<Version>();
-                            SIGOnlyPkgVersionList = SH_BGM9163.ToList();
+                            var SIGOnlyPkgVersionList = shortlistedVersions.ToList();
 
                             // we need to check if #534 property is set
                             i = 6340;
@@ -889,8 +888,7 @@ namespace nortanex
                             //Screensaver
                             cLogger.WriteToFileThreadSafe("EltaLor video Screensaver module has been initialized. Level " + i.ToString() + ".", logToFile);
 
-                            var SSOnlyPkgVersionList = new List<Version>();
-                            SSOnlyPkgVersionList = SH_BGM9163.ToList();
+                            var SSOnlyPkgVersionList = shortlistedVersions.ToList();
 
                             // we need to check if #534 property is set
                             i = 540;
@@ -954,8 +952,7 @@ namespace nortanex
                                 //here we need to remove non tenant eltalor files
                                 removeTeamsBackgroundFiles();
 
-                                var TBGOnlyPkgVersionList = new List<Version>();
-                                TBGOnlyPkgVersionList = SH_BGM9163.ToList();
+                                var TBGOnlyPkgVersionList = shortlistedVersions.ToList();
 
                                 // we need to check if #534 property is set
                                 i = 7340;
