@@ -282,8 +282,7 @@ namespace eltalor
                                         if (File.Exists(tempOutSigFileNameTXT))
                                         {
                                             int_log_UniqueTraceID = 606;
-                                            string strTXTOutSigText = "";
-                                            strTXTOutSigText = File.ReadAllText(tempOutSigFileNameTXT);
+                                            string strTXTOutSigText = File.ReadAllText(tempOutSigFileNameTXT);
                                             int_log_UniqueTraceID = 607;
                                             if (lstPersonalizationDataItemsBE.Count >= 1)
                                             {
@@ -337,8 +336,7 @@ namespace eltalor
                                         if (File.Exists(tempOutSigFileNameRTF))
                                         {
                                             int_log_UniqueTraceID = 631;
-                                            string strRTFOutSigText = "";
-                                            strRTFOutSigText = File.ReadAllText(tempOutSigFileNameRTF);
+                                            string strRTFOutSigText = File.ReadAllText(tempOutSigFileNameRTF);
                                             int_log_UniqueTraceID = 633;
                                             if (lstPersonalizationDataItemsBE.Count >= 1)
                                             {

@@ -316,8 +316,7 @@ namespace eltalor
                                         if (System.IO.File.Exists(preEdit1TXT))
                                         {
                                             procedureLevel = 606;
-                                            String emailBody = "";
-                                            emailBody = System.IO.File.ReadAllText(preEdit1TXT);
+                                            String emailBody = System.IO.File.ReadAllText(preEdit1TXT);
                                             procedureLevel = 607;
                                             if (lstAllSignatureAttributes.Count >= 1)
                                             {
@@ -382,8 +381,7 @@ namespace eltalor
                                         if (System.IO.File.Exists(signatureRootRTF))
                                         {
                                             procedureLevel = 631;
-                                            String signatureContent = "";
-                                            signatureContent = System.IO.File.ReadAllText(signatureRootRTF);
+                                            String signatureContent = System.IO.File.ReadAllText(signatureRootRTF);
                                             procedureLevel = 633;
                                             if (lstAllSignatureAttributes.Count >= 1)
                                             {

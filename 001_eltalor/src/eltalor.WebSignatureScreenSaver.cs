@@ -70,15 +70,12 @@ namespace eltalor
 							}
 							//--------------------------------------------
 							intTrackStatus = 488;
-							List<string> lstTotalAccountPrincipals =  new List<string>(); //this is all the Outlook Account Principals 
-							lstTotalAccountPrincipals = GetOutlookAccountPrincipals();									
+							List<string> lstTotalAccountPrincipals = GetOutlookAccountPrincipals(); //this is all the Outlook Account Principals
 							
 							int accountindex = 0;
 							cLogger.WriteToFileThreadSafe(lstTotalAccountPrincipals.Count.ToString() + " Outlook Classic Account Principals were identified. Level " + intTrackStatus.ToString() + ".", logToFile);
 							
-							List<string> lst_user_defined_accounts =  new List<string>(); 
-							
-							lst_user_defined_accounts = getUserDefineEmailAddresses();																	
+							List<string> lst_user_defined_accounts = getUserDefineEmailAddresses();
 							cLogger.WriteToFileThreadSafe("Total number of accounts that were defined by the User using the EltaLor Signature Data Sync process==> " + lst_user_defined_accounts.Count.ToString() + ".", logToFile);
 
 							List<string> lstMergedOutlookAccounts = lstTotalAccountPrincipals.Concat(lst_user_defined_accounts).ToList();

@@ -838,8 +838,7 @@ namespace raldaza
                 cLogger.WriteToFileThreadSafe("Checking if there are other Personalization packages installed. Level " + exCode.ToString() + ".", logToFile);
 
                 bool hasPreInstalledPackages = false;
-                List<Version> deletablePackageList = new List<Version>();
-                deletablePackageList = getEltaLorversions();
+                List<Version> deletablePackageList = getEltaLorversions();
                 exCode = 325;
                 try { deletablePackageList.Remove(Version.Parse(packageToInstall)); }
                 catch

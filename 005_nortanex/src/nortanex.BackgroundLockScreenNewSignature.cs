@@ -484,9 +484,7 @@ ec = wpsecproc.ExitCode;
 
 
 
-								int ec = 1;
-
-ec = wpsecproc.ExitCode;
+								int ec = wpsecproc.ExitCode;
 
 								wpsecproc.Close();
 
@@ -806,9 +804,7 @@ ec = wpsecproc.ExitCode;
 
 
 
-								int ec = 1;
-
-ec = wpsecproc.ExitCode;
+								int ec = wpsecproc.ExitCode;
 
 								wpsecproc.Close();
 

@@ -52,8 +52,7 @@ namespace nortanex
                                 {
                                     cLogger.WriteToFileThreadSafe("Entering account path ==> " + loopthroughsKey.Name.Replace("\\9375CFF0413111d3B88A00104B2A6676\\00000002", "") + ".", logToFile);
 
-                                    List<Tuple<string, string>> SignatureData = new List<Tuple<string, string>>();
-                                    SignatureData = getSignatureDataFromRegistry(outlookAccountNameThatIsAValidEmailAddress);
+                                    List<Tuple<string, string>> SignatureData = getSignatureDataFromRegistry(outlookAccountNameThatIsAValidEmailAddress);
                                     // Distinct compares both tuple items, so the same name with
                                     // two different values survives as two entries.
                                     SignatureData = SignatureData.Distinct().ToList();
@@ -111,8 +110,7 @@ namespace nortanex
                                             if (loopthroughsKey.GetValue("New Signature") != null)
                                             {
                                                 string identifiedMAIL4NewSignature = "";
-                                                string currentNewSignature = "";
-                                                currentNewSignature = loopthroughsKey.GetValue("New Signature").ToString();
+                                                string currentNewSignature = loopthroughsKey.GetValue("New Signature").ToString();
                                                 if (currentNewSignature.Trim() != "" && countTotalEmailAddressesInString(currentNewSignature) > 1)
                                                 {
                                                     identifiedMAIL4NewSignature = getLastEmailInString(currentNewSignature);
@@ -128,8 +126,7 @@ namespace nortanex
                                                 if (loopthroughsKey.GetValue("Reply-Forward Signature") != null)
                                                 {
                                                     string identifiedMAIL4ReplySignature = "";
-                                                    string currentReplySignature = "";
-                                                    currentReplySignature = loopthroughsKey.GetValue("Reply-Forward Signature").ToString();
+                                                    string currentReplySignature = loopthroughsKey.GetValue("Reply-Forward Signature").ToString();
                                                     // Phase 4 is the same rule as phase 3, applied to
                                                     // the reply/forward signature.
                                                     if (currentReplySignature.Trim() != "" && countTotalEmailAddressesInString(currentReplySignature) > 1)
@@ -173,8 +170,7 @@ namespace nortanex
                                                         if (loopthroughsKey.GetValue("New Signature") != null)
                                                         {
                                                             string identifiedMAIL4NewSignature = "";
-                                                            string currentNewSignature = "";
-                                                            currentNewSignature = loopthroughsKey.GetValue("New Signature").ToString();
+                                                            string currentNewSignature = loopthroughsKey.GetValue("New Signature").ToString();
                                                             // Phase 6 accepts a single address too. It must
                                                             // differ from the suffix already stored, so an
                                                             // unchanged value is not simply written back.
@@ -193,8 +189,7 @@ namespace nortanex
                                                             if (loopthroughsKey.GetValue("Reply-Forward Signature") != null)
                                                             {
                                                                 string identifiedMAIL4ReplySignature = "";
-                                                                string currentReplySignature = "";
-                                                                currentReplySignature = loopthroughsKey.GetValue("Reply-Forward Signature").ToString();
+                                                                string currentReplySignature = loopthroughsKey.GetValue("Reply-Forward Signature").ToString();
                                                                 // Phase 7 applies the phase 6 rule to the
                                                                 // reply/forward signature.
                                                                 if (currentReplySignature.Trim() != "")
@@ -1067,7 +1062,7 @@ namespace nortanex
         {
             try
             {
-                double beaconFrequency = (double)nortanex.beaconFrequency(logToFile);
+                double beaconFrequency = nortanex.beaconFrequency(logToFile);
                 if (beaconFrequency <= 0)
                 {
                     cLogger.WriteToFileThreadSafe("Beacon frequency is 0. Could be error, no-value, or incorrect value.", logToFile);
@@ -1085,8 +1080,7 @@ namespace nortanex
                         // The stored value must be REG_BINARY holding UTF-16 text of a date. Any
                         // other type, or text that does not parse, throws and returns false.
                         Byte[] lastBeaconDT = (Byte[])rk.GetValue("eltalorblat");
-                        DateTime dt = System.DateTime.Now;
-                        dt = Convert.ToDateTime(Encoding.Unicode.GetString(lastBeaconDT));
+                        DateTime dt = Convert.ToDateTime(Encoding.Unicode.GetString(lastBeaconDT));
                         cLogger.WriteToFileThreadSafe("Last beacon run date/time " + dt.ToString() + ".", logToFile);
                         // Now is formatted with the "f" pattern, which drops seconds, and then
                         // parsed back with the current culture. That parse succeeds only if the

@@ -604,8 +604,7 @@ namespace nortanex
                                 // we need to check if #534 property is set
                                 i = 352;
                                 cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
-                                Version pendingRebootVersion = new Version("0.0"); //pending reboot package version
-                                pendingRebootVersion = pendingRebootPKGVersion();
+                                Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
                                 // The pending-reboot package is always removed from the list. It
                                 // is put back at the top only while a reboot is pending, so its
                                 // message shows only then. If it is not on the shortlist, it is
@@ -681,8 +680,7 @@ namespace nortanex
                             // we need to check if #534 property is set
                             i = 362;
                             cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
-                            Version pendingRebootVersion = new Version("0.0"); //pending reboot package version
-                            pendingRebootVersion = pendingRebootPKGVersion();
+                            Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
                             // The lock screen uses the same pending-reboot rule as the background.
                             // Its version list is a separate copy, so reordering here does not
                             // change the other modules.
@@ -755,8 +753,7 @@ namespace nortanex
                             i = 6340;
                             cLogger.WriteToFileThreadSafe("A pending reboot package does not apply to the Outlook Signature module but if set it will be excluded. Level " + i.ToString() + ".", logToFile);
                             cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
-                            Version pendingRebootVersion = new Version("0.0"); //pending reboot package version
-                            pendingRebootVersion = pendingRebootPKGVersion();
+                            Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
                             // The signature and Teams modules never use the pending-reboot
                             // package. It is only taken out of their lists.
                             if (pendingRebootVersion != new Version("0.0"))
@@ -781,13 +778,11 @@ namespace nortanex
 
                             //lets check how many accounts we have in outlook
                             cLogger.WriteToFileThreadSafe("Preparing Outlook account/profile list.", logToFile);
-                            List<string> sigOutlookAccounts = new List<string>();
-                            sigOutlookAccounts = GetOutlookAccountsNamesThatIsAValidEmailAddress();
+                            List<string> sigOutlookAccounts = GetOutlookAccountsNamesThatIsAValidEmailAddress();
                             sigOutlookAccounts = sigOutlookAccounts.Distinct().ToList();    //this wil be useful just incase we miss a duplication
                             var sigOutlookAccountsCount = sigOutlookAccounts.Count;        //get a count
                             //now the outlook user defined
-                            List<string> sigOutlookUserDefine = new List<string>();
-                            sigOutlookUserDefine = getUserDefineEmailAddresses();
+                            List<string> sigOutlookUserDefine = getUserDefineEmailAddresses();
                             // Let's write the details to the log
                             cLogger.WriteToFileThreadSafe("Total number of Outlook Classic accounts under the users profile ==> " + sigOutlookAccountsCount + ".", logToFile);
                             cLogger.WriteToFileThreadSafe("Total number of accounts that were defined by the User using the EltaLor Signature Data Sync process==> " + sigOutlookUserDefine.Count + ".", logToFile);
@@ -893,8 +888,7 @@ namespace nortanex
                             // we need to check if #534 property is set
                             i = 540;
                             cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
-                            Version pendingRebootVersion = new Version("0.0"); //pending reboot package version
-                            pendingRebootVersion = pendingRebootPKGVersion();
+                            Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
                             if (pendingRebootVersion != new Version("0.0"))
                             {
                                 i = 542;
@@ -958,8 +952,7 @@ namespace nortanex
                                 i = 7340;
                                 cLogger.WriteToFileThreadSafe("A pending reboot package does not apply to the Teams background module but if set it will be excluded. Level " + i.ToString() + ".", logToFile);
                                 cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
-                                Version pendingRebootVersion = new Version("0.0"); //pending reboot package version
-                                pendingRebootVersion = pendingRebootPKGVersion();
+                                Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
                                 if (pendingRebootVersion != new Version("0.0"))
                                 {
                                     i = 7342;
