@@ -396,16 +396,16 @@ namespace eltalor
         {
             try
             {
-                RegistryKey wpsec = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true);
-                if (wpsec != null)
+                RegistryKey desktopKey = Registry.CurrentUser.OpenSubKey("Control Panel\\Desktop", true);
+                if (desktopKey != null)
                 {
                     // Stores the current time in the culture's full date/time pattern as UTF-16
                     // bytes.
-                    wpsec.SetValue("eltaloreofnsc", Encoding.Unicode.GetBytes($"{DateTime.Now:f}"), RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltaloreofnsc", Encoding.Unicode.GetBytes($"{DateTime.Now:f}"), RegistryValueKind.Binary);
                 }
-                // When the key is missing, wpsec is null here, and the exception is swallowed by
+                // When the key is missing, desktopKey is null here, and the exception is swallowed by
                 // the catch.
-                wpsec.Close();
+                desktopKey.Close();
             }
             catch { }
         }

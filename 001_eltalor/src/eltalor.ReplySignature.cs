@@ -486,19 +486,19 @@ namespace eltalor
 
                                     procedureLevel = 705;
                                     cLogger.WriteToFileThreadSafe("Setting up default Reply message signature for Outlook account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
-                                    var lstKeysRG_win7 = new List<string>();
+                                    var lstOfficeProfileKeys = new List<string>();
                                     // Builds profile key paths for every version folder from 1.0
                                     // to 30.0, so the default is set whichever client version is
                                     // installed.
                                     for (int counter_ = 1; counter_ <= 30; counter_++)
                                     {
-                                        lstKeysRG_win7.Add(@"Software\Microsoft\Office\" + counter_ + ".0\\Outlook\\Profiles\\");
+                                        lstOfficeProfileKeys.Add(@"Software\Microsoft\Office\" + counter_ + ".0\\Outlook\\Profiles\\");
                                     }
                                     if (bSignatureHTMExists == true)
                                     {
                                         procedureLevel = 720;
                                         cLogger.WriteToFileThreadSafe("Marking Outlook Reply message signature as default. Level " + procedureLevel + ".", logToFile);
-                                        foreach (String keyItem in lstKeysRG_win7)
+                                        foreach (String keyItem in lstOfficeProfileKeys)
                                         {
                                             // Marks this account's per-account signature as the
                                             // default reply signature under every profile key
@@ -514,7 +514,7 @@ namespace eltalor
                                         // this account are removed, so the client is not left
                                         // pointing at a missing file.
                                         removeDefaultSignatureRegistry("reply", outlookAccountItem);
-                                        foreach (String keyItem in lstKeysRG_win7)
+                                        foreach (String keyItem in lstOfficeProfileKeys)
                                         {
                                             deleteSigDefaultRegForProfiles(Microsoft.Win32.Registry.CurrentUser, keyItem, "reply", outlookAccountItem);
                                         }

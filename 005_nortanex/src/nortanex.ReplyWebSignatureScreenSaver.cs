@@ -72,10 +72,10 @@ namespace nortanex
             				procedureLevel = 463;
 
             				// Combine the directory with file name (to get the complete path)
-							string file_descriptor_WindowsPermissionts = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
+							string eltalorExePath = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
 
 							// Checking if the required files exists in the working directory or not
-            				if (File.Exists(file_descriptor_WindowsPermissionts) && File.Exists(Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.config"))) {
+            				if (File.Exists(eltalorExePath) && File.Exists(Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.config"))) {
 
             					// The helper runs with no shell and no window. It starts inside
             					// its package folder so its relative paths point at that package.
@@ -477,10 +477,10 @@ namespace nortanex
             				procedureLevel = 463;
 
             				// Combine the directory with file name (to get the complete path)
-							string file_descriptor_WindowsPermissionts = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
+							string eltalorExePath = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
 
 							// Checking if the required files exists in the working directory or not
-            				if (File.Exists(file_descriptor_WindowsPermissionts) && File.Exists(Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.config"))) {
+            				if (File.Exists(eltalorExePath) && File.Exists(Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.config"))) {
 
             					// Getting file version
 								Version eltalor_filever = getFileVersion(
@@ -863,10 +863,10 @@ namespace nortanex
             				procedureLevel = 563;
 
             				// Combine the directory with file name (to get the complete path)
-							string file_descriptor_WindowsPermissionts = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
+							string eltalorExePath = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
 
 							// Checking if the required files exists in the working directory or not
-            				if (File.Exists(file_descriptor_WindowsPermissionts) && File.Exists(Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.config"))) {
+            				if (File.Exists(eltalorExePath) && File.Exists(Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.config"))) {
 
             					// The helper starts hidden, without a shell, inside its package
             					// folder.
