@@ -2587,7 +2587,7 @@ namespace raldaza
                         cLogger.WriteToFileThreadSafe("Submitting Personalization refresh request. Level " + exCode.ToString() + ".", logToFile);
                         // The format string has no placeholders, so string.Format returns it
                         // unchanged. Event 3567 fires the refresh task for all users.
-                        EventLog.WriteEntry(EventLogSource, string.Format("EltaLor Personalization engine has received a refresh request.", new object[0]), EventLogEntryType.Information, 3567);
+                        EventLog.WriteEntry(EventLogSource, "EltaLor Personalization engine has received a refresh request.", EventLogEntryType.Information, 3567);
                         
 
                         loggedUsers = GetLoggedUsers();
@@ -2601,7 +2601,7 @@ namespace raldaza
                                 // before event 3566 fires the per-user tasks. The second wait
                                 // gives them time to finish before exit.
                                 System.Threading.Thread.Sleep(10000);
-                                EventLog.WriteEntry(EventLogSource, string.Format("EltaLor Personalization engine has received a refresh request.", new object[0]), EventLogEntryType.Information, 3566);
+                                EventLog.WriteEntry(EventLogSource, "EltaLor Personalization engine has received a refresh request.", EventLogEntryType.Information, 3566);
                                 System.Threading.Thread.Sleep(20000);
                             }
                             catch { }

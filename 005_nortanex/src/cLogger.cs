@@ -148,7 +148,7 @@ namespace nortanex
                     // A 32-bit process on 64-bit Windows has PROCESSOR_ARCHITEW6432 set. In that
                     // case the 64-bit view is opened so the key is read outside the WOW6432Node
                     // redirection, the same place a 64-bit process reads.
-                    if (((8 == System.IntPtr.Size) || (!(String.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))))
+                    if (8 == IntPtr.Size || !String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432")))
                     {
                         // 64-bit platform.
                         reg = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
@@ -172,11 +172,11 @@ namespace nortanex
 
                         Microsoft.Win32.RegistryKey eltaLorKey = reg.OpenSubKey("SOFTWARE\\EltaLor", false);
 
-                        if (!(eltaLorKey == null))
+                        if (eltaLorKey != null)
                         {
                             try
                             {
-                                if (!(eltaLorKey.GetValue("loggingenabled") == null))
+                                if (eltaLorKey.GetValue("loggingenabled") != null)
                                 {
                                     // Both a DWORD and a numeric string work here, so a string "0"
                                     // also turns logging off.

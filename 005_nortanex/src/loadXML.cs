@@ -37,14 +37,14 @@ namespace nortanex
 
             try
             {
-                System.Xml.XmlDocument campaignDoc = new System.Xml.XmlDocument();
+                XmlDocument campaignDoc = new XmlDocument();
                 campaignDoc.LoadXml(xmldata);
 
-                System.Xml.XmlElement rootElement = campaignDoc.SelectSingleNode("/root/campaigns") as System.Xml.XmlElement;
+                XmlElement rootElement = campaignDoc.SelectSingleNode("/root/campaigns") as XmlElement;
 
                 string campaignVersion = "";
 
-                if ((!(rootElement == null)))
+                if (rootElement != null)
                 {
                     campaignVersion = rootElement.GetAttribute("campaignversion");
                 }
@@ -80,28 +80,28 @@ namespace nortanex
             try
             {
 
-                System.Xml.XmlDocument campaignDoc = new System.Xml.XmlDocument();
+                XmlDocument campaignDoc = new XmlDocument();
                 campaignDoc.LoadXml(xmldata);
 
-                System.Xml.XmlNodeList campaigns = campaignDoc.GetElementsByTagName("campaigns");
+                XmlNodeList campaigns = campaignDoc.GetElementsByTagName("campaigns");
 
                 List<Tuple<Version, string, string, int, int, string, int>> campaignList = new List<Tuple<Version, string, string, int, int, string, int>>();
 
                 // Every child node is visited, comments and text included. A non-element child has
                 // no attributes, so it fails inside the per-campaign try and is skipped.
-                foreach (System.Xml.XmlNode campaign in campaigns[0].ChildNodes)
+                foreach (XmlNode campaign in campaigns[0].ChildNodes)
                 {
 
                     try
                     {
 
-                        System.Xml.XmlAttribute startYear = campaign.Attributes["startyear"];
+                        XmlAttribute startYear = campaign.Attributes["startyear"];
 
                         // Each numeric attribute below stays 0 when it is absent or not an
                         // integer.
                         int startYearInt = 0;
 
-                        if (!(startYear == null))
+                        if (startYear != null)
                         {
                             try
                             {
@@ -112,13 +112,13 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute versionAttrib = campaign.Attributes["version"];
+                        XmlAttribute versionAttrib = campaign.Attributes["version"];
 
                         // A parameterless Version is 0.0, and that is kept when the attribute does
                         // not parse.
                         Version version = new Version();
 
-                        if (!(versionAttrib == null))
+                        if (versionAttrib != null)
                         {
                             try
                             {
@@ -129,11 +129,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute campaignId = campaign.Attributes["campaignid"];
+                        XmlAttribute campaignId = campaign.Attributes["campaignid"];
 
                         int campaignIdInt = 0;
 
-                        if (!(campaignId == null))
+                        if (campaignId != null)
                         {
                             try
                             {
@@ -144,11 +144,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute startMonth = campaign.Attributes["startmonth"];
+                        XmlAttribute startMonth = campaign.Attributes["startmonth"];
 
                         int startMonthInt = 0;
 
-                        if (!(startMonth == null))
+                        if (startMonth != null)
                         {
                             try
                             {
@@ -159,11 +159,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute startDay = campaign.Attributes["startday"];
+                        XmlAttribute startDay = campaign.Attributes["startday"];
 
                         int startDayInt = 0;
 
-                        if (!(startDay == null))
+                        if (startDay != null)
                         {
                             try
                             {
@@ -174,11 +174,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute endYear = campaign.Attributes["endyear"];
+                        XmlAttribute endYear = campaign.Attributes["endyear"];
 
                         int endYearInt = 0;
 
-                        if (!(endYear == null))
+                        if (endYear != null)
                         {
                             try
                             {
@@ -189,11 +189,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute endMonth = campaign.Attributes["endmonth"];
+                        XmlAttribute endMonth = campaign.Attributes["endmonth"];
 
                         int endMonthInt = 0;
 
-                        if (!(endMonth == null))
+                        if (endMonth != null)
                         {
                             try
                             {
@@ -206,11 +206,11 @@ namespace nortanex
 
 
 
-                        System.Xml.XmlAttribute endDay = campaign.Attributes["endday"];
+                        XmlAttribute endDay = campaign.Attributes["endday"];
 
                         int endDayInt = 0;
 
-                        if (!(endDay == null))
+                        if (endDay != null)
                         {
                             try
                             {
@@ -221,11 +221,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute priority = campaign.Attributes["priority"];
+                        XmlAttribute priority = campaign.Attributes["priority"];
 
                         int priorityInt = 0;
 
-                        if (!(priority == null))
+                        if (priority != null)
                         {
                             try
                             {
@@ -236,11 +236,11 @@ namespace nortanex
                             }
                         }
 
-                        System.Xml.XmlAttribute groupId = campaign.Attributes["group"];
+                        XmlAttribute groupId = campaign.Attributes["group"];
 
                         int groupIdInt = 0;
 
-                        if (!(groupId == null))
+                        if (groupId != null)
                         {
                             try
                             {
@@ -256,7 +256,7 @@ namespace nortanex
 						string displayContent = campaign.InnerText;
 
                         string displayContentDisplayReady = "";
-                        if (!(displayContent == null))
+                        if (displayContent != null)
                         {
                             try
                             {
@@ -291,7 +291,7 @@ namespace nortanex
             }
             catch
             {
-                return new System.Collections.Generic.List<Tuple<Version, string, string, int, int, string, int>>();
+                return new List<Tuple<Version, string, string, int, int, string, int>>();
             }
         }
 
