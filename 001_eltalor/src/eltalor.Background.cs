@@ -265,7 +265,7 @@ namespace eltalor
 
                                             selectedPersonalizationItem = item;
 
-                                            cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1.ToString() + " and Height : " + item.Item2.ToString() + ". Level " + procedureLevel.ToString() + ".", logToFile);
+                                            cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1 + " and Height : " + item.Item2 + ". Level " + procedureLevel.ToString() + ".", logToFile);
                                             break;
                                         }
                                         catch (Exception Ex)
@@ -425,7 +425,7 @@ namespace eltalor
                                                 // temporary file.
                                                 File.Copy(Path.Combine(baseDir, item.Item4), str_imageFilePath_inTempDir, true);
                                                 selectedPersonalizationItem = item;
-                                                cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1.ToString() + " and Height : " + item.Item2.ToString() + ". Level " + procedureLevel.ToString() + ".", logToFile);
+                                                cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1 + " and Height : " + item.Item2 + ". Level " + procedureLevel.ToString() + ".", logToFile);
                                                 break;
                                             }
                                             catch (Exception Ex)
@@ -558,7 +558,7 @@ namespace eltalor
                                                     procedureLevel = 291;
                                                     File.Copy(Path.Combine(baseDir, item.Item4), str_imageFilePath_inTempDir, true);
                                                     selectedPersonalizationItem = item;
-                                                    cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1.ToString() + " and Height : " + item.Item2.ToString() + ". Level " + procedureLevel.ToString() + ".", logToFile);
+                                                    cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1 + " and Height : " + item.Item2 + ". Level " + procedureLevel.ToString() + ".", logToFile);
                                                     break;
                                                 }
                                                 catch (Exception Ex)
@@ -675,7 +675,7 @@ namespace eltalor
                                                         procedureLevel = 391;
                                                         File.Copy(Path.Combine(baseDir, item.Item4), str_imageFilePath_inTempDir, true);
                                                         selectedPersonalizationItem = item;
-                                                        cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1.ToString() + " and Height : " + item.Item2.ToString() + ". Level " + procedureLevel.ToString() + ".", logToFile);
+                                                        cLogger.WriteToFileThreadSafe("The selected image has Width : " + item.Item1 + " and Height : " + item.Item2 + ". Level " + procedureLevel.ToString() + ".", logToFile);
                                                         break;
                                                     }
                                                     catch (Exception Ex)

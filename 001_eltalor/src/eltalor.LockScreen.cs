@@ -59,7 +59,7 @@ namespace eltalor
                         if (File.Exists(strStageLSPath)) { File.Delete(strStageLSPath); }
                     }
                     catch { }
-                    bool alphaAbort = false;
+                    bool tryNextPhase = false;
                     List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> SelectedItem = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                     nFileLogLvl = 2002;
                     int MainmonitorWidth = 0;
@@ -108,14 +108,13 @@ namespace eltalor
                             nFileLogLvl = 2013;
                             cLogger.WriteToFileThreadSafe("The personalization package did not contain lockscreen images for the main Screen of Width : " + MainmonitorWidth.ToString() + " and Height : " + MainmonitorHeight.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
                             cLogger.WriteToFileThreadSafe("Proceeding to Phase 2 personalization package exploration. Level " + nFileLogLvl.ToString() + ".", logToFile);
-                            // alphaAbort set to true means "not yet staged, try the next phase".
-                            // Each phase resets it to false on entry, then sets it again if
-                            // nothing was copied.
-                            alphaAbort = true;
+                            // Nothing is staged yet. Each phase resets tryNextPhase to false on
+                            // entry, then sets it again if nothing was copied.
+                            tryNextPhase = true;
                         }
 
                         nFileLogLvl = 2014;
-                        if (!alphaAbort)
+                        if (!tryNextPhase)
                         {
                             nFileLogLvl = 2017;
                             List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> distinctItems = SelectedItem.Distinct().ToList();
@@ -133,7 +132,7 @@ namespace eltalor
                                     // File.Exists on the staging path. A partial file left by a
                                     // failed copy would also count as staged.
                                     File.Copy(Path.Combine(baseDir, persItem.Item4), strStageLSPath, true);
-                                    cLogger.WriteToFileThreadSafe("The selected image has Width : " + persItem.Item1.ToString() + " and Height : " + persItem.Item2.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("The selected image has Width : " + persItem.Item1 + " and Height : " + persItem.Item2 + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
                                     break;
                                 }
                                 catch (Exception copyEx)
@@ -147,16 +146,16 @@ namespace eltalor
                             // path. This sends control on to Phase 2.
                             if (!File.Exists(strStageLSPath))
                             {
-                                alphaAbort = true;
+                                tryNextPhase = true;
                             }
                         }
 
                         nFileLogLvl = 2022;
-                        if (alphaAbort)
+                        if (tryNextPhase)
                         {
                             // Phase 2 runs both when Phase 1 found no exact match and when every
                             // exact match failed to copy.
-                            alphaAbort = false;
+                            tryNextPhase = false;
                             cLogger.WriteToFileThreadSafe("Phase 2 : Checking if there are other images in the Personalization package with the same aspect ratio. Level " + nFileLogLvl.ToString() + ".", logToFile);
                             //Phase2 start
                             SelectedItem = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
@@ -178,10 +177,10 @@ namespace eltalor
                                 nFileLogLvl = 2026;
                                 cLogger.WriteToFileThreadSafe("The personalization package did not contain lockscreen images of the same aspect ratio to a Screen of Width : " + MainmonitorWidth.ToString() + " and Height : " + MainmonitorHeight.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
                                 cLogger.WriteToFileThreadSafe("Proceeding to Phase 3 personalization package exploration. Level " + nFileLogLvl.ToString() + ".", logToFile);
-                                alphaAbort = true;
+                                tryNextPhase = true;
                             }
                             nFileLogLvl = 2028;
-                            if (!alphaAbort)
+                            if (!tryNextPhase)
                             {
                                 if (ULSelectedItem1.Count > 1)
                                 {
@@ -240,7 +239,7 @@ namespace eltalor
                                     try
                                     {
                                         File.Copy(Path.Combine(baseDir, persItem.Item4), strStageLSPath, true);
-                                        cLogger.WriteToFileThreadSafe("The selected image has Width : " + persItem.Item1.ToString() + " and Height : " + persItem.Item2.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("The selected image has Width : " + persItem.Item1 + " and Height : " + persItem.Item2 + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
                                         break;
                                     }
                                     catch (Exception copyEx)
@@ -252,18 +251,18 @@ namespace eltalor
 
                                 if (!File.Exists(strStageLSPath))
                                 {
-                                    alphaAbort = true;
+                                    tryNextPhase = true;
                                 }
 
                             }
                         }
 
                         nFileLogLvl = 2046;
-                        if (alphaAbort)
+                        if (tryNextPhase)
                         {
                             nFileLogLvl = 2048;
                             // Phase 3 runs only if Phases 1 and 2 both left nothing staged.
-                            alphaAbort = false;
+                            tryNextPhase = false;
                             cLogger.WriteToFileThreadSafe("Phase 3 : Checking if there are other images in the Personalization package of the same orientation. Level " + nFileLogLvl.ToString() + ".", logToFile);
                             //Phase3 start
                             // Landscape is image width >= image height
@@ -298,13 +297,13 @@ namespace eltalor
                                 nFileLogLvl = 2051;
                                 cLogger.WriteToFileThreadSafe("The personalization package did not contain images for the same display orientation as the Screen of Width : " + MainmonitorWidth.ToString() + " and Height : " + MainmonitorHeight.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
                                 // No Phase 4 exists here. An empty orientation match ends in exit
-                                // code 10001 through the alphaAbort check below.
+                                // code 10001 through the tryNextPhase check below.
                                 cLogger.WriteToFileThreadSafe("Proceeding to Phase 4 personalization package exploration. Level " + nFileLogLvl.ToString() + ".", logToFile);
-                                alphaAbort = true;
+                                tryNextPhase = true;
                             }
 
                             nFileLogLvl = 2052;
-                            if (!alphaAbort)
+                            if (!tryNextPhase)
                             {
                                 if (ULSelectedItem2.Count > 1)
                                 {
@@ -351,7 +350,7 @@ namespace eltalor
                                     try
                                     {
                                         File.Copy(Path.Combine(baseDir, persItem.Item4), strStageLSPath, true);
-                                        cLogger.WriteToFileThreadSafe("The selected image has Width : " + persItem.Item1.ToString() + " and Height : " + persItem.Item2.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
+                                        cLogger.WriteToFileThreadSafe("The selected image has Width : " + persItem.Item1 + " and Height : " + persItem.Item2 + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
                                         break;
                                     }
                                     catch (Exception copyEx)
@@ -363,14 +362,14 @@ namespace eltalor
 
                                 if (!File.Exists(strStageLSPath))
                                 {
-                                    alphaAbort = true;
+                                    tryNextPhase = true;
                                 }
 
                             }
                         }
 
                         nFileLogLvl = 2027;
-                        if (alphaAbort)
+                        if (tryNextPhase)
                         {
                             cLogger.WriteToFileThreadSafe("Failed to find and stage a suitable lock screen image for the main monitor. Level " + nFileLogLvl.ToString() + ".", logToFile);
                             cLogger.WriteToFileThreadSafe("Exiting the lock screen management engine. Level " + nFileLogLvl.ToString() + ".", logToFile);

@@ -45,7 +45,7 @@ namespace eltalor
                     // under the roaming application data path.
                     String signatureRoot = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures");
                     cLogger.WriteToFileThreadSafe("Signature ROOT is set to \"" + signatureRoot + "\". Level " + procedureLevel + ".", logToFile);
-                    //Itterate through each signature package
+                    //Iterate through each signature package
                     foreach (var signaturePackageItem in lstPersonalizationItemsOutlookReplySignatureOnly)
                     {
                         procedureLevel = 486;

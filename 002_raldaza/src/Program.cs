@@ -168,9 +168,7 @@ namespace raldaza
                 writeToConsole("Initializing install variables.", ConsoleColor.Green);
                 cLogger.WriteToFileThreadSafe("Initializing install variables. Level " + exCode.ToString() + ".", logToFile);
 
-                // Path.Combine with a single argument returns it unchanged; setuppath is just the
-                // folder of this executable.
-                var setuppath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                var setuppath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 var packageSourcePath = Path.Combine(setuppath, "personalization_files");
                 var processfilesPath = Path.Combine(setuppath, "supporting_files");
                 var packageConfigPath = Path.Combine(setuppath, "eltalor.config");

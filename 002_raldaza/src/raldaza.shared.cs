@@ -16,7 +16,7 @@ namespace raldaza
         internal const string EventLogSource = "eltalor";
         internal const string SetAsBGShellKey = @"SOFTWARE\Classes\SystemFileAssociations\image\shell";
 
-        //Function for multiple ooperating systems
+        //Function for multiple operating systems
         internal static string programFilesfolder()
         {
             if (8 == IntPtr.Size || (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))

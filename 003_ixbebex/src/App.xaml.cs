@@ -175,9 +175,9 @@ namespace ixbebex
                                         System.IO.File.Delete(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted", "Microsoft.Win32.TaskScheduler.dll"));
                                     }
 
-                                    if (!System.IO.Directory.Exists(System.IO.Path.Combine(new[] { System.IO.Path.GetTempPath() })))
+                                    if (!System.IO.Directory.Exists(System.IO.Path.GetTempPath()))
                                     {
-                                        System.IO.Directory.CreateDirectory(System.IO.Path.Combine(new[] { System.IO.Path.GetTempPath() }));
+                                        System.IO.Directory.CreateDirectory(System.IO.Path.GetTempPath());
                                     }
 
                                     if (!System.IO.Directory.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "eltalor-can-be-deleted")))
@@ -575,7 +575,7 @@ namespace ixbebex
             }
         }
 
-        //Function for multiple ooperating systems
+        //Function for multiple operating systems
         private static string programFilesfolder()
         {
             if (8 == IntPtr.Size || (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))

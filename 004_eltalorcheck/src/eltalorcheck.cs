@@ -75,7 +75,7 @@ namespace eltalorcheck
             return missing;
         }
 
-        //Function for multiple ooperating systems
+        //Function for multiple operating systems
         private static string programFilesfolder()
         {
             if (8 == IntPtr.Size || (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))

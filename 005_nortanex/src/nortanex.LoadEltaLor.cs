@@ -190,7 +190,7 @@ namespace nortanex
                         {
                             i = 249;
                             cLogger.WriteToFileThreadSafe("EltaLor campaigns file available. Starting the process to read the file. Level " + i.ToString() + ".", logToFile);
-                            //To make sure that an existing campaigns file does not exist in the lcoal appdata eltalor folder
+                            //To make sure that an existing campaigns file does not exist in the local appdata eltalor folder
                             try
                             {
                                 // The random name should already be unique, so this delete is only
@@ -613,7 +613,7 @@ namespace nortanex
                                 {
                                     i = 353;
                                     cLogger.WriteToFileThreadSafe("Pending reboot messaging package version is set as \"" + pendingRebootVersion + "\". Level " + i.ToString() + ".", logToFile);
-                                    //bring it to first in the array if it is in the shoritned list
+                                    //bring it to first in the array if it is in the shortlisted list
                                     if (BGOnlyPkgVersionList.Contains(pendingRebootVersion))
                                     {
                                         BGOnlyPkgVersionList.Remove(pendingRebootVersion);
@@ -688,7 +688,7 @@ namespace nortanex
                             {
                                 i = 363;
                                 cLogger.WriteToFileThreadSafe("Pending reboot messaging package version is set as \"" + pendingRebootVersion + "\". Level " + i.ToString() + ".", logToFile);
-                                //bring it to first in the array if it is in the shoritned list
+                                //bring it to first in the array if it is in the shortlisted list
                                 if (LSOnlyPkgVersionList.Contains(pendingRebootVersion))
                                 {
                                     LSOnlyPkgVersionList.Remove(pendingRebootVersion);
@@ -893,7 +893,7 @@ namespace nortanex
                             {
                                 i = 542;
                                 cLogger.WriteToFileThreadSafe("Pending reboot messaging package version is set as \"" + pendingRebootVersion + "\". Level " + i.ToString() + ".", logToFile);
-                                //bring it to first in the array if it is in the shoritned list
+                                //bring it to first in the array if it is in the shortlisted list
                                 if (SSOnlyPkgVersionList.Contains(pendingRebootVersion))
                                 {
                                     SSOnlyPkgVersionList.Remove(pendingRebootVersion);
@@ -1052,7 +1052,7 @@ namespace nortanex
                                         Process p = new Process();
                                         p.StartInfo.FileName = Path.Combine(programFilesfolder(), "eltalor", "eltalor-set.exe");
                                         p.StartInfo.Arguments = "-runawsu";
-                                        p.StartInfo.WorkingDirectory = Path.Combine(programFilesfolder());
+                                        p.StartInfo.WorkingDirectory = programFilesfolder();
                                         p.StartInfo.UseShellExecute = false;
                                         p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                         p.StartInfo.CreateNoWindow = true;

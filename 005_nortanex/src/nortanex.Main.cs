@@ -129,7 +129,7 @@ namespace nortanex
             return new List<string>();
         }
 
-        //Function for multiple ooperating systems
+        //Function for multiple operating systems
         private static string programFilesfolder()
         {
             if (8 == IntPtr.Size || (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
