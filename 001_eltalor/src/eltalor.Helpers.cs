@@ -97,7 +97,7 @@ namespace eltalor
                                             // was just made. The name must stay identical to the
                                             // ones used above, or the counter would go to a
                                             // different key.
-                                            using (Microsoft.Win32.RegistryKey key3 = localKey.OpenSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName.ToString() + "." + eltalorversion.ToUpper(), true))
+                                            using (Microsoft.Win32.RegistryKey key3 = localKey.OpenSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName + "." + eltalorversion.ToUpper(), true))
                                             {
 
 
@@ -137,7 +137,7 @@ namespace eltalor
                                                         key3.SetValue("screenheight", screenheight, RegistryValueKind.DWord);
                                                         key3.SetValue("dailyuseincrement", dailyValue, RegistryValueKind.DWord);
                                                         key3.SetValue("entrydate", System.DateTime.Now.ToLongDateString(), RegistryValueKind.String);
-                                                        key3.SetValue("userid", System.Environment.UserName.ToString(), RegistryValueKind.String);
+                                                        key3.SetValue("userid", System.Environment.UserName, RegistryValueKind.String);
 
                                                         key3.SetValue("campaignid", campaignID, RegistryValueKind.String);
                                                         key3.SetValue("campaigngroupid", groupID, RegistryValueKind.String);
@@ -867,17 +867,17 @@ namespace eltalor
 
                 DirectoryInfo[] subDirs = rootDir.GetDirectories((accountspecificstring + "*"), SearchOption.AllDirectories);
 
-                foreach (DirectoryInfo Dirs in subDirs)
+                foreach (DirectoryInfo subDir in subDirs)
                 {
-                    FileInfo[] removeFile = Dirs.GetFiles();
-                    foreach (FileInfo File in removeFile)
+                    FileInfo[] removeFile = subDir.GetFiles();
+                    foreach (FileInfo fileInfo in removeFile)
                     {
-                        File.Delete();
+                        fileInfo.Delete();
                     }
 
                     // Files are removed before the folder itself, although Delete(true) is
                     // recursive as well.
-                    Dirs.Delete(true);
+                    subDir.Delete(true);
 
                 }
 
@@ -1249,7 +1249,7 @@ namespace eltalor
         {
             try
             {
-                int allowSigChange = 1;
+                int forceSync = 1;
 
                 RegistryKey localKey = null;
 
@@ -1278,7 +1278,7 @@ namespace eltalor
                     {
                         if (key.GetValue("forceoutlooksignaturesynctocloud") != null)
                         {
-                            allowSigChange = Convert.ToInt32(key.GetValue("forceoutlooksignaturesynctocloud"));
+                            forceSync = Convert.ToInt32(key.GetValue("forceoutlooksignaturesynctocloud"));
                         }
                     }
                     localKey.Close();
@@ -1287,7 +1287,7 @@ namespace eltalor
                 }
 
 
-                return allowSigChange;
+                return forceSync;
 
             }
             catch
@@ -1554,10 +1554,8 @@ namespace eltalor
                 byte[] imageBytes = System.IO.File.ReadAllBytes(imagefilename);
 
                 // Convert to Base64 string
-                string base64String = Convert.ToBase64String(imageBytes);
-
                 // Return Base64 encoded image URL
-                return "data:" + GetMimeType(imagefilename) + ";base64," + Convert.ToBase64String(imageBytes); 
+                return "data:" + GetMimeType(imagefilename) + ";base64," + Convert.ToBase64String(imageBytes);
             }
             catch
             {

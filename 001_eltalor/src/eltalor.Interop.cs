@@ -378,12 +378,12 @@ namespace eltalor
 
                 if (localKey != null)
                 {
-                    RegistryKey challengeKey = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
-                    if (challengeKey != null && challengeKey.GetValue("bgrgbcolor") != null)
+                    RegistryKey eltaLorKey = localKey.OpenSubKey(@"SOFTWARE\EltaLor", false);
+                    if (eltaLorKey != null && eltaLorKey.GetValue("bgrgbcolor") != null)
                     {
-                        rgbColorValue = challengeKey.GetValue("bgrgbcolor").ToString();
+                        rgbColorValue = eltaLorKey.GetValue("bgrgbcolor").ToString();
                     }
-                    if (challengeKey != null) { challengeKey.Close(); }
+                    if (eltaLorKey != null) { eltaLorKey.Close(); }
                     localKey.Close();
                 }
 
