@@ -42,7 +42,7 @@ namespace eltalor
                     string inputHtmlRegExPlainText = @"\\{\\{.*?\\}\\}";
                     // Also declared outside the loops and reset for each account. A stale file
                     // forces the export for its own account only.
-                    bool boolUserDataNotAvailable = false;
+                    bool boolFileNotUpdatedinLast8Hours = false;
                     string envAppDataRoamingPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures");
                     cLogger.WriteToFileThreadSafe("Signature ROOT is set to \"" + envAppDataRoamingPath + "\". Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
 
@@ -98,7 +98,7 @@ namespace eltalor
                             {
                                 int_log_UniqueTraceID = 500;
                                 boolFileHashCodeChanged = false;
-                                boolUserDataNotAvailable = false;
+                                boolFileNotUpdatedinLast8Hours = false;
                                 string strOutSigSaveAsNameBase = "";
                                 string strOSHashData = "";
                                 // The previous account's iteration renamed the extracted files, so
@@ -179,7 +179,7 @@ namespace eltalor
                                                 // This keeps the cloud copy refreshed.
                                                 if (!IsFileModifiedWithinLast8Hours(personalizedOutSigFileNameHTMX))
                                                 {
-                                                    boolUserDataNotAvailable = true;
+                                                    boolFileNotUpdatedinLast8Hours = true;
                                                 }
                                             }
                                         }
@@ -321,7 +321,6 @@ namespace eltalor
                                     {
                                         cLogger.WriteToFileThreadSafe("Package does not contain TXT signature. Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                     }
-                                    int_log_UniqueTraceID = 620;
                                     int_log_UniqueTraceID = 625;
                                     if (File.Exists(outSigFileNameRTF))
                                     {
@@ -393,11 +392,10 @@ namespace eltalor
                                         try
                                         {
                                             int_log_UniqueTraceID = 654;
-                                            string tmpFilePath = outSigPathContentByAccount;
                                             // The newly written HTM is compared with the hash
                                             // captured before deletion. Example: an empty old hash
                                             // against any new hash counts as changed.
-                                            if (getChecksum(HashingAlgoTypes.SHA256, tmpFilePath).ToUpper().ToUpper() != strOSHashData.ToUpper())
+                                            if (getChecksum(HashingAlgoTypes.SHA256, outSigPathContentByAccount).ToUpper() != strOSHashData.ToUpper())
                                             { boolFileHashCodeChanged = true; }
                                         }
                                         catch { }
@@ -461,15 +459,13 @@ namespace eltalor
                                         }
                                     }
                                     int_log_UniqueTraceID = 741;
-                                    // The non-short-circuit "|" evaluates both flags. The result
-                                    // equals "||" here, because both are plain booleans.
-                                    if (boolFileHashCodeChanged | boolUserDataNotAvailable)
+                                    if (boolFileHashCodeChanged || boolFileNotUpdatedinLast8Hours)
                                     {
                                         if (boolFileHashCodeChanged)
                                         {
                                             cLogger.WriteToFileThreadSafe("New message Signature hash values have changed. Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                         }
-                                        if (boolUserDataNotAvailable)
+                                        if (boolFileNotUpdatedinLast8Hours)
                                         {
                                             cLogger.WriteToFileThreadSafe("Outlook Signature update happened more than 8 hours ago. Sync overdue. Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                         }

@@ -356,9 +356,6 @@ namespace eltalor
                                         cLogger.WriteToFileThreadSafe("Package does not contain TXT signature. Level " + procedureLevel + ".", logToFile);
                                     }
 
-                                    procedureLevel = 620;
-
-
                                     procedureLevel = 625;
                                     // The RTF version is optional as well. Only the HTM result
                                     // controls the registry defaults.
@@ -435,12 +432,9 @@ namespace eltalor
                                         try
                                         {
                                             procedureLevel = 654;
-                                            // Despite its name, this variable holds the file path
-                                            // that is hashed.
-                                            string calculatedChecksum_updated = finalHTMLSigLocation;
                                             // Both sides are upper-cased, so the comparison does
                                             // not depend on the letter case of the hex output.
-                                            if (getChecksum(HashingAlgoTypes.SHA256, calculatedChecksum_updated).ToUpper().ToUpper() != calculatedChecksum.ToUpper())
+                                            if (getChecksum(HashingAlgoTypes.SHA256, finalHTMLSigLocation).ToUpper() != calculatedChecksum.ToUpper())
                                             {
                                                 bReplySigChanged = true;
                                             }

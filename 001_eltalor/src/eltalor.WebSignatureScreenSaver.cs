@@ -337,10 +337,9 @@ namespace eltalor
 											try
 											{
 												intTrackStatus = 654;
-												string sigFilePath = signaturefilePath;
 												
 												//signaturechecksum is the old checksum from file system
-												if(getChecksum(HashingAlgoTypes.SHA256, sigFilePath).ToUpper().ToUpper() != signaturechecksum.ToUpper())
+												if(getChecksum(HashingAlgoTypes.SHA256, signaturefilePath).ToUpper() != signaturechecksum.ToUpper())
 												{
 													boolOutlookClassicRequiresSignatureRefresh = true;
 												}
