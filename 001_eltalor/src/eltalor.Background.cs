@@ -226,11 +226,10 @@ namespace eltalor
                                     {
                                         procedureLevel = 157;
                                         //Remove used packages from the list
-                                        List<Tuple<String, String, String, String, String, String, Tuple<String, String>>> differenceList = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                         // Excludes images already assigned to earlier monitors.
                                         // For example, two 1920x1080 screens and three 1920x1080
                                         // images give each screen a different image.
-                                        differenceList = lstPersonalizationItemsBGOnly_filtered.Except(lstSelectedPersonalizationItemsBG).ToList();
+                                        List<Tuple<String, String, String, String, String, String, Tuple<String, String>>> differenceList = lstPersonalizationItemsBGOnly_filtered.Except(lstSelectedPersonalizationItemsBG).ToList();
                                         // If every candidate is already used, the full list is
                                         // kept, so a monitor is never left without an image just
                                         // because the images ran out.

@@ -73,14 +73,13 @@ namespace eltalor
                         // removed recursively for the same reason.
                         if (Directory.Exists(outSigInlineFilesPathHTM)) { Directory.Delete(outSigInlineFilesPathHTM, true); }
                         int_log_UniqueTraceID = 488;
-                        List<string> lstOutlookOutlookAccountPrincipals = new List<string>();
+                        List<string> lstOutlookAccountPrincipals = GetOutlookAccountPrincipals();
                         int iterOutlookAccountPrincipalIndex = 0;
-                        lstOutlookOutlookAccountPrincipals = GetOutlookAccountPrincipals();
-                        cLogger.WriteToFileThreadSafe(lstOutlookOutlookAccountPrincipals.Count.ToString() + " Outlook Account Principals were identified. Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
+                        cLogger.WriteToFileThreadSafe(lstOutlookAccountPrincipals.Count.ToString() + " Outlook Account Principals were identified. Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                         int_log_UniqueTraceID = 491;
                         // With no accounts, the else branch ends the whole process with code
                         // 10003, so any remaining templates are not processed.
-                        if (lstOutlookOutlookAccountPrincipals.Count > 0)
+                        if (lstOutlookAccountPrincipals.Count > 0)
                         {
                             // This first extraction serves only to count the placeholders in the
                             // raw HTM. The files are deleted again at the start of each account
@@ -94,7 +93,7 @@ namespace eltalor
                             // The count is taken once from the raw template and reused for every
                             // account. It only decides whether an account with no data is skipped.
                             totPlaceHoldersCountInHTMSig = System.Text.RegularExpressions.Regex.Matches(strHTMLSigData, inputHtmlRegEx).Count;
-                            foreach (string strOutlookAccountPrincipal in lstOutlookOutlookAccountPrincipals)
+                            foreach (string strOutlookAccountPrincipal in lstOutlookAccountPrincipals)
                             {
                                 int_log_UniqueTraceID = 500;
                                 boolFileHashCodeChanged = false;
@@ -130,7 +129,7 @@ namespace eltalor
                                     // The index counts skipped accounts only. The closing message
                                     // is logged when every account lacked data.
                                     iterOutlookAccountPrincipalIndex++;
-                                    if (iterOutlookAccountPrincipalIndex >= lstOutlookOutlookAccountPrincipals.Count)
+                                    if (iterOutlookAccountPrincipalIndex >= lstOutlookAccountPrincipals.Count)
                                     {
                                         cLogger.WriteToFileThreadSafe("None of the Outlook accounts have signature placeholder data. Level " + int_log_UniqueTraceID.ToString() + ".", logToFile);
                                         cLogger.WriteToFileThreadSafe("Please run the <EltaLor Signature Data Sync Process>.", logToFile);

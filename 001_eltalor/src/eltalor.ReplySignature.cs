@@ -83,10 +83,9 @@ namespace eltalor
                             System.IO.Directory.Delete(finalExtractedSignatureFilesRG, true);
                         }
                         procedureLevel = 488;
-                        List<String> lstOutlookAccountPrincipals = new List<String>();
-                        // Each package re-reads the account list, so the counter at 66 starts at
-                        // zero for every package.
-                        lstOutlookAccountPrincipals = GetOutlookAccountPrincipals();
+                        // Each package re-reads the account list, so the account counter starts
+                        // at zero for every package.
+                        List<String> lstOutlookAccountPrincipals = GetOutlookAccountPrincipals();
                         int iOutlookAccountCounter = 0;
                         cLogger.WriteToFileThreadSafe(lstOutlookAccountPrincipals.Count + " Outlook Account Principals were identified. Level " + procedureLevel + ".", logToFile);
                         procedureLevel = 491;

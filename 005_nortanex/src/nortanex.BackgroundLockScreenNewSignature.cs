@@ -150,13 +150,9 @@ namespace nortanex
 								// running.
 								wpsecproc.WaitForExit();
 
-
-
-								int ec = 1;
-
-// ExitCode is read before Close because Close releases the process handle, after which ExitCode
-// can no longer be read.
-ec = wpsecproc.ExitCode;
+								// ExitCode is read before Close because Close releases the
+								// process handle, after which ExitCode can no longer be read.
+								int ec = wpsecproc.ExitCode;
 
 								wpsecproc.Close();
 
