@@ -167,7 +167,7 @@ namespace eltalor
                                         try
                                         {
                                             // The hash of the previous personalized HTM must be
-                                            // read before line 128 deletes that file. Later it is
+                                            // read before it is deleted below. Later it is
                                             // compared with the newly written file to detect a
                                             // change.
                                             if (File.Exists(personalizedOutSigFileNameHTMX))
@@ -189,14 +189,14 @@ namespace eltalor
                                         // left by an earlier failed run is removed first.
                                         if (File.Exists(tempOutSigFileNameHTM)) { File.Delete(tempOutSigFileNameHTM); }
                                         int_log_UniqueTraceID = 512;
-                                        // The inline-image folder is renamed per account. Line 150
-                                        // points the HTM references at the new name so the images
-                                        // still resolve.
+                                        // The inline-image folder is renamed per account. The HTM
+                                        // references are pointed at the new name below, so the
+                                        // images still resolve.
                                         if (Directory.Exists(outSigInlineFilesPathHTM))
                                         {
                                             // Directory.Move throws if the target exists. It
-                                            // relies on line 128 having removed the account's old
-                                            // folder.
+                                            // relies on DeleteSignatureFoldersAndFilesForAccount
+                                            // having removed the account's old folder.
                                             Directory.Move(outSigInlineFilesPathHTM, personalizedOutSigInlineFilesPathHTM);
                                         }
                                         int_log_UniqueTraceID = 520;
@@ -359,7 +359,7 @@ namespace eltalor
                                             int_log_UniqueTraceID = 637;
                                             try
                                             {
-                                                // The escaped pattern from line 29 is needed,
+                                                // The escaped pattern inputHtmlRegExPlainText is needed,
                                                 // because the plain "{{...}}" pattern would not
                                                 // match RTF-escaped braces.
                                                 strRTFOutSigText = System.Text.RegularExpressions.Regex.Replace(strRTFOutSigText, inputHtmlRegExPlainText, string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -526,7 +526,7 @@ namespace eltalor
                                                         htmlDataToContinue = ConvertImagesToBase64(envAppDataRoamingPath, Path.Combine(envAppDataRoamingPath, @"eltalor_new (" + strOutlookAccountPrincipal + ").htm"));
                                                         // If the base64 conversion returns null, no HTM is
                                                         // written to the cloud folder, and the copy deleted
-                                                        // at line 383 stays gone.
+                                                        // above stays gone.
                                                         if (htmlDataToContinue != null)
                                                         {
                                                             System.IO.File.WriteAllText(Path.Combine(strWPSOneDriveForBusinessSIGLOC, @"eltalor_new (" + strOutlookAccountPrincipal + ").htm"), ReplaceVmlTags(RemoveVShapesAttribute(RemoveHtmlComments(RemoveWhitespace(htmlDataToContinue)))));

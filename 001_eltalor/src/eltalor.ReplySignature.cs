@@ -19,7 +19,7 @@ namespace eltalor
         private static void LaunchEltaLorReplySIG(List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> lstPersonalizationItemsOutlookReplySignatureOnly, string baseDir, String logToFile)
         {
             // procedureLevel holds the last step reached. It appears as "Level" in every log line,
-            // so a failure logged at 524 can be traced to the step that threw.
+            // so a failure can be traced to the step that threw.
             int procedureLevel = 450;
             try
             {
@@ -27,7 +27,7 @@ namespace eltalor
                 // whose HTM hash differs goes through the sync branch.
                 bool bReplySigChanged = false;
                 procedureLevel = 465;
-                // A null list throws here. The catch at 522 turns that into exit code 10011.
+                // A null list throws here. The outer catch turns that into exit code 10011.
                 cLogger.WriteToFileThreadSafe("The Personalization package contains " + lstPersonalizationItemsOutlookReplySignatureOnly.Count + " Outlook Reply message signature(s). Level " + procedureLevel + ".", logToFile);
                 if (lstPersonalizationItemsOutlookReplySignatureOnly.Count >= 1)
                 {
@@ -38,8 +38,8 @@ namespace eltalor
                     // RTF stores literal braces escaped as \{ and \}, so this pattern matches
                     // placeholders written as \{\{...\}\} inside the RTF file.
                     String xmlSignatureTagRegEx = @"\\{\\{.*?\\}\\}";
-                    // Set at 143 and reset for each account. An account whose HTM is older than 8
-                    // hours is synced even when unchanged.
+                    // Set from the age of the account's HTM and reset for each account. An
+                    // account whose HTM is older than 8 hours is synced even when unchanged.
                     bool forceSignatureSync = false;
                     // All fixed and per-account file names below live directly in this folder
                     // under the roaming application data path.
@@ -89,13 +89,13 @@ namespace eltalor
                         int iOutlookAccountCounter = 0;
                         cLogger.WriteToFileThreadSafe(lstOutlookAccountPrincipals.Count + " Outlook Account Principals were identified. Level " + procedureLevel + ".", logToFile);
                         procedureLevel = 491;
-                        // With no accounts the process exits at 509. Packages after the current
-                        // one are never processed.
+                        // With no accounts the process exits with 10003. Packages after the
+                        // current one are never processed.
                         if (lstOutlookAccountPrincipals.Count > 0)
                         {
                             // This first extraction only serves to count placeholders in the HTM.
-                            // The files are deleted again at 81-95 before each account's own
-                            // extraction at 125.
+                            // The files are deleted again before each account's own
+                            // extraction.
                             System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, signaturePackageItem.Item4), signatureRoot);
                             procedureLevel = 492;
                             // A package without eltalor_reply.htm counts no placeholders; its TXT
@@ -113,7 +113,7 @@ namespace eltalor
                                 String finalHTMLSigLocation = "";
                                 String calculatedChecksum = "";
                                 // Clears the previous extraction so the per-account
-                                // ExtractToDirectory at 125 does not throw on existing files.
+                                // ExtractToDirectory does not throw on existing files.
                                 if (System.IO.File.Exists(finalRTFSigLocationRG))
                                 {
                                     System.IO.File.Delete(finalRTFSigLocationRG);
@@ -185,8 +185,8 @@ namespace eltalor
                                         try
                                         {
                                             // The hash of the currently installed HTM is taken
-                                            // before 150 deletes it. It is compared at 337 with
-                                            // the new file. If no file existed, calculatedChecksum
+                                            // before it is deleted. It is compared with the new
+                                            // file once that is written. If no file existed, calculatedChecksum
                                             // stays empty, so any new file counts as changed.
                                             if (System.IO.File.Exists(existingHTMSigLocation))
                                             {
@@ -234,7 +234,7 @@ namespace eltalor
                                             // An empty template is not installed. continue skips
                                             // the TXT, RTF, registry and sync steps for this
                                             // account. The TXT and RTF files stay extracted until
-                                            // the next account's cleanup at 81-95.
+                                            // the next account's cleanup.
                                             if (signatureContent == "")
                                             {
                                                 cLogger.WriteToFileThreadSafe("HTM signature content injection failed. Level " + procedureLevel + ".", logToFile);
@@ -273,7 +273,7 @@ namespace eltalor
                                             catch { }
                                             System.IO.File.WriteAllText(disAccountHTM, signatureContent);
                                             procedureLevel = 580;
-                                            // Used at 327 to decide whether the install succeeded.
+                                            // Used below to decide whether the install succeeded.
                                             // It stays empty when the HTM step did not run, and
                                             // File.Exists("") is false.
                                             finalHTMLSigLocation = disAccountHTM; //pass the HTM
@@ -322,7 +322,7 @@ namespace eltalor
                                                 foreach (Tuple<string, string> att in lstAllSignatureAttributes)
                                                 {
                                                     procedureLevel = 609;
-                                                    // Same substitution rules as the HTM version at 181.
+                                                    // Same substitution rules as the HTM version.
                                                     emailBody = System.Text.RegularExpressions.Regex.Replace(emailBody, @"{{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "}}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + procedureLevel + ".", logToFile);
                                                 }
@@ -339,7 +339,7 @@ namespace eltalor
                                             catch { }
                                             procedureLevel = 614;
                                             // Written as "eltalor_reply (<account>).txt", the
-                                            // name that the sync at 467 looks for.
+                                            // name that the OneDrive sync looks for.
                                             System.IO.File.WriteAllText(preEdit2TXT, emailBody);
                                             procedureLevel = 616;
                                             if (System.IO.File.Exists(preEdit1TXT))
@@ -363,8 +363,8 @@ namespace eltalor
                                         cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message RTF signature. Level " + procedureLevel + ".", logToFile);
                                         signatureRootRTF = System.IO.Path.Combine(signatureRoot, "eltalor_reply_raw.rtf");
                                         // disAccountHTM now holds the RTF path.
-                                        // finalHTMLSigLocation was already captured at 197, so the
-                                        // hash check at 337 still uses the HTM file.
+                                        // finalHTMLSigLocation was already captured, so the hash
+                                        // check still uses the HTM file.
                                         disAccountHTM = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").rtf");
                                         procedureLevel = 627;
                                         if (System.IO.File.Exists(signatureRootRTF))
