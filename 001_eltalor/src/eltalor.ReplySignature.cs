@@ -386,7 +386,7 @@ namespace eltalor
                                                     procedureLevel = 635;
                                                     // The pattern is built from escaped braces, so it
                                                     // aims at the RTF-escaped placeholder form matched
-                                                    // by 27.
+                                                    // by xmlSignatureTagRegEx.
                                                     signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @"\\{\\{" + System.Text.RegularExpressions.Regex.Escape(att.Item1) + "\\\\}\\\\}", att.Item2.Replace("$", "$$"), RegexOptions.IgnoreCase);
                                                     cLogger.WriteToFileThreadSafe("Processed placeholder data for attribute \"" + att.Item1 + "\". Level " + procedureLevel + ".", logToFile);
                                                 }
@@ -398,7 +398,7 @@ namespace eltalor
                                             procedureLevel = 637;
                                             try
                                             {
-                                                // Uses the escaped-brace pattern from 27, because
+                                                // Uses the escaped-brace pattern, because
                                                 // RTF placeholders appear as \{\{...\}\}.
                                                 signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @xmlSignatureTagRegEx, string.Empty, RegexOptions.IgnoreCase);
                                             }
@@ -421,7 +421,7 @@ namespace eltalor
                                     var bSignatureHTMExists = false;
                                     procedureLevel = 650;
                                     // Only a present filled HTM makes the signature count as
-                                    // installed. A missing HTM clears the defaults at 396.
+                                    // installed. A missing HTM clears the defaults.
                                     if (System.IO.File.Exists(finalHTMLSigLocation))
                                     {
                                         procedureLevel = 652;
@@ -513,8 +513,8 @@ namespace eltalor
                                         }
                                     }
                                     procedureLevel = 741;
-                                    // Sync runs when this account's hash changed (or an earlier
-                                    // account's did, see 20) or when the old file was stale.
+                                    // Sync runs when this account's hash changed or when the old
+                                    // file was stale.
                                     if (bReplySigChanged == true || forceSignatureSync == true)
                                     {
                                         if (bReplySigChanged == true)
@@ -541,7 +541,7 @@ namespace eltalor
                                                     if (System.IO.File.Exists(System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").htm")))
                                                     {
                                                         // The three cloud outputs for this account are
-                                                        // removed first, so a failure at 441 or 453 leaves
+                                                        // removed first, so a failure in a later write leaves
                                                         // no mix of old and new files.
                                                         if (System.IO.File.Exists(System.IO.Path.Combine(syncOneDriveFolder, "eltalor_reply (" + outlookAccountItem + ").htm")))
                                                         {
@@ -559,7 +559,7 @@ namespace eltalor
                                                         try
                                                         {
                                                             // A null result skips the eb1 files, but the base64
-                                                            // HTM at 453 is still attempted.
+                                                            // HTM is still attempted.
                                                             Tuple<List<Tuple<string, string>>, string> t_ = GetCloudSignatureAssetsObject(signatureRoot, System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").htm"));
                                                             if (t_ != null)
                                                             {
@@ -600,7 +600,7 @@ namespace eltalor
                                                             System.IO.File.Delete(System.IO.Path.Combine(syncOneDriveFolder, "eltalor_reply (" + outlookAccountItem + ").txt"));
                                                         }
                                                         // Copy does not overwrite by default, so the
-                                                        // existing cloud copy is deleted first at 471.
+                                                        // existing cloud copy is deleted first.
                                                         System.IO.File.Copy(System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").txt"), System.IO.Path.Combine(syncOneDriveFolder, "eltalor_reply (" + outlookAccountItem + ").txt"));
 
                                                     }
