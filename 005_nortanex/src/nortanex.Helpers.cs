@@ -29,18 +29,18 @@ namespace nortanex
             {
                 // Opened writable because "Account Suffix" is set on this key. The using block
                 // closes it before the caller moves to the next sibling.
-                using (RegistryKey loopthroughsKey = baseKey.OpenSubKey(subKey, true))
+                using (RegistryKey profileKey = baseKey.OpenSubKey(subKey, true))
                 {
-                    if (loopthroughsKey != null)
+                    if (profileKey != null)
                     {
                         // Only the numbered subkeys of this account-settings key are treated as
                         // accounts. The match ignores case, so differently cased key names still
                         // qualify.
-                        if (System.Text.RegularExpressions.Regex.IsMatch(loopthroughsKey.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                        if (System.Text.RegularExpressions.Regex.IsMatch(profileKey.Name, @"\\9375CFF0413111d3B88A00104B2A6676\\[0-9A-F]{8}$", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
-                            if (loopthroughsKey.GetValue("Account Name") != null)
+                            if (profileKey.GetValue("Account Name") != null)
                             {
-                                string DisplayName = loopthroughsKey.GetValue("Account Name").ToString();
+                                string DisplayName = profileKey.GetValue("Account Name").ToString();
                                 // Read once per matching account. 2 selects the UPN and 1 selects
                                 // the mail value in phase 5. Any other value, including the 99
                                 // fallback, leaves phase 5 with no result.
@@ -50,7 +50,7 @@ namespace nortanex
                                 // skipped here.
                                 if (DisplayName.ToLower().Trim().Equals(outlookAccountNameThatIsAValidEmailAddress.ToLower().Trim()))
                                 {
-                                    cLogger.WriteToFileThreadSafe("Entering account path ==> " + loopthroughsKey.Name.Replace("\\9375CFF0413111d3B88A00104B2A6676\\00000002", "") + ".", logToFile);
+                                    cLogger.WriteToFileThreadSafe("Entering account path ==> " + profileKey.Name.Replace("\\9375CFF0413111d3B88A00104B2A6676\\00000002", "") + ".", logToFile);
 
                                     List<Tuple<string, string>> SignatureData = getSignatureDataFromRegistry(outlookAccountNameThatIsAValidEmailAddress);
                                     // Distinct compares both tuple items, so the same name with
@@ -59,9 +59,9 @@ namespace nortanex
                                     cLogger.WriteToFileThreadSafe(SignatureData.Count + " SYNC'ed Outlook signature data items found.", logToFile);
                                     string accountSuffix2Add = "";
                                     string existingaccountSuffix = "";
-                                    if (loopthroughsKey.GetValue("Account Suffix") != null)
+                                    if (profileKey.GetValue("Account Suffix") != null)
                                     {
-                                        existingaccountSuffix = loopthroughsKey.GetValue("Account Suffix").ToString();
+                                        existingaccountSuffix = profileKey.GetValue("Account Suffix").ToString();
                                     }
                                     // Phase 1: when the temporary roaming-signature toggle is set,
                                     // the account name itself is the suffix and every later phase
@@ -79,8 +79,8 @@ namespace nortanex
                                         cLogger.WriteToFileThreadSafe("Signature suffix not identified. Moving to discovery phase 2.", logToFile);
                                         if (SignatureData.Count > 0)
                                         {
-                                            string pwSyncUPN = "";
-                                            string pwSyncMAIL = "";
+                                            string syncedUPN = "";
+                                            string syncedMail = "";
                                             // A name counts whether or not it carries an "az_" or
                                             // "ad_" prefix. If more than one entry matches, the
                                             // last non-blank value wins.
@@ -88,29 +88,29 @@ namespace nortanex
                                             {
                                                 if (SigData.Item1.ToLower().Replace("az_", "").Replace("ad_", "").Equals("userprincipalname") && !SigData.Item2.ToLower().Trim().Equals(""))
                                                 {
-                                                    pwSyncUPN = SigData.Item2;
+                                                    syncedUPN = SigData.Item2;
                                                 }
                                                 if (SigData.Item1.ToLower().Replace("az_", "").Replace("ad_", "").Equals("mail") && !SigData.Item2.ToLower().Trim().Equals(""))
                                                 {
-                                                    pwSyncMAIL = SigData.Item2;
+                                                    syncedMail = SigData.Item2;
                                                 }
                                             }
                                             // Phase 2 accepts a value only when UPN and mail are
                                             // both present and equal ignoring case. When they
                                             // differ it is unclear which one the signature belongs
                                             // to, so the decision falls through to later phases.
-                                            if (!String.IsNullOrEmpty(pwSyncUPN) && !String.IsNullOrEmpty(pwSyncMAIL) && pwSyncUPN.ToLower().Equals(pwSyncMAIL.ToLower()))
+                                            if (!String.IsNullOrEmpty(syncedUPN) && !String.IsNullOrEmpty(syncedMail) && syncedUPN.ToLower().Equals(syncedMail.ToLower()))
                                             {
-                                                accountSuffix2Add = pwSyncMAIL;
+                                                accountSuffix2Add = syncedMail;
                                             }
                                         }
                                         if (accountSuffix2Add.Equals(""))
                                         {
                                             cLogger.WriteToFileThreadSafe("Signature suffix not identified. Moving to discovery phase 3.", logToFile);
-                                            if (loopthroughsKey.GetValue("New Signature") != null)
+                                            if (profileKey.GetValue("New Signature") != null)
                                             {
                                                 string identifiedMAIL4NewSignature = "";
-                                                string currentNewSignature = loopthroughsKey.GetValue("New Signature").ToString();
+                                                string currentNewSignature = profileKey.GetValue("New Signature").ToString();
                                                 if (currentNewSignature.Trim() != "" && countTotalEmailAddressesInString(currentNewSignature) > 1)
                                                 {
                                                     identifiedMAIL4NewSignature = getLastEmailInString(currentNewSignature);
@@ -123,10 +123,10 @@ namespace nortanex
                                             if (accountSuffix2Add.Equals(""))
                                             {
                                                 cLogger.WriteToFileThreadSafe("Signature suffix not identified. Moving to discovery phase 4.", logToFile);
-                                                if (loopthroughsKey.GetValue("Reply-Forward Signature") != null)
+                                                if (profileKey.GetValue("Reply-Forward Signature") != null)
                                                 {
                                                     string identifiedMAIL4ReplySignature = "";
-                                                    string currentReplySignature = loopthroughsKey.GetValue("Reply-Forward Signature").ToString();
+                                                    string currentReplySignature = profileKey.GetValue("Reply-Forward Signature").ToString();
                                                     // Phase 4 is the same rule as phase 3, applied to
                                                     // the reply/forward signature.
                                                     if (currentReplySignature.Trim() != "" && countTotalEmailAddressesInString(currentReplySignature) > 1)
@@ -167,10 +167,10 @@ namespace nortanex
                                                     if (accountSuffix2Add.Equals(""))
                                                     {
                                                         cLogger.WriteToFileThreadSafe("Signature suffix not identified. Moving to discovery phase 6.", logToFile);
-                                                        if (loopthroughsKey.GetValue("New Signature") != null)
+                                                        if (profileKey.GetValue("New Signature") != null)
                                                         {
                                                             string identifiedMAIL4NewSignature = "";
-                                                            string currentNewSignature = loopthroughsKey.GetValue("New Signature").ToString();
+                                                            string currentNewSignature = profileKey.GetValue("New Signature").ToString();
                                                             // Phase 6 accepts a single address too. It must
                                                             // differ from the suffix already stored, so an
                                                             // unchanged value is not simply written back.
@@ -186,10 +186,10 @@ namespace nortanex
                                                         if (accountSuffix2Add.Equals(""))
                                                         {
                                                             cLogger.WriteToFileThreadSafe("Signature suffix not identified. Moving to discovery phase 7.", logToFile);
-                                                            if (loopthroughsKey.GetValue("Reply-Forward Signature") != null)
+                                                            if (profileKey.GetValue("Reply-Forward Signature") != null)
                                                             {
                                                                 string identifiedMAIL4ReplySignature = "";
-                                                                string currentReplySignature = loopthroughsKey.GetValue("Reply-Forward Signature").ToString();
+                                                                string currentReplySignature = profileKey.GetValue("Reply-Forward Signature").ToString();
                                                                 // Phase 7 applies the phase 6 rule to the
                                                                 // reply/forward signature.
                                                                 if (currentReplySignature.Trim() != "")
@@ -259,16 +259,16 @@ namespace nortanex
                                     cLogger.WriteToFileThreadSafe("If this is incorrect, please run the <EltaLor Signature Data Sync Process>.", logToFile);
                                     // Always written once an account matches, because phase 9
                                     // guarantees a non-empty value. It is stored as REG_SZ.
-                                    loopthroughsKey.SetValue("Account Suffix", accountSuffix2Add, RegistryValueKind.String);
+                                    profileKey.SetValue("Account Suffix", accountSuffix2Add, RegistryValueKind.String);
                                 }
                             }
                         }
                         
                         // The recursion runs for every opened key, matched or not, so accounts
                         // nested at any depth are reached. Each level opens its child writable.
-                        foreach (string keyName in loopthroughsKey.GetSubKeyNames())
+                        foreach (string keyName in profileKey.GetSubKeyNames())
                         {
-                            insertMappingEmailOrUPNDetailsIntoSigDefaultRegForProfiles(loopthroughsKey, keyName, outlookAccountNameThatIsAValidEmailAddress, countOfAccounts, logToFile);
+                            insertMappingEmailOrUPNDetailsIntoSigDefaultRegForProfiles(profileKey, keyName, outlookAccountNameThatIsAValidEmailAddress, countOfAccounts, logToFile);
                         }
 
                     }
@@ -453,9 +453,8 @@ namespace nortanex
             try
             {
                 DateTime dtNow = System.DateTime.Now;
-                DateTime LastOnDate;
                 // The cutoff uses local time, matching LastWriteTime, which is also local.
-                LastOnDate = dtNow.AddSeconds(seconds * -1);
+                DateTime LastOnDate = dtNow.AddSeconds(seconds * -1);
                 DirectoryInfo di = new DirectoryInfo(SignatureRootPath);
                 foreach (var fi in di.GetFiles())
                 {
@@ -624,24 +623,24 @@ namespace nortanex
                     {
                         SignatureData = getSignatureDataFromRegistry(grabPrimaryAccountEmailAddress);
                         SignatureData = SignatureData.Distinct().ToList();
-                        string pwSyncUPN = "";
-                        string pwSyncMAIL = "";
+                        string syncedUPN = "";
+                        string syncedMail = "";
                         foreach (Tuple<string, string> SigData in SignatureData)
                         {
                             if (SigData.Item1.ToLower().Replace("az_", "").Replace("ad_", "").Equals("userprincipalname") && !SigData.Item2.ToLower().Trim().Equals(""))
                             {
-                                pwSyncUPN = SigData.Item2;
+                                syncedUPN = SigData.Item2;
                             }
                             if (SigData.Item1.ToLower().Replace("az_", "").Replace("ad_", "").Equals("mail") && !SigData.Item2.ToLower().Trim().Equals(""))
                             {
-                                pwSyncMAIL = SigData.Item2;
+                                syncedMail = SigData.Item2;
                             }
                         }
                         // The default is forced only when synced UPN and mail agree. Otherwise
                         // nothing is written, and any existing default is left as it is.
-                        if (!String.IsNullOrEmpty(pwSyncUPN) && !String.IsNullOrEmpty(pwSyncMAIL) && pwSyncUPN.ToLower().Equals(pwSyncMAIL.ToLower()))
+                        if (!String.IsNullOrEmpty(syncedUPN) && !String.IsNullOrEmpty(syncedMail) && syncedUPN.ToLower().Equals(syncedMail.ToLower()))
                         {
-                            signatureForPrimaryAccount = pwSyncMAIL;
+                            signatureForPrimaryAccount = syncedMail;
                             enabledSigChange = true;
                         }
                         if (enabledSigChange)
