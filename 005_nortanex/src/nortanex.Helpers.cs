@@ -287,7 +287,7 @@ namespace nortanex
         {
             try
             {
-                RegistryKey securebaseKey = null;
+                RegistryKey hklmBaseKey = null;
                 try
                 {
                     // A 64-bit process, or a 32-bit process on a 64-bit OS (PROCESSOR_ARCHITEW6432
@@ -295,20 +295,20 @@ namespace nortanex
                     // to the WOW6432Node copy of the key.
                     if ((8 == IntPtr.Size) || (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
                     {
-                        securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                        hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     }
                     else
                     {
-                        securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                        hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
                     }
                 }
                 catch
                 {
                 }
-                if (securebaseKey != null)
+                if (hklmBaseKey != null)
                 {
                     int suffixType = 99;
-                    RegistryKey rk = securebaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
+                    RegistryKey rk = hklmBaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
                     if (rk != null)
                     {
                         if (rk.GetValue("osaeu") != null)
@@ -317,7 +317,7 @@ namespace nortanex
                         }
                         rk.Close();
                     }
-                    try { securebaseKey.Close(); } catch { }
+                    try { hklmBaseKey.Close(); } catch { }
                     return suffixType;
                 }
                 return 99;
@@ -707,46 +707,46 @@ namespace nortanex
         {
             try
             {
-                RegistryKey securebaseKey = null;
+                RegistryKey hklmBaseKey = null;
                 try
                 {
                     if ((8 == IntPtr.Size) || (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
                     {
-                        securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                        hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     }
                     else
                     {
-                        securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                        hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
                     }
                 }
                 catch
                 {
                 }
-                if (securebaseKey != null)
+                if (hklmBaseKey != null)
                 {
-                    int isSigChangeDisabled = 1;
-                    RegistryKey rk = securebaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
+                    int allowSignatureChange = 1;
+                    RegistryKey rk = hklmBaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
                     if (rk != null)
                     {
                         try
                         {
                             if (rk.GetValue("allowsignaturechange") != null)
                             {
-                                isSigChangeDisabled = Convert.ToInt32(rk.GetValue("allowsignaturechange"));
+                                allowSignatureChange = Convert.ToInt32(rk.GetValue("allowsignaturechange"));
                             }
                         }
                         catch
                         {
-                            isSigChangeDisabled = 1;
+                            allowSignatureChange = 1;
                         }
                         rk.Close();
                     }
-                    if (isSigChangeDisabled == 0)
+                    if (allowSignatureChange == 0)
                     {
-                        securebaseKey.Close();
+                        hklmBaseKey.Close();
                         return false;
                     }
-                    securebaseKey.Close();
+                    hklmBaseKey.Close();
                 }
                 return true;
             }
@@ -764,17 +764,17 @@ namespace nortanex
         {
             try
             {
-                RegistryKey securebaseKey = null;
+                RegistryKey hklmBaseKey = null;
                 Version packageInRegv = new Version("0.0");
                 if ((8 == IntPtr.Size) || (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
                 {
-                    securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                    hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 }
                 else
                 {
-                    securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                    hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
                 }
-                RegistryKey rk = securebaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
+                RegistryKey rk = hklmBaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
                 if (rk != null)
                 {
                     try
@@ -804,17 +804,17 @@ namespace nortanex
         {
             try
             {
-                RegistryKey securebaseKey = null;
+                RegistryKey hklmBaseKey = null;
                 Version packageInRegv = new Version("0.0");
                 if ((8 == IntPtr.Size) || (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
                 {
-                    securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                    hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 }
                 else
                 {
-                    securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                    hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
                 }
-                RegistryKey rk = securebaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
+                RegistryKey rk = hklmBaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
                 if (rk != null)
                 {
                     try
@@ -846,25 +846,25 @@ namespace nortanex
         {
             try
             {
-                RegistryKey securebaseKey = null;
+                RegistryKey hklmBaseKey = null;
                 try
                 {
                     if ((8 == IntPtr.Size) || (!String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432"))))
                     {
-                        securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                        hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                     }
                     else
                     {
-                        securebaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
+                        hklmBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
                     }
                 }
                 catch
                 {
                 }
-                if (securebaseKey != null)
+                if (hklmBaseKey != null)
                 {
                     int isPendingReboot = 0;
-                    RegistryKey rk = securebaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
+                    RegistryKey rk = hklmBaseKey.OpenSubKey("SOFTWARE\\EltaLor", false);
                     if (rk != null)
                     {
                         try
@@ -882,10 +882,10 @@ namespace nortanex
                     }
                     if (isPendingReboot == 1)
                     {
-                        securebaseKey.Close();
+                        hklmBaseKey.Close();
                         return true;
                     }
-                    securebaseKey.Close();
+                    hklmBaseKey.Close();
                 }
                 return false;
             }
