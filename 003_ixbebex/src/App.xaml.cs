@@ -154,7 +154,7 @@ namespace ixbebex
                 //copy uninstaller to the user's own temp, which other users cannot write to, and execute from there....
                 try
                 {
-                    if (System.IO.Path.Combine(new[] { System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) }).ToString().ToLower().Trim().Equals(System.IO.Path.Combine(programFilesfolder(), "eltalor").ToLower().Trim()))
+                    if (System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location).ToLower().Trim().Equals(System.IO.Path.Combine(programFilesfolder(), "eltalor").ToLower().Trim()))
                     {
                         if (!runQuiet) //cannot be used silently...
                         {
