@@ -572,7 +572,7 @@ namespace nortanex
                         if (!isbgdisabled())
                         {
 
-                            //#533/#534 M2 Config - EltaLor Background Service
+                            // EltaLor Background Service
 
                             //eltalor background
                             //Lets trigger
@@ -581,7 +581,6 @@ namespace nortanex
                             // background goes back to defaults.
                             if (!GPBGConflictExist(logToFile))
                             {
-                                //#533
                                 //Setting requirement to pull the non compressed BMP file
                                 try
                                 {
@@ -592,7 +591,7 @@ namespace nortanex
                                         // thread starts, so they are already set when the
                                         // wallpaper is applied.
                                         Key.SetValue("JPEGImportQuality", 100, RegistryValueKind.DWord);
-                                        Key.SetValue("AutoColorization", 0, RegistryValueKind.DWord);       ///fix for #1324
+                                        Key.SetValue("AutoColorization", 0, RegistryValueKind.DWord);
                                         Key.Close();
                                     }
                                 }
@@ -601,7 +600,7 @@ namespace nortanex
 
                                 var BGOnlyPkgVersionList = shortlistedVersions.ToList();
 
-                                // we need to check if #534 property is set
+                                // we need to check if the pending reboot property is set
                                 i = 352;
                                 cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
                                 Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
@@ -677,7 +676,7 @@ namespace nortanex
 
                             var LSOnlyPkgVersionList = shortlistedVersions.ToList();
 
-                            // we need to check if #534 property is set
+                            // we need to check if the pending reboot property is set
                             i = 362;
                             cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
                             Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
@@ -739,7 +738,7 @@ namespace nortanex
                         // this run.
                         deleltaloreofnsc();       //delete this for the user to renew
 
-                        bool outlookok = false;
+                        bool noSignatureApplied = false;
                         i = 447;
                         if (!issigdisabled())
                         {
@@ -749,7 +748,7 @@ namespace nortanex
 
                             var SIGOnlyPkgVersionList = shortlistedVersions.ToList();
 
-                            // we need to check if #534 property is set
+                            // we need to check if the pending reboot property is set
                             i = 6340;
                             cLogger.WriteToFileThreadSafe("A pending reboot package does not apply to the Outlook Signature module but if set it will be excluded. Level " + i.ToString() + ".", logToFile);
                             cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
@@ -788,7 +787,7 @@ namespace nortanex
                             cLogger.WriteToFileThreadSafe("Total number of accounts that were defined by the User using the EltaLor Signature Data Sync process==> " + sigOutlookUserDefine.Count + ".", logToFile);
                             // Let's check if there are Outlook accounts
 
-                            if ((sigOutlookAccounts.Concat(sigOutlookUserDefine).ToList().Distinct().ToList().Count) > 0)
+                            if (sigOutlookAccounts.Concat(sigOutlookUserDefine).Distinct().Count() > 0)
                             {
 
 
@@ -840,21 +839,21 @@ namespace nortanex
                             }
                             else
                             {
-                                // outlookok is true only when no signature was applied. In that
-                                // case leftover signature registry entries and data are removed.
-                                outlookok = true;
+                                // With no signature applied, leftover signature registry
+                                // entries and data are removed.
+                                noSignatureApplied = true;
                                 cLogger.WriteToFileThreadSafe("No Outlook accounts were identified. Level " + i.ToString() + ".", logToFile);
 
                             }
                         }
                         else
                         {
-                            outlookok = true;
+                            noSignatureApplied = true;
                             cLogger.WriteToFileThreadSafe("EltaLor Outlook signature module is disabled. Level " + i.ToString() + ".", logToFile);
                         }
 
                         //we need to remove eltalor signature leftovers because the corresponding account is not found in Outlook
-                        if (outlookok)
+                        if (noSignatureApplied)
                         {
                             //currently we remove for default and new signature only
                             removeDefaultSignatureRegistry("both");
@@ -876,7 +875,6 @@ namespace nortanex
 
                         //screen saver eltalor
                         i = 538;
-                        //#534 : M2 Pending Reboot
                         if (!isssdisabled())
                         {
                             //Lets trigger
@@ -885,7 +883,7 @@ namespace nortanex
 
                             var SSOnlyPkgVersionList = shortlistedVersions.ToList();
 
-                            // we need to check if #534 property is set
+                            // we need to check if the pending reboot property is set
                             i = 540;
                             cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
                             Version pendingRebootVersion = pendingRebootPKGVersion(); //pending reboot package version
@@ -934,7 +932,6 @@ namespace nortanex
                         }
 
                         i = 7339;
-                        //#533 M2 Config - Removed tenant specific payload from Teams background
                         //next is the Teams Background module.
                         cLogger.WriteToFileThreadSafe("EltaLor Teams background module has been initialized. Level " + i.ToString() + ".", logToFile);
                         // The Teams background runs only if the Teams package directory exists.
@@ -948,7 +945,7 @@ namespace nortanex
 
                                 var TBGOnlyPkgVersionList = shortlistedVersions.ToList();
 
-                                // we need to check if #534 property is set
+                                // we need to check if the pending reboot property is set
                                 i = 7340;
                                 cLogger.WriteToFileThreadSafe("A pending reboot package does not apply to the Teams background module but if set it will be excluded. Level " + i.ToString() + ".", logToFile);
                                 cLogger.WriteToFileThreadSafe("Checking if pending reboot messaging package version is set and installed. Level " + i.ToString() + ".", logToFile);
