@@ -15,7 +15,6 @@ using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 
-
 namespace eltalor
 {
     public sealed partial class eltalor
@@ -79,8 +78,6 @@ namespace eltalor
                     if (actualDesktopWallpaper != null)
                     {
                         procedureLevel = 107;
-
-
 
                         // This count covers every monitor device path known to the wallpaper
                         // object, including monitors that may report an empty rectangle. Those are
@@ -296,7 +293,6 @@ namespace eltalor
                                         // after SetWallpaper has thrown.
                                         continue;
 
-
                                     }
                                     catch (Exception exBG)
                                     {
@@ -304,7 +300,6 @@ namespace eltalor
                                         lstSelectedPersonalizationItemsBG.Remove(selectedPersonalizationItem);
                                         isAnySetWallpaperAttemptFailureBeforeEntireSuccess = true;
                                     }
-
 
                                     // Reached only after SetWallpaper has thrown. A path that
                                     // differs in case alone counts as a match, because both sides
@@ -367,7 +362,6 @@ namespace eltalor
                                         if (lstPersonalizationItemsBGOnly_filtered.Count > 1)
                                         {
                                             procedureLevel = 185;
-
 
                                             //try find best fit within the list according to Width and Height Difference
                                             List<Tuple<String, String, String, String, String, String, Tuple<String, String>>> fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
@@ -458,7 +452,6 @@ namespace eltalor
                                         if (str_imageFilePath_inTempDir.ToLower().Equals(actualDesktopWallpaper.GetWallpaper(monitorPathX).ToLower()) == false)
                                         { cLogger.WriteToFileThreadSafe("Error applying desktop background image. Check if your organization uses an Active Directory Group Policy or another overriding policy to prevent changing the desktop background in the user's context. Level " + procedureLevel.ToString() + "..", logToFile); isAnySetWallpaperAttemptFailureBeforeEntireSuccess = true; }
                                     }
-
 
                                     //try to find alternative image to use as desktop background
                                     if (isAnySetWallpaperAttemptFailureBeforeEntireSuccess == true)
@@ -763,7 +756,6 @@ namespace eltalor
             }
         }
 
-        
     }
 
 }

@@ -17,10 +17,6 @@ using Newtonsoft.Json.Linq;
 using System.IO.Compression;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
-using static System.Net.WebRequestMethods;
-using File = System.IO.File;
-using Path = System.IO.Path;
-using Drawing = System.Drawing;
 
 namespace eltalor
 {
@@ -40,7 +36,6 @@ namespace eltalor
             {
                 if (eltalorversion.Trim() != "")
                 {
-
 
                     RegistryKey localKey;
 
@@ -86,7 +81,6 @@ namespace eltalor
                                         using (Microsoft.Win32.RegistryKey key2 = localKey.OpenSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName + "." + eltalorversion.ToUpper(), true))
                                         {
 
-
                                             if (key2 == null)
                                             {
                                                 localKey.CreateSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName + "." + eltalorversion.ToUpper()).Dispose();
@@ -100,7 +94,6 @@ namespace eltalor
                                             using (Microsoft.Win32.RegistryKey key3 = localKey.OpenSubKey(@"SOFTWARE\EltaLor\history\" + campaignID + "." + groupID + "." + wpwidth.ToString() + "." + wpheight.ToString() + "." + screenwidth.ToString() + "." + screenheight.ToString() + "." + wpidentifier.ToUpper() + "." + System.Environment.UserName + "." + eltalorversion.ToUpper(), true))
                                             {
 
-
                                                 if (key3 != null)
                                                 {
 
@@ -109,7 +102,6 @@ namespace eltalor
                                                     {
                                                         regValueEntryDate = key3.GetValue("entrydate").ToString();
                                                     }
-
 
                                                     // The counter rises at most once per calendar day
                                                     // per subkey. The stored date string is compared
@@ -147,8 +139,6 @@ namespace eltalor
 
                                             }
 
-
-
                                         }
                                     }
                                 }
@@ -172,7 +162,6 @@ namespace eltalor
         /// </summary>
         private static void WriteScrnSaveTranscodePath(string scrOrien, string value)
         {
-
 
             try
             {
@@ -202,7 +191,6 @@ namespace eltalor
         /// </summary>
         private static void WriteLockScreenTranscodePath(string value)
         {
-
 
             try
             {
@@ -247,8 +235,6 @@ namespace eltalor
 
             return exchanges;
         }
-
-
 
         /// <summary>
         /// Reads allowsignaturechange from HKLM\SOFTWARE\EltaLor. It returns 1 when the value, the
@@ -332,7 +318,6 @@ namespace eltalor
                 return "";
             }
         }
-
 
         //Screensaver
 
@@ -612,11 +597,7 @@ namespace eltalor
 
         }
 
-
-
-
         // Screensaver
-
 
         /// <summary>
         /// Gets the list of email address assigned to an outlook accounts.
@@ -644,7 +625,6 @@ namespace eltalor
                 {
                     GetSingleOutlookAccountsName(Registry.CurrentUser, softwareMsOfficeOutlookProfile);
                 }
-
 
                 // Results accumulate in a shared global list across calls. Distinct stops repeated
                 // scans from duplicating addresses, but entries from earlier scans are kept.
@@ -696,7 +676,6 @@ namespace eltalor
 
                         }
 
-
                         string[] subKeyNames = key.GetSubKeyNames();
                         foreach (string subkeyName in subKeyNames)
                         {
@@ -712,7 +691,6 @@ namespace eltalor
 
                 }
 
-
             }
 
             catch
@@ -721,8 +699,6 @@ namespace eltalor
             }
 
         }
-
-
 
         private static List<string> GetOutlookAccountPrincipals()
         {
@@ -743,10 +719,8 @@ namespace eltalor
                     GetSingleOutlookAccountPrincipals(Registry.CurrentUser, softwareMsOfficeOutlookProfile);
                 }
 
-
                 // Distinct again because the global list survives between calls.
                 MyGlobals.outlookAccountPrincipals = MyGlobals.outlookAccountPrincipals.Distinct().ToList();
-
 
                 return MyGlobals.outlookAccountPrincipals;
 
@@ -755,7 +729,6 @@ namespace eltalor
             {
                 return new List<string>();
             }
-
 
         }
 
@@ -795,7 +768,6 @@ namespace eltalor
 
                         }
 
-
                         string[] subKeyNames = key.GetSubKeyNames();
                         foreach (string subkeyName in subKeyNames)
                         {
@@ -806,7 +778,6 @@ namespace eltalor
                     {
                     }
                 }
-
 
             }
 
@@ -896,7 +867,6 @@ namespace eltalor
             }
         }
 
-
         // Method to get the email associated with the most recently modified .ost file
         private static string GetEmailFromRecentlyModifiedOSTFile()
         {
@@ -913,7 +883,6 @@ namespace eltalor
                                                             .OrderByDescending(file => file.LastWriteTimeUtc)
                                                             .FirstOrDefault();
 
-
                 // Check if any .ost file was found
                 if (recentlyModifiedFile != null)
                 {
@@ -929,10 +898,6 @@ namespace eltalor
                 return null;
             }
         }
-
-
-
-
 
         /// <summary>
         /// Removes the per-account roaming signature values and every global resync marker from V1
@@ -988,7 +953,6 @@ namespace eltalor
                         }
                         catch { }
 
-
                         try
                         {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnership") != null)
@@ -999,7 +963,6 @@ namespace eltalor
 
                         }
                         catch { }
-
 
                         try
                         {
@@ -1019,8 +982,6 @@ namespace eltalor
                         }
                         catch { }
 
-
-
                         try
                         {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV4") != null)
@@ -1029,8 +990,6 @@ namespace eltalor
                             }
                         }
                         catch { }
-
-
 
                         try
                         {
@@ -1041,7 +1000,6 @@ namespace eltalor
                         }
                         catch { }
 
-
                         try
                         {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV6") != null)
@@ -1050,7 +1008,6 @@ namespace eltalor
                             }
                         }
                         catch { }
-
 
                         try
                         {
@@ -1061,7 +1018,6 @@ namespace eltalor
                         }
                         catch { }
 
-
                         try
                         {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV8") != null)
@@ -1070,7 +1026,6 @@ namespace eltalor
                             }
                         }
                         catch { }
-
 
                         try
                         {
@@ -1081,7 +1036,6 @@ namespace eltalor
                         }
                         catch { }
 
-
                         try
                         {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV10") != null)
@@ -1091,7 +1045,6 @@ namespace eltalor
                         }
                         catch { }
 
-
                         try
                         {
                             if (key.GetValue("global_AccountsNeedResyncingWithOwnershipV11") != null)
@@ -1100,7 +1053,6 @@ namespace eltalor
                             }
                         }
                         catch { }
-
 
                         try
                         {
@@ -1123,8 +1075,6 @@ namespace eltalor
 
         }
 
-
-
         /// <summary>
         /// Reads autowebsignaturesync from HKLM\SOFTWARE\EltaLor. Unlike allowsignaturechange, a
         /// missing value or a failure means 0, which is off.
@@ -1135,7 +1085,6 @@ namespace eltalor
             try
             {
                 int returnValue = 0;
-
 
                 RegistryKey localKey = null;
 
@@ -1176,7 +1125,6 @@ namespace eltalor
 
                 }
 
-
                 return returnValue;
 
             }
@@ -1185,10 +1133,6 @@ namespace eltalor
                 return 0;
             }
         }
-
-
-
-       
 
         /// <summary>
         /// Reads copysignaturetoonedrive. The default is 0 when the value is absent or on error.
@@ -1283,9 +1227,7 @@ namespace eltalor
                     }
                     localKey.Close();
 
-
                 }
-
 
                 return forceSync;
 
@@ -1296,7 +1238,6 @@ namespace eltalor
             }
 
         }
-
 
         /// <summary>
         /// Returns the stored hash for the "new" signature when sigtype is "new", ignoring case.
@@ -1562,7 +1503,6 @@ namespace eltalor
                 return "";
             }
         }
-        
 
         // Method to create a subfolder under OneDrive if OneDriveCommercial folder exists
         private static string createSubFolderUnderOneDriveIfExist()

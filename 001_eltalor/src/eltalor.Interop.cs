@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using System.Drawing;
 
-
 namespace eltalor
 {
     public sealed partial class eltalor
@@ -25,7 +24,6 @@ namespace eltalor
        /// </summary>
        private static Mutex mutex = new Mutex(true, Regex.Replace(Assembly.GetExecutingAssembly().Location + Environment.UserName, "[^a-zA-Z0-9]", ""));
        public static String shufflePrefix = "Ldf6kj9GWDsujMbKsAy2aXrLpVm6XxFamW3zde9xPGCuVrQkvP";
-
 
         /// <summary>
         /// Deletes files whose path contains eltalor_new or eltalor_reply and were last written
@@ -186,8 +184,6 @@ namespace eltalor
             public int Bottom;
         }
 
-
-
         private static List<string> GetImageReferencesInHTM(string htmlContent)
         {
             try
@@ -289,7 +285,6 @@ namespace eltalor
             }
             
         }
-        
 
         // Helper function for determining if the primary monitor is in landscape mode
         private static bool IsMainMonitorLandscape()
@@ -322,8 +317,6 @@ namespace eltalor
                 return false;
             }
         }
-
-        
 
         enum HashingAlgoTypes
         {

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 
-
 namespace eltalor
 {
     public sealed partial class eltalor
@@ -44,7 +43,6 @@ namespace eltalor
 
                 cLogger.WriteToFileThreadSafe("The Personalization package contains " + lstPersonalizationItemsLSOnly.Count.ToString() + " lock screen image item(s). Level " + nFileLogLvl.ToString() + ".", logToFile);
 
-
                 if (lstPersonalizationItemsLSOnly.Count > 0)
                 {
                     nFileLogLvl = 2001;
@@ -64,7 +62,6 @@ namespace eltalor
                     nFileLogLvl = 2002;
                     int MainmonitorWidth = 0;
                     int MainmonitorHeight = 0;
-
 
                     // Only the primary screen's bounds are used. If no screen reports Primary,
                     // both sizes stay 0 and the method exits with 22573 below.

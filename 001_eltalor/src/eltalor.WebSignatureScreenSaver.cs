@@ -424,8 +424,7 @@ namespace eltalor
 
 												}
 														catch{}
-                                                       
-							
+
 														string htmContentHere = ConvertImagesToBase64(tOutputDirectory, System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").htm"));
 														
 														if(htmContentHere != null)

@@ -135,7 +135,6 @@ namespace raldaza
                 exitInstaller(exCode);
             }
 
-
             //ensure windows temp folder exists
             exCode = 5;
             // The machine-level TEMP is used rather than the user's, because other components look
@@ -667,7 +666,6 @@ namespace raldaza
                 writeToConsole("Verified Personalization package file and folder structures.", ConsoleColor.Green);
                 cLogger.WriteToFileThreadSafe("Verified Personalization package file and folder structures. Level " + exCode.ToString() + ".", logToFile);
 
-                
                 //files integrity checks
                 exCode = 110;
                 writeToConsole("Executing supporting file integrity checks.", ConsoleColor.Green);
@@ -745,7 +743,6 @@ namespace raldaza
                     
                     exitInstaller(exCode);
                 }
-
 
                 //load main config file, unseal it and read the attributes
                 writeToConsole("Unsealing and reading the configuration file.", ConsoleColor.Green);
@@ -897,8 +894,6 @@ namespace raldaza
                 // Running helpers are stopped before their files and folders are replaced, so that
                 // no file is held open.
                 stopAllProcesses();
-
-                
 
                 //create EltaLor folder structures
                 //create and clean up install folders
@@ -1974,7 +1969,6 @@ namespace raldaza
                     exitInstaller(exCode);
                 }
 
-
                 //create scheduled tasks
                 cLogger.WriteToFileThreadSafe("Creating EltaLor scheduled tasks.", logToFile);
                 writeToConsole("Creating EltaLor scheduled tasks.", ConsoleColor.Green);
@@ -2478,7 +2472,6 @@ namespace raldaza
                     cleanUpAfterFailure(logToFile, wpBasefolder, packageDestinationPath, false);
                     exitInstaller(exCode);
                 }
-                
 
                 //create eltalor registry object
                 exCode = 750;
@@ -2586,7 +2579,6 @@ namespace raldaza
                         // The format string has no placeholders, so string.Format returns it
                         // unchanged. Event 3567 fires the refresh task for all users.
                         EventLog.WriteEntry(EventLogSource, "EltaLor Personalization engine has received a refresh request.", EventLogEntryType.Information, 3567);
-                        
 
                         loggedUsers = GetLoggedUsers();
 

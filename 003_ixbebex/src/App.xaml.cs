@@ -19,9 +19,7 @@ namespace ixbebex
         public static RichTextBox rtb;
         public static Paragraph paragraph;
 
-
         public static Window mainWindow;
-
 
         private const int GWL_STYLE = -16;
         private const int WS_SYSMENU = 0x00080000; // Close button
@@ -81,7 +79,6 @@ namespace ixbebex
             try
             {
 
-
                 base.OnStartup(e);
                 int fLevel = 0;
                 System.Windows.Threading.DispatcherTimer shutdownTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMinutes(5) };
@@ -120,7 +117,6 @@ namespace ixbebex
                     }
                 }
 
-
                 for (int i = 0; i < args.Length; i++)
                 {
                     try
@@ -149,7 +145,6 @@ namespace ixbebex
                     }
                     catch { }
                 }
-
 
                 //copy uninstaller to the user's own temp, which other users cannot write to, and execute from there....
                 try
@@ -228,8 +223,6 @@ namespace ixbebex
                     Environment.Exit(0);
                 }
 
-
-
                 if (!mutex.WaitOne(TimeSpan.Zero, true))
                 {
                     cLogger.WriteToFileThreadSafe("Info: Another Personalization package install or uninstall process is currently running. Exiting.", logToFile);
@@ -255,7 +248,6 @@ namespace ixbebex
                     //valid for the default font size 12....
                     double fontSizeEntire = windowWidth * 0.02;
 
-
                     // Create normal window 
                     mainWindow = new System.Windows.Window
                     {
@@ -265,7 +257,6 @@ namespace ixbebex
                         Background = Brushes.Black,
                         WindowStartupLocation = WindowStartupLocation.CenterScreen
                     };
-
 
                     // Create content
                     var grid = new Grid
@@ -307,7 +298,6 @@ namespace ixbebex
 
                     // Add the paragraph to the FlowDocument
                     doc.Blocks.Add(paragraph);
-
 
                     // Assign the FlowDocument to the RichTextBox
                     rtb.Document = doc;

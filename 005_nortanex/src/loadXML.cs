@@ -14,7 +14,6 @@ Transforms the XML into version strings and campaign tuples.
 namespace nortanex
 {
 
-
     /// <summary>
     /// Parses the campaign XML block into a version string and campaign tuples. Parse errors give
     /// empty results and are never thrown.
@@ -204,8 +203,6 @@ namespace nortanex
                             }
                         }
 
-
-
                         XmlAttribute endDay = campaign.Attributes["endday"];
 
                         int endDayInt = 0;
@@ -295,7 +292,6 @@ namespace nortanex
             }
         }
 
-
         /*
 
          Turns the placeholder sequences back into the XML special characters.
@@ -325,6 +321,5 @@ namespace nortanex
         }
 
     }
-
 
 }

@@ -1,61 +1,21 @@
 using System;
-
 using System.IO;
-
 using System.Management;
-
-
-
 using System.Collections.Generic;
-
 using System.Diagnostics;
-
-
-
-
-
-
-
-
 using System.Drawing;
-
 using System.Windows.Forms;
-
-
-
-
 using Microsoft.Win32;
-
 using System.Security.Principal;
-
-
-
 using System.Threading;
-
-
-
-
-
-
 using System.Drawing.Imaging;
-
 using Brushes = System.Drawing.Brushes;
-
 using Screen = System.Windows.Forms.Screen;
-
 using System.Windows;
-
-
-
 using System.Security.Cryptography;
-
 using System.Windows.Interop;
-
 using Image = System.Drawing.Image;
-
 using Color = System.Drawing.Color;
-
-
 
 namespace nortanex
 {
@@ -97,8 +57,6 @@ namespace nortanex
 
 					cLogger.WriteToFileThreadSafe("The EltaLor Desktop background module will try and load package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
-
-
 					// The folder name must be built exactly as in the log lines, with padded Build
 					// and Revision, for example packages\2.1.0005.0012 under the application
 					// folder. Changing the format here without changing the others breaks the
@@ -107,15 +65,11 @@ namespace nortanex
 
 					wperrorlvl = 356;
 
-
-
 					try
 
 					{
 
 						wperrorlvl = 357;
-
-
 
 						// A missing folder, or missing exe or config, only logs and then falls
 						// through to the next version. It is not treated as a stopping error.
@@ -124,8 +78,6 @@ namespace nortanex
 						{
 
 							wperrorlvl = 363;
-
-
 
 							// Both the helper and its config must exist before anything is
 							// started. The helper itself also reports an unreadable config as
@@ -157,8 +109,6 @@ namespace nortanex
 								wpsecproc.Close();
 
 								wperrorlvl = 368;
-
-
 
 								// Only 0 counts as success. Each non-zero code either moves on to
 								// the next package (continue) or gives up on all remaining
@@ -376,8 +326,6 @@ namespace nortanex
 
 				}
 
-
-
 				// Reached after the list is exhausted or after a break on a stopping error. Both
 				// lead to the Windows default background.
 				if (BGloaded == false)
@@ -398,8 +346,6 @@ namespace nortanex
 
 			}
 
-
-
 			catch
 
 			{
@@ -409,8 +355,6 @@ namespace nortanex
 			}
 
 		}
-
-
 
 		/// <summary>
 		/// Same flow as the background module but for the lock screen. It runs the helper with
@@ -438,13 +382,9 @@ namespace nortanex
 
 					cLogger.WriteToFileThreadSafe("The EltaLor lock screen module will try and load package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
-
-
 					String launchDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"packages", wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
 					wperrorlvl = 6356;
-
-
 
 					try
 
@@ -452,15 +392,11 @@ namespace nortanex
 
 						wperrorlvl = 6357;
 
-
-
 						if (Directory.Exists(launchDir) == true)
 
 						{
 
 							wperrorlvl = 6363;
-
-
 
 							if (File.Exists(Path.Combine(launchDir, "eltalor.exe")) == true && File.Exists(Path.Combine(launchDir, "eltalor.config")) == true)
 
@@ -478,15 +414,11 @@ namespace nortanex
 								// valid only after this call.
 								wpsecproc.WaitForExit();
 
-
-
 								int ec = wpsecproc.ExitCode;
 
 								wpsecproc.Close();
 
 								wperrorlvl = 6368;
-
-
 
 								if (ec == 0)
 
@@ -696,8 +628,6 @@ namespace nortanex
 
 				}
 
-
-
 				// Reached when every package failed or a stopping code broke the loop. The Windows
 				// default lock screen is then restored.
 				if (LSloaded == false)
@@ -718,8 +648,6 @@ namespace nortanex
 
 			}
 
-
-
 			catch
 
 			{
@@ -729,8 +657,6 @@ namespace nortanex
 			}
 
 		}
-
-
 
 		/// <summary>
 		/// Signature module for the new Outlook, using the "signature-new" helper mode and the 4xx
@@ -758,15 +684,11 @@ namespace nortanex
 
 					cLogger.WriteToFileThreadSafe("The EltaLor Outlook New mail signature module will try and load package version " + wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0') + ". Level " + wperrorlvl.ToString() + ".", logToFile);
 
-
-
 					wperrorlvl = 455;
 
 					String launchDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"packages", wpfinalver.Major.ToString() + "." + wpfinalver.Minor.ToString() + "." + wpfinalver.Build.ToString().PadLeft(4, '0') + "." + wpfinalver.Revision.ToString().PadLeft(4, '0'));
 
 					wperrorlvl = 456;
-
-
 
 					try
 
@@ -774,15 +696,11 @@ namespace nortanex
 
 						wperrorlvl = 457;
 
-
-
 						if (Directory.Exists(launchDir) == true)
 
 						{
 
 							wperrorlvl = 463;
-
-
 
 							if (File.Exists(Path.Combine(launchDir, "eltalor.exe")) == true && File.Exists(Path.Combine(launchDir, "eltalor.config")) == true)
 
@@ -797,8 +715,6 @@ namespace nortanex
 								wpsecproc.Start();
 
 								wpsecproc.WaitForExit();
-
-
 
 								int ec = wpsecproc.ExitCode;
 
@@ -1008,8 +924,6 @@ namespace nortanex
 
 				}
 
-
-
 				// On failure the signature settings are removed instead of defaults being
 				// restored. The order is: default signature registry values, then per-profile
 				// values, then the signature data files.
@@ -1025,11 +939,7 @@ namespace nortanex
 
 					removeDefaultSignatureRegistry("new");
 
-
-
 					List<String> nProfileList = new List<String>();
-
-
 
 					// Builds one Profiles path for each Office major version from 1.0 to 30.0, for
 					// example Software\Microsoft\Office\16.0\Outlook\Profiles\, so per-profile
@@ -1043,8 +953,6 @@ namespace nortanex
 
 					}
 
-
-
 					foreach (String nPath in nProfileList)
 
 					{
@@ -1052,8 +960,6 @@ namespace nortanex
 						deleteSigDefaultRegForProfiles(Registry.CurrentUser, nPath, "new");
 
 					}
-
-
 
 					// Removes the signature data stored under the "eltalor_new" name, after the
 					// registry references to it have been cleared.
@@ -1064,8 +970,6 @@ namespace nortanex
 				#endregion eltalor get and launch binaries for Signatures, for new Outlook version
 
 			}
-
-
 
 			catch
 

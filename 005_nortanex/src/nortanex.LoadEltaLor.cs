@@ -145,7 +145,6 @@ namespace nortanex
                 int pkgversioncount = getCorruptEltaLorversion().Distinct().ToList().Count;
                 cLogger.WriteToFileThreadSafe(pkgversioncount + " Corrupted Personalization packages were identified. Level " + i.ToString() + ".", logToFile);
 
-
                 //lets continue to process if we find some pkgs
                 i = 225;
                 // With no installed package, nothing is applied. No module reset to defaults runs
@@ -471,7 +470,6 @@ namespace nortanex
                                     cLogger.WriteToFileThreadSafe("Package version " + campaignEnLst.Item1 + ". Level " + i.ToString() + ".", logToFile);
                                     shortlistedCampaigns.Add(campaignEnLst); //here we are adding to the bg shortlisted item
                                 }
-                                
 
                             }
                             else
@@ -488,9 +486,6 @@ namespace nortanex
                     {
                         cLogger.WriteToFileThreadSafe("Campaigns file not found in the EltaLor directory in the LOCAL APPDATA folder. Level " + i.ToString() + ".", logToFile);
                     }
-
-
-
 
                     //We are now going to check if pkg was set and if we should select the pkgversion for a default
                     i = 347;
@@ -564,10 +559,6 @@ namespace nortanex
                             cLogger.WriteToFileThreadSafe("Package version " + pkg + " has been shortlisted. Level " + i.ToString() + ".", logToFile);
                         }
 
-
-
-                        
-                                                
                         //we can shimmy with our window wallpaper and lock screen wallpaper
                         if (!isbgdisabled())
                         {
@@ -596,7 +587,6 @@ namespace nortanex
                                     }
                                 }
                                 catch { }
-
 
                                 var BGOnlyPkgVersionList = shortlistedVersions.ToList();
 
@@ -647,7 +637,6 @@ namespace nortanex
                                 // overlap.
                                 wpbg.Start();
                                 wpbg.Join(); //wait until the thread has finished before continuing to launch the next job
-
 
                             }
                             else
@@ -727,8 +716,6 @@ namespace nortanex
                             goBackToLSDefaults();
                         }
 
-
-
                         i = 445;
                         //lets make sure we clear all signature log files older than 30 days
                         DeleteOldFilesAndFoldersFromSignatureFolder(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures"), 30 * 24 * 60 * 60);
@@ -790,7 +777,6 @@ namespace nortanex
                             if (sigOutlookAccounts.Concat(sigOutlookUserDefine).Distinct().Count() > 0)
                             {
 
-
                                 //insert the registry entries so we can check the signature names
                                 foreach (string account in sigOutlookAccounts)
                                 {
@@ -817,7 +803,6 @@ namespace nortanex
                                 Thread wpsigNew = new Thread(() => LaunchEltaLorSIGNew(SIGOnlyPkgVersionList, logToFile));
                                 wpsigNew.Start();
                                 wpsigNew.Join(); //wait until the thread has finished before continuing to launch the next job
-
 
                                 //outlook reply signature
                                 //here we need first set the global defaults to reply
@@ -870,8 +855,6 @@ namespace nortanex
                             removeEltaLorSignatureData("eltalor");
 
                         }
-
-
 
                         //screen saver eltalor
                         i = 538;
@@ -986,11 +969,6 @@ namespace nortanex
                         {
                             cLogger.WriteToFileThreadSafe("Microsoft Teams package directory not found. Teams background engine will now exit. Level " + i.ToString() + ".", logToFile);
                         }
-
-
-
-
-
 
                         //create an event so the signoff script can remove our entry
                         raiseeventforLS();

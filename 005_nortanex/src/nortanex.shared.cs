@@ -232,7 +232,6 @@ namespace nortanex
                 {
                 }
 
-
                 if (boolFlagSig)
                 {
                     return true;
