@@ -400,7 +400,7 @@ namespace eltalor
                                             {
                                                 // Uses the escaped-brace pattern, because
                                                 // RTF placeholders appear as \{\{...\}\}.
-                                                signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, @xmlSignatureTagRegEx, string.Empty, RegexOptions.IgnoreCase);
+                                                signatureContent = System.Text.RegularExpressions.Regex.Replace(signatureContent, xmlSignatureTagRegEx, string.Empty, RegexOptions.IgnoreCase);
                                             }
                                             catch { }
                                             procedureLevel = 640;

@@ -86,7 +86,7 @@ namespace eltalor
 							if(lstMergedOutlookAccounts.Count > 0)
 							{
 								//--------------------------------------------
-								System.IO.Compression.ZipFile.ExtractToDirectory(@System.IO.Path.Combine(baseDir, @itemOutlookWebSignature.Item4), tOutputDirectory);
+								System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, itemOutlookWebSignature.Item4), tOutputDirectory);
 								//--------------------------------------------	
 								intTrackStatus = 492;
 								string fileContent = System.IO.File.Exists(SigFile_htm) ? System.IO.File.ReadAllText(SigFile_htm) : "";
@@ -154,7 +154,7 @@ namespace eltalor
 
 										cLogger.WriteToFileThreadSafe("Extracting raw Outlook signature file. Account: " + EmailIdentifier_2 + ". Level " + intTrackStatus.ToString() + ".", logToFile);
 										//--------------------------------------------
-										System.IO.Compression.ZipFile.ExtractToDirectory(@System.IO.Path.Combine(baseDir, @itemOutlookWebSignature.Item4), tOutputDirectory);
+										System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, itemOutlookWebSignature.Item4), tOutputDirectory);
 										//--------------------------------------------
 										
 										//Handling HTM Signature (raw files)
@@ -567,7 +567,7 @@ namespace eltalor
 									try
 									{
 										intTrackStatus = 824;
-										System.IO.File.Copy(System.IO.Path.Combine(baseDir, @itemScreenSaver.Item4), myLandscapeTargetPath , true);
+										System.IO.File.Copy(System.IO.Path.Combine(baseDir, itemScreenSaver.Item4), myLandscapeTargetPath , true);
 										boolLandscapeItemSet = true;
 										continue;
 									}
@@ -582,7 +582,7 @@ namespace eltalor
 									try
 									{
 										intTrackStatus = 826;
-										System.IO.File.Copy(System.IO.Path.Combine(baseDir, @itemScreenSaver.Item4), myPortraitTargetPath , true);
+										System.IO.File.Copy(System.IO.Path.Combine(baseDir, itemScreenSaver.Item4), myPortraitTargetPath , true);
 										boolPortraitItemSet = true;
 									}
 									catch{
