@@ -852,7 +852,7 @@ namespace raldaza
                     // hasPreInstalledPackages tells it that other versions must survive a failed
                     // install.
                     deletablePackageList = deletablePackageList.Distinct().ToList();
-                    deletablePackageList = deletablePackageList.OrderByDescending(version => (version)).ToList();
+                    deletablePackageList = deletablePackageList.OrderByDescending(version => version).ToList();
                     
                     hasPreInstalledPackages = true;
                 } 
@@ -1887,19 +1887,18 @@ namespace raldaza
                 }
 
                 try {
-                    // Directory.GetFiles returns full paths. Path.Combine with a rooted second
-                    // argument returns that argument, so the combined path is just filePath.
+                    // Directory.GetFiles returns full paths.
                     foreach (var filePath in Directory.GetFiles(wpBasefolder))
                     {
                         try
                         {
                             // Marking files NotContentIndexed keeps the search indexer away from
                             // them. Failures only produce a warning.
-                            File.SetAttributes(Path.Combine(wpBasefolder, filePath), File.GetAttributes(Path.Combine(wpBasefolder, filePath)) | FileAttributes.NotContentIndexed);
-                            cLogger.WriteToFileThreadSafe("Turned off indexing for item \"" + Path.Combine(wpBasefolder, filePath) + "\". Level " + exCode.ToString() + ".", logToFile);
+                            File.SetAttributes(filePath, File.GetAttributes(filePath) | FileAttributes.NotContentIndexed);
+                            cLogger.WriteToFileThreadSafe("Turned off indexing for item \"" + filePath + "\". Level " + exCode.ToString() + ".", logToFile);
                         }
                         catch {
-                            cLogger.WriteToFileThreadSafe("Warning: Could not turn off indexing for item \"" + Path.Combine(wpBasefolder, filePath) + "\". Level " + exCode.ToString() + ".", logToFile);
+                            cLogger.WriteToFileThreadSafe("Warning: Could not turn off indexing for item \"" + filePath + "\". Level " + exCode.ToString() + ".", logToFile);
                         }
                     }
                 } catch { }
@@ -1909,11 +1908,11 @@ namespace raldaza
                     {
                         try
                         {
-                            File.SetAttributes(Path.Combine(packageDestinationPath, filePath), File.GetAttributes(Path.Combine(packageDestinationPath, filePath)) | FileAttributes.NotContentIndexed);
-                            cLogger.WriteToFileThreadSafe("Turned off indexing for item \"" + Path.Combine(packageDestinationPath, filePath) + "\". Level " + exCode.ToString() + ".", logToFile);
+                            File.SetAttributes(filePath, File.GetAttributes(filePath) | FileAttributes.NotContentIndexed);
+                            cLogger.WriteToFileThreadSafe("Turned off indexing for item \"" + filePath + "\". Level " + exCode.ToString() + ".", logToFile);
                         }
                         catch {
-                            cLogger.WriteToFileThreadSafe("Warning: Could not turn off indexing for item \"" + Path.Combine(packageDestinationPath, filePath) + "\". Level " + exCode.ToString() + ".", logToFile);
+                            cLogger.WriteToFileThreadSafe("Warning: Could not turn off indexing for item \"" + filePath + "\". Level " + exCode.ToString() + ".", logToFile);
                         }
                     }
                 } catch { }
@@ -2175,13 +2174,12 @@ namespace raldaza
 
                     tdA.RegistrationInfo.Description = "EltaLor monitor process.";
 
+                    var eventTriggerA = new DailyTrigger(1);
+                    eventTriggerA.Enabled = true;
                     // Repeats every minute; a zero duration means it repeats indefinitely.
                     // Combined with a daily trigger, "reload" runs every minute starting one
                     // minute after install.
-                    var c2 = new RepetitionPattern(TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(0), true);
-                    var eventTriggerA = new DailyTrigger(1);
-                    eventTriggerA.Enabled = true;
-                    eventTriggerA.Repetition = c2;
+                    eventTriggerA.Repetition = new RepetitionPattern(TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(0), true);
                     eventTriggerA.StartBoundary = DateTime.Now.AddMinutes(1);
                     eventTriggerA.ExecutionTimeLimit = TimeSpan.FromDays(0);
 
