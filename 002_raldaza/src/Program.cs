@@ -2510,7 +2510,7 @@ namespace raldaza
                 //final cleanup, before the refresh step, whose branches all exit
                 try
                 {
-                    bool hasLogicFailure = false;
+                    bool removedLegacyValue = false;
                     RegistryKey hklm = null;
                     if (8 == IntPtr.Size || !String.IsNullOrEmpty(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432")))
                     {
@@ -2530,30 +2530,30 @@ namespace raldaza
                             if (rootKey.GetValue("defaultdomain") != null)
                             {
                                 try { rootKey.DeleteValue("defaultdomain"); } catch { }
-                                hasLogicFailure = true;
+                                removedLegacyValue = true;
                             }
                             if (rootKey.GetValue("thumbprint") != null)
                             {
                                 try { rootKey.DeleteValue("thumbprint"); } catch { }
-                                hasLogicFailure = true;
+                                removedLegacyValue = true;
                             }
                             if (rootKey.GetValue("functionkey") != null)
                             {
                                 try { rootKey.DeleteValue("functionkey"); } catch { }
-                                hasLogicFailure = true;
+                                removedLegacyValue = true;
                             }
                             if (rootKey.GetValue("tenantId") != null)
                             {
                                 try { rootKey.DeleteValue("tenantid"); } catch { }
-                                hasLogicFailure = true;
+                                removedLegacyValue = true;
                             }
                             if (rootKey.GetValue("clientId") != null)
                             {
                                 try { rootKey.DeleteValue("clientid"); } catch { }
-                                hasLogicFailure = true;
+                                removedLegacyValue = true;
                             }
 
-                            if (hasLogicFailure)
+                            if (removedLegacyValue)
                             {
                                 // awsuversion is removed only when at least one of the values
                                 // above was found.
