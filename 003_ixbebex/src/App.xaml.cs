@@ -508,7 +508,7 @@ namespace ixbebex
             try
             {
                 // Get Session ID of the current process
-                int sessionId = System.Diagnostics.Process.GetProcessById(System.Diagnostics.Process.GetCurrentProcess().Id).SessionId;
+                int sessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;
 
                 // If Session ID is 0, this is likely Session 0 (Service or Background process)
                 if (sessionId == 0)
