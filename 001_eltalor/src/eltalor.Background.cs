@@ -55,9 +55,9 @@ namespace eltalor
                             actualDesktopWallpaper = (IDesktopWallpaper)Activator.CreateInstance(typeof(DesktopWallpaper));
 
                         }
-                        catch (Exception ex1a)
+                        catch (Exception comEx)
                         {
-                            cLogger.WriteToFileThreadSafe(ex1a.Message, logToFile);
+                            cLogger.WriteToFileThreadSafe(comEx.Message, logToFile);
                             cLogger.WriteToFileThreadSafe("Warning: The Component Object Model (COM) failed to initialize. A subsequent attempt will be made. Level " + procedureLevel.ToString() + ".", logToFile);
                         }
                         // A success or too many attempts ends the loop before the sleep, so the

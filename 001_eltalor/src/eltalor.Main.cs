@@ -260,11 +260,11 @@ namespace eltalor
                 string signatureName = "eltalor_" + signatureType.ToLower() + " (" + account + ")";
                 for (int i = 1; i <= 30; i++)
                 {
-                    using (RegistryKey regVal2 = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\" + i.ToString() + ".0\\Common\\MailSettings", true))
+                    using (RegistryKey mailSettingsKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\" + i.ToString() + ".0\\Common\\MailSettings", true))
                     {
-                        if (regVal2 != null && regVal2.GetValue(valueName) != null && regVal2.GetValue(valueName).ToString().ToLower() == signatureName.ToLower())
+                        if (mailSettingsKey != null && mailSettingsKey.GetValue(valueName) != null && mailSettingsKey.GetValue(valueName).ToString().ToLower() == signatureName.ToLower())
                         {
-                            regVal2.DeleteValue(valueName);
+                            mailSettingsKey.DeleteValue(valueName);
                         }
                     }
                 }

@@ -164,8 +164,8 @@ namespace eltalor
                                     String signatureRootHTM = "";
                                     String signatureRootRTF = "";
                                     String disAccountHTM = "";
-                                    String preEdit1TXT = "";
-                                    String preEdit2TXT = "";
+                                    String rawTXTSigLocation = "";
+                                    String personalizedTXTSigLocation = "";
                                     string disAccountHTM_files = "";
                                     String existingHTMSigLocation = "";
                                     cLogger.WriteToFileThreadSafe("Extracting raw Outlook signature file. Account: " + outlookAccountItem + ". Level " + procedureLevel + ".", logToFile);
@@ -300,22 +300,22 @@ namespace eltalor
                                     {
                                         cLogger.WriteToFileThreadSafe("Processing TXT signature for account \"" + outlookAccountItem + "\". Level " + procedureLevel + ".", logToFile);
                                         cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook reply-message plain text signature. Level " + procedureLevel + ".", logToFile);
-                                        preEdit1TXT = System.IO.Path.Combine(signatureRoot, "eltalor_reply_raw.txt");
-                                        preEdit2TXT = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").txt");
+                                        rawTXTSigLocation = System.IO.Path.Combine(signatureRoot, "eltalor_reply_raw.txt");
+                                        personalizedTXTSigLocation = System.IO.Path.Combine(signatureRoot, "eltalor_reply (" + outlookAccountItem + ").txt");
                                         procedureLevel = 602;
-                                        if (System.IO.File.Exists(preEdit1TXT))
+                                        if (System.IO.File.Exists(rawTXTSigLocation))
                                         {
-                                            System.IO.File.Delete(preEdit1TXT);
+                                            System.IO.File.Delete(rawTXTSigLocation);
                                         }
                                         procedureLevel = 603;
                                         // Same rename as 162, so the fixed TXT name is free for
                                         // the next account's extraction.
-                                        System.IO.File.Move(finalTXTSigLocationRG, preEdit1TXT);
+                                        System.IO.File.Move(finalTXTSigLocationRG, rawTXTSigLocation);
                                         procedureLevel = 604;
-                                        if (System.IO.File.Exists(preEdit1TXT))
+                                        if (System.IO.File.Exists(rawTXTSigLocation))
                                         {
                                             procedureLevel = 606;
-                                            String emailBody = System.IO.File.ReadAllText(preEdit1TXT);
+                                            String emailBody = System.IO.File.ReadAllText(rawTXTSigLocation);
                                             procedureLevel = 607;
                                             if (lstAllSignatureAttributes.Count >= 1)
                                             {
@@ -340,11 +340,11 @@ namespace eltalor
                                             procedureLevel = 614;
                                             // Written as "eltalor_reply (<account>).txt", the
                                             // name that the OneDrive sync looks for.
-                                            System.IO.File.WriteAllText(preEdit2TXT, emailBody);
+                                            System.IO.File.WriteAllText(personalizedTXTSigLocation, emailBody);
                                             procedureLevel = 616;
-                                            if (System.IO.File.Exists(preEdit1TXT))
+                                            if (System.IO.File.Exists(rawTXTSigLocation))
                                             {
-                                                System.IO.File.Delete(preEdit1TXT);
+                                                System.IO.File.Delete(rawTXTSigLocation);
                                             }
                                             procedureLevel = 617;
                                             cLogger.WriteToFileThreadSafe("Finished processing placeholder data TXT signature. Level " + procedureLevel + ".", logToFile);
@@ -452,9 +452,9 @@ namespace eltalor
                                         // Best-effort removal of raw files an earlier step may
                                         // have left behind. Errors are ignored so the registry
                                         // step still runs.
-                                        if (System.IO.File.Exists(preEdit1TXT))
+                                        if (System.IO.File.Exists(rawTXTSigLocation))
                                         {
-                                            System.IO.File.Delete(preEdit1TXT);
+                                            System.IO.File.Delete(rawTXTSigLocation);
                                         }
                                     }
                                     catch { }

@@ -94,7 +94,7 @@ namespace eltalor
 								intTrackStatus = 493;
 								intNoOfHTMPlaceholdersInSignature = Regex.Matches(fileContent, PlaceHolderRegEx).Count;
 								//--------------------------------------------
-								foreach (string EmailIdentifier_2 in lstMergedOutlookAccounts)
+								foreach (string emailIdentifier in lstMergedOutlookAccounts)
 								{
 										intTrackStatus = 500;
 										boolOutlookClassicRequiresSignatureRefresh = false;
@@ -121,7 +121,7 @@ namespace eltalor
 										}
 										
 										intTrackStatus = 502;
-										lstSignatureData = getSignatureDataFromRegistry(EmailIdentifier_2);
+										lstSignatureData = getSignatureDataFromRegistry(emailIdentifier);
 										lstSignatureData = lstSignatureData.Distinct().ToList();
 										
 										cLogger.WriteToFileThreadSafe(lstSignatureData.Count.ToString() + " Outlook signature placeholder data is available. Level " + intTrackStatus.ToString() + ".", logToFile);
@@ -129,7 +129,7 @@ namespace eltalor
 										//if signature placeholders data is not available for the Outlook account
 										if(lstSignatureData.Count <= 0 && intNoOfHTMPlaceholdersInSignature > 0)
 										{
-											cLogger.WriteToFileThreadSafe("User data not available for Signature placeholders. Outlook signature will not be set for account: " + EmailIdentifier_2 + ". Level " + intTrackStatus.ToString() + ".", logToFile);
+											cLogger.WriteToFileThreadSafe("User data not available for Signature placeholders. Outlook signature will not be set for account: " + emailIdentifier + ". Level " + intTrackStatus.ToString() + ".", logToFile);
 											cLogger.WriteToFileThreadSafe("Outlook signature engine requires user data for at least 1 or more placeholders. Level " + intTrackStatus.ToString() + ".", logToFile);
 											cLogger.WriteToFileThreadSafe("Available signature user data: " + lstSignatureData.Count.ToString() + ". Total number of placeholders: " + intNoOfHTMPlaceholdersInSignature.ToString() + ".Level " + intTrackStatus.ToString() + ".", logToFile);
 											cLogger.WriteToFileThreadSafe("Moving to the next account. Level " + intTrackStatus.ToString() + ".", logToFile);
@@ -152,7 +152,7 @@ namespace eltalor
 										string SigFileRawtxt = "";
 										string SigFileOutput_txt = "";
 
-										cLogger.WriteToFileThreadSafe("Extracting raw Outlook signature file. Account: " + EmailIdentifier_2 + ". Level " + intTrackStatus.ToString() + ".", logToFile);
+										cLogger.WriteToFileThreadSafe("Extracting raw Outlook signature file. Account: " + emailIdentifier + ". Level " + intTrackStatus.ToString() + ".", logToFile);
 										//--------------------------------------------
 										System.IO.Compression.ZipFile.ExtractToDirectory(System.IO.Path.Combine(baseDir, itemOutlookWebSignature.Item4), tOutputDirectory);
 										//--------------------------------------------
@@ -161,14 +161,14 @@ namespace eltalor
 										intTrackStatus = 507;
 										if(System.IO.File.Exists(SigFile_htm))
 										{
-											cLogger.WriteToFileThreadSafe("Processing HTM signature for account \"" + EmailIdentifier_2 + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
+											cLogger.WriteToFileThreadSafe("Processing HTM signature for account \"" + emailIdentifier + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 										
 											intTrackStatus = 508;
 											cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook web-message HTM signature. Level " + intTrackStatus.ToString() + ".", logToFile);
 											
 											SigFileRawhtm = System.IO.Path.Combine(tOutputDirectory, "eltalor_web_raw.htm");
-											SigFileOutput_htm = System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").htm");
-											SigFileOutput_File_old_htm = System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").htm");
+											SigFileOutput_htm = System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").htm");
+											SigFileOutput_File_old_htm = System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").htm");
 
 											try
 											{
@@ -184,7 +184,7 @@ namespace eltalor
 											}
 											catch{}
 											//--------------------------------------------
-											DeleteSignatureFoldersAndFilesForAccount(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures"), "eltalor_web (" + EmailIdentifier_2 + ")");
+											DeleteSignatureFoldersAndFilesForAccount(Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Microsoft", "Signatures"), "eltalor_web (" + emailIdentifier + ")");
 											//--------------------------------------------
                                         
                                             intTrackStatus = 510;
@@ -224,7 +224,7 @@ namespace eltalor
 												}
 												else
 												{
-													cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available for account \"" + EmailIdentifier_2  + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
+													cLogger.WriteToFileThreadSafe("No Outlook signature placeholder data is available for account \"" + emailIdentifier  + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 												}
 												intTrackStatus = 570;
 												
@@ -245,7 +245,7 @@ namespace eltalor
 													System.IO.File.Delete(SigFileRawhtm);
 												}
 												intTrackStatus = 582;
-												cLogger.WriteToFileThreadSafe("Finished processing placeholder data for HTM Signature. Account \"" + EmailIdentifier_2  + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
+												cLogger.WriteToFileThreadSafe("Finished processing placeholder data for HTM Signature. Account \"" + emailIdentifier  + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 											}
 										}
 										else
@@ -257,12 +257,12 @@ namespace eltalor
 										//  Handling TXT Signature (raw files)
 										if(System.IO.File.Exists(SigFile_txt))
 										{
-											cLogger.WriteToFileThreadSafe("Processing TXT signature for account \"" + EmailIdentifier_2  + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
+											cLogger.WriteToFileThreadSafe("Processing TXT signature for account \"" + emailIdentifier  + "\". Level " + intTrackStatus.ToString() + ".", logToFile);
 											
 											cLogger.WriteToFileThreadSafe("Processing placeholder data for Outlook web-message plain text signature. Level " + intTrackStatus.ToString() + ".", logToFile);
 											
 											SigFileRawtxt = System.IO.Path.Combine(tOutputDirectory, "eltalor_web_raw.txt");
-											SigFileOutput_txt = System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").txt");
+											SigFileOutput_txt = System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").txt");
 											
 											//delete temp files
 											intTrackStatus = 602;
@@ -394,11 +394,11 @@ namespace eltalor
 												{
 													try
 													{
-													if(File.Exists(Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").htm")))
+													if(File.Exists(Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").htm")))
 													{
-														if(File.Exists(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").htm")))
+														if(File.Exists(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").htm")))
 														{
-															File.Delete(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").htm"));
+															File.Delete(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").htm"));
 														}
 														
 														try
@@ -407,7 +407,7 @@ namespace eltalor
 												//
 												//Use this method to export contain of the HTM file into EB1 file format
 												//
-												Tuple<List<Tuple<string, string>>, string> t = GetCloudSignatureAssetsObject(tOutputDirectory, Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").htm"));
+												Tuple<List<Tuple<string, string>>, string> t = GetCloudSignatureAssetsObject(tOutputDirectory, Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").htm"));
 												
 												//
 												//Writing EB1 and associated VML Asset in to JSON.
@@ -417,20 +417,20 @@ namespace eltalor
 												{
 													//Remove whitespace etc. Before writing asset contents into a file. (December 2025)
 
-													File.WriteAllText(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").eb1.htm"), ReplaceVmlTags(RemoveVShapesAttribute(RemoveHtmlComments(RemoveWhitespace(t.Item2)))));
+													File.WriteAllText(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").eb1.htm"), ReplaceVmlTags(RemoveVShapesAttribute(RemoveHtmlComments(RemoveWhitespace(t.Item2)))));
 													string json = JsonConvert.SerializeObject(t.Item1, Newtonsoft.Json.Formatting.Indented);
-													File.WriteAllText(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").eb1.json"), json);
+													File.WriteAllText(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").eb1.json"), json);
 												}
 
 												}
 														catch{}
 
-														string htmContentHere = ConvertImagesToBase64(tOutputDirectory, System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").htm"));
+														string htmContentHere = ConvertImagesToBase64(tOutputDirectory, System.IO.Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").htm"));
 														
 														if(htmContentHere != null)
 														{
                                                             //Remove whitespace etc. Before writing asset contents into a file. (December 2025)
-															System.IO.File.WriteAllText((Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").htm")), ReplaceVmlTags(RemoveVShapesAttribute(RemoveHtmlComments(RemoveWhitespace(htmContentHere)))));
+															System.IO.File.WriteAllText((Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").htm")), ReplaceVmlTags(RemoveVShapesAttribute(RemoveHtmlComments(RemoveWhitespace(htmContentHere)))));
 														}
 														htmContentHere = null;
 													}
@@ -439,13 +439,13 @@ namespace eltalor
 												
 												try
 												{
-													if(File.Exists(Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").txt")))
+													if(File.Exists(Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").txt")))
 													{
-														if(File.Exists(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").txt")))
+														if(File.Exists(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").txt")))
 														{
-															File.Delete(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").txt"));
+															File.Delete(Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").txt"));
 														}
-														File.Copy(Path.Combine(tOutputDirectory, "eltalor_web (" + EmailIdentifier_2 + ").txt"), Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + EmailIdentifier_2 + ").txt"));
+														File.Copy(Path.Combine(tOutputDirectory, "eltalor_web (" + emailIdentifier + ").txt"), Path.Combine(pathSignatureDefaultOneDrive_All, "eltalor_web (" + emailIdentifier + ").txt"));
 													}
 												}
 												catch{}

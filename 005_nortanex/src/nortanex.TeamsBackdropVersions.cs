@@ -83,7 +83,7 @@ namespace nortanex
                                     intNortaNexTrace = 664;
                                     // The process runs hidden, without a shell, in its own package
                                     // folder, so relative paths inside the package resolve there.
-                                    System.Diagnostics.Process p1 = new System.Diagnostics.Process
+                                    System.Diagnostics.Process tbgProcess = new System.Diagnostics.Process
                                     {
                                         StartInfo =
                                         {
@@ -95,16 +95,16 @@ namespace nortanex
                                             CreateNoWindow = true
                                         }
                                     };
-                                    p1.Start();
+                                    tbgProcess.Start();
                                     // Blocks until the package exits. A hung package stalls this
                                     // whole loop.
-                                    p1.WaitForExit();
-                                    int pExitCode1 = p1.ExitCode;
-                                    p1.Close();
+                                    tbgProcess.WaitForExit();
+                                    int tbgExitCode = tbgProcess.ExitCode;
+                                    tbgProcess.Close();
 
                                     // Exit code 0 is the only success. The padded version string
                                     // is stored before the loop ends.
-                                    if (pExitCode1 == 0)
+                                    if (tbgExitCode == 0)
                                     {
                                         eltalorSelTBG(wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0'));
                                         intNortaNexTrace = 668;
@@ -112,7 +112,7 @@ namespace nortanex
                                         boolEltaLorProcessSuccess = true;
                                         break;
                                     }
-                                    else if (pExitCode1 == 22567) // Another instance of EltaLor launcher is already running in the users context
+                                    else if (tbgExitCode == 22567) // Another instance of EltaLor launcher is already running in the users context
                                     {
                                         intNortaNexTrace = 671;
                                         cLogger.WriteToFileThreadSafe("Error: Another instance of EltaLor launcher is already running in the users context. Level " + intNortaNexTrace.ToString() + ".", logToFile);
@@ -120,7 +120,7 @@ namespace nortanex
                                         cLogger.WriteToFileThreadSafe("Also review \"eltalor-" + wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         continue;
                                     }
-                                    else if (pExitCode1 == 22568) // Temporary staging location is missing
+                                    else if (tbgExitCode == 22568) // Temporary staging location is missing
                                     {
                                         intNortaNexTrace = 672;
                                         cLogger.WriteToFileThreadSafe("Error: Temporary staging location is missing. Level " + intNortaNexTrace.ToString() + ".", logToFile);
@@ -128,14 +128,14 @@ namespace nortanex
                                         cLogger.WriteToFileThreadSafe("Also review \"eltalor-" + wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         continue;
                                     }
-                                    else if (pExitCode1 == 22569) // incorrect launch method
+                                    else if (tbgExitCode == 22569) // incorrect launch method
                                     {
                                         intNortaNexTrace = 674;
                                         cLogger.WriteToFileThreadSafe("Error: Incorrect launch method. Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         cLogger.WriteToFileThreadSafe("Also review \"eltalor-" + wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         break;
                                     }
-                                    else if (pExitCode1 == 22570) // configuration file is missing or cannot be read
+                                    else if (tbgExitCode == 22570) // configuration file is missing or cannot be read
                                     {
                                         intNortaNexTrace = 676;
                                         cLogger.WriteToFileThreadSafe("Error: Configuration file is missing or cannot be read. Level " + intNortaNexTrace.ToString() + ".", logToFile);
@@ -143,7 +143,7 @@ namespace nortanex
                                         cLogger.WriteToFileThreadSafe("Also review \"eltalor-" + wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         continue;
                                     }
-                                    else if (pExitCode1 == 22571) // One or more items referenced in the package are missing
+                                    else if (tbgExitCode == 22571) // One or more items referenced in the package are missing
                                     {
                                         intNortaNexTrace = 677;
                                         cLogger.WriteToFileThreadSafe("Error: One or more items referenced in the package are missing. Level " + intNortaNexTrace.ToString() + ".", logToFile);
@@ -151,14 +151,14 @@ namespace nortanex
                                         cLogger.WriteToFileThreadSafe("Also review \"eltalor-" + wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         continue;
                                     }
-                                    else if (pExitCode1 == 10002) // Checks for package items -> No Teams background images found in the package
+                                    else if (tbgExitCode == 10002) // Checks for package items -> No Teams background images found in the package
                                     {
                                         intNortaNexTrace = 679;
                                         cLogger.WriteToFileThreadSafe("The package does not contain any Teams background images. Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         cLogger.WriteToFileThreadSafe("Also review \"eltalor-" + wpVersion.Major.ToString() + "." + wpVersion.Minor.ToString() + "." + wpVersion.Build.ToString().PadLeft(4, '0') + "." + wpVersion.Revision.ToString().PadLeft(4, '0') + ".log\". Level " + intNortaNexTrace.ToString() + ".", logToFile);
                                         continue;
                                     }
-                                    else if (pExitCode1 == 10011) // Failure in the Teams background processing engine
+                                    else if (tbgExitCode == 10011) // Failure in the Teams background processing engine
                                     {
                                         intNortaNexTrace = 682;
                                         cLogger.WriteToFileThreadSafe("Error: The Teams background processing engine failed. Level " + intNortaNexTrace.ToString() + ".", logToFile);
@@ -224,15 +224,15 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
                     // The value is stored as Binary (REG_BINARY), not as a string. Readers must
                     // decode it as Unicode bytes. For example, "1.2" becomes the 6 bytes 31 00 2E
                     // 00 32 00.
-                    reg1.SetValue("eltalorselbg", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorselbg", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -242,12 +242,12 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
-                    reg1.SetValue("eltalorsells", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorsells", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -257,12 +257,12 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
-                    reg1.SetValue("eltalorselsign", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorselsign", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -272,12 +272,12 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
-                    reg1.SetValue("eltalorselsigr", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorselsigr", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -287,12 +287,12 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
-                    reg1.SetValue("eltalorselsigw", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorselsigw", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -302,12 +302,12 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
-                    reg1.SetValue("eltalorselss", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorselss", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -317,12 +317,12 @@ namespace nortanex
         {
             try
             {
-                Microsoft.Win32.RegistryKey reg1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
-                if (reg1 != null)
+                Microsoft.Win32.RegistryKey desktopKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Control Panel\Desktop", true);
+                if (desktopKey != null)
                 {
-                    reg1.SetValue("eltalorseltbg", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
+                    desktopKey.SetValue("eltalorseltbg", System.Text.Encoding.Unicode.GetBytes(pkgver), Microsoft.Win32.RegistryValueKind.Binary);
                 }
-                reg1.Close();
+                desktopKey.Close();
             }
             catch
             {
@@ -444,33 +444,33 @@ namespace nortanex
                 }
                 foreach (string subkey in subkeys)
                 {
-                    using (Microsoft.Win32.RegistryKey regVal2 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subkey, true))
+                    using (Microsoft.Win32.RegistryKey mailSettingsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subkey, true))
                     {
-                        if (regVal2 != null)
+                        if (mailSettingsKey != null)
                         {
                             if (signatureType.ToLower().Equals("new"))
                             {
-                                if (regVal2.GetValue("NewSignature") != null && regVal2.GetValue("NewSignature").ToString().ToLower().StartsWith("eltalor_new"))
+                                if (mailSettingsKey.GetValue("NewSignature") != null && mailSettingsKey.GetValue("NewSignature").ToString().ToLower().StartsWith("eltalor_new"))
                                 {
-                                    regVal2.DeleteValue("NewSignature");
+                                    mailSettingsKey.DeleteValue("NewSignature");
                                 }
                             }
                             else if (signatureType.ToLower().Equals("reply"))
                             {
-                                if (regVal2.GetValue("ReplySignature") != null && regVal2.GetValue("ReplySignature").ToString().ToLower().StartsWith("eltalor_reply"))
+                                if (mailSettingsKey.GetValue("ReplySignature") != null && mailSettingsKey.GetValue("ReplySignature").ToString().ToLower().StartsWith("eltalor_reply"))
                                 {
-                                    regVal2.DeleteValue("ReplySignature");
+                                    mailSettingsKey.DeleteValue("ReplySignature");
                                 }
                             }
                             else if (signatureType.ToLower().Equals("both"))
                             {
-                                if (regVal2.GetValue("NewSignature") != null && regVal2.GetValue("NewSignature").ToString().ToLower().StartsWith("eltalor_new"))
+                                if (mailSettingsKey.GetValue("NewSignature") != null && mailSettingsKey.GetValue("NewSignature").ToString().ToLower().StartsWith("eltalor_new"))
                                 {
-                                    regVal2.DeleteValue("NewSignature");
+                                    mailSettingsKey.DeleteValue("NewSignature");
                                 }
-                                if (regVal2.GetValue("ReplySignature") != null && regVal2.GetValue("ReplySignature").ToString().ToLower().StartsWith("eltalor_reply"))
+                                if (mailSettingsKey.GetValue("ReplySignature") != null && mailSettingsKey.GetValue("ReplySignature").ToString().ToLower().StartsWith("eltalor_reply"))
                                 {
-                                    regVal2.DeleteValue("ReplySignature");
+                                    mailSettingsKey.DeleteValue("ReplySignature");
                                 }
                             }
 
@@ -478,9 +478,9 @@ namespace nortanex
                             // a failure here does not stop the loop.
                             try
                             {
-                                if (regVal2.GetValue("EltalorSignaturePackageVersion") != null)
+                                if (mailSettingsKey.GetValue("EltalorSignaturePackageVersion") != null)
                                 {
-                                    regVal2.DeleteValue("EltalorSignaturePackageVersion");
+                                    mailSettingsKey.DeleteValue("EltalorSignaturePackageVersion");
                                 }
                             }
                             catch
