@@ -168,8 +168,8 @@ namespace eltalor
                                 }
                             }
                             nFileLogLvl = 2024;
-                            List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> ULSelectedItem1 = SelectedItem.Distinct().ToList();
-                            if (ULSelectedItem1.Count < 1)
+                            List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> aspectRatioItems = SelectedItem.Distinct().ToList();
+                            if (aspectRatioItems.Count < 1)
                             {
                                 nFileLogLvl = 2026;
                                 cLogger.WriteToFileThreadSafe("The personalization package did not contain lockscreen images of the same aspect ratio to a Screen of Width : " + MainmonitorWidth.ToString() + " and Height : " + MainmonitorHeight.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
@@ -179,18 +179,18 @@ namespace eltalor
                             nFileLogLvl = 2028;
                             if (!tryNextPhase)
                             {
-                                if (ULSelectedItem1.Count > 1)
+                                if (aspectRatioItems.Count > 1)
                                 {
                                     nFileLogLvl = 2030;
-                                    List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> ChosenItem = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                                    List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> closestSizeItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                     // Starting at int.MaxValue means the first candidate always
                                     // sets the baseline. Only a strictly smaller difference
-                                    // replaces it, so on a tie the earlier item wins. ChosenItem
-                                    // therefore ends with exactly one entry whenever
-                                    // ULSelectedItem1 has any.
+                                    // replaces it, so on a tie the earlier item wins.
+                                    // closestSizeItems therefore ends with exactly one entry
+                                    // whenever aspectRatioItems has any.
                                     int tolerance = int.MaxValue;
 
-                                    foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in ULSelectedItem1)
+                                    foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in aspectRatioItems)
                                     {
                                         // On a landscape or square screen the match is judged by
                                         // width, and on a portrait screen by height. For a
@@ -202,8 +202,8 @@ namespace eltalor
                                             {
                                                 nFileLogLvl = 2032;
                                                 tolerance = Math.Abs(Convert.ToInt32(persItem.Item1) - MainmonitorWidth);
-                                                ChosenItem = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-                                                ChosenItem.Add(persItem);
+                                                closestSizeItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                                                closestSizeItems.Add(persItem);
                                             }
                                         }
                                         else
@@ -212,25 +212,25 @@ namespace eltalor
                                             {
                                                 nFileLogLvl = 2034;
                                                 tolerance = Math.Abs(Convert.ToInt32(persItem.Item2) - MainmonitorHeight);
-                                                ChosenItem = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-                                                ChosenItem.Add(persItem);
+                                                closestSizeItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                                                closestSizeItems.Add(persItem);
                                             }
                                         }
                                     }
                                     nFileLogLvl = 2036;
-                                    if (ChosenItem.Count >= 1)
+                                    if (closestSizeItems.Count >= 1)
                                     {
                                         // From here the list holds only the single closest item.
                                         // The shuffle below then has nothing to reorder, and if
                                         // that one copy fails the phase falls through to Phase 3.
-                                        ULSelectedItem1 = ChosenItem;
+                                        aspectRatioItems = closestSizeItems;
                                     }
                                 }
 
                                 nFileLogLvl = 2038;
-                                List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> distinctItems = ULSelectedItem1.Distinct().ToList();
-                                ULSelectedItem1 = distinctItems.OrderBy(a => Guid.NewGuid()).ToList();
-                                foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in ULSelectedItem1)
+                                List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> distinctItems = aspectRatioItems.Distinct().ToList();
+                                aspectRatioItems = distinctItems.OrderBy(a => Guid.NewGuid()).ToList();
+                                foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in aspectRatioItems)
                                 {
                                     nFileLogLvl = 2019;
                                     try
@@ -288,8 +288,8 @@ namespace eltalor
                                 }
                             }
                             nFileLogLvl = 2050;
-                            List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> ULSelectedItem2 = SelectedItem.Distinct().ToList();
-                            if (ULSelectedItem2.Count < 1)
+                            List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> orientationItems = SelectedItem.Distinct().ToList();
+                            if (orientationItems.Count < 1)
                             {
                                 nFileLogLvl = 2051;
                                 cLogger.WriteToFileThreadSafe("The personalization package did not contain images for the same display orientation as the Screen of Width : " + MainmonitorWidth.ToString() + " and Height : " + MainmonitorHeight.ToString() + ". Level " + nFileLogLvl.ToString() + ".", logToFile);
@@ -302,13 +302,13 @@ namespace eltalor
                             nFileLogLvl = 2052;
                             if (!tryNextPhase)
                             {
-                                if (ULSelectedItem2.Count > 1)
+                                if (orientationItems.Count > 1)
                                 {
                                     nFileLogLvl = 2054;
-                                    List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> ChosenItem1 = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                                    List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> closestSizeItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                     int tolerance = int.MaxValue;
 
-                                    foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in ULSelectedItem2)
+                                    foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in orientationItems)
                                     {
                                         if (MainmonitorWidth >= MainmonitorHeight)
                                         {
@@ -316,8 +316,8 @@ namespace eltalor
                                             {
                                                 nFileLogLvl = 2056;
                                                 tolerance = Math.Abs(Convert.ToInt32(persItem.Item1) - MainmonitorWidth);
-                                                ChosenItem1 = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-                                                ChosenItem1.Add(persItem);
+                                                closestSizeItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                                                closestSizeItems.Add(persItem);
                                             }
                                         }
                                         else
@@ -326,22 +326,22 @@ namespace eltalor
                                             {
                                                 nFileLogLvl = 2058;
                                                 tolerance = Math.Abs(Convert.ToInt32(persItem.Item2) - MainmonitorHeight);
-                                                ChosenItem1 = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-                                                ChosenItem1.Add(persItem);
+                                                closestSizeItems = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
+                                                closestSizeItems.Add(persItem);
                                             }
                                         }
                                     }
                                     nFileLogLvl = 2060;
-                                    if (ChosenItem1.Count >= 1)
+                                    if (closestSizeItems.Count >= 1)
                                     {
-                                        ULSelectedItem2 = ChosenItem1;
+                                        orientationItems = closestSizeItems;
                                     }
                                 }
 
                                 nFileLogLvl = 2062;
-                                List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> distinctItems = ULSelectedItem2.Distinct().ToList();
-                                ULSelectedItem2 = distinctItems.OrderBy(a => Guid.NewGuid()).ToList();
-                                foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in ULSelectedItem2)
+                                List<Tuple<string, string, string, string, string, string, Tuple<string, string>>> distinctItems = orientationItems.Distinct().ToList();
+                                orientationItems = distinctItems.OrderBy(a => Guid.NewGuid()).ToList();
+                                foreach (Tuple<string, string, string, string, string, string, Tuple<string, string>> persItem in orientationItems)
                                 {
                                     nFileLogLvl = 2019;
                                     try
