@@ -367,7 +367,7 @@ namespace eltalor
                                             List<Tuple<String, String, String, String, String, String, Tuple<String, String>>> fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                             // Starts at int.MaxValue so that the first item always
                                             // becomes the current best.
-                                            int value = int.MaxValue;
+                                            int tolerance = int.MaxValue;
                                             foreach (var item in lstPersonalizationItemsBGOnly_filtered)
                                             {
                                                 if (width >= height)
@@ -376,10 +376,10 @@ namespace eltalor
                                                     // are equally close. The random shuffle happens only
                                                     // after this filter, so a tie is decided by the
                                                     // order of the package.
-                                                    if (Math.Abs(Convert.ToInt32(item.Item1) - width) < value)
+                                                    if (Math.Abs(Convert.ToInt32(item.Item1) - width) < tolerance)
                                                     {
                                                         procedureLevel = 187;
-                                                        value = Math.Abs(Convert.ToInt32(item.Item1) - width);
+                                                        tolerance = Math.Abs(Convert.ToInt32(item.Item1) - width);
                                                         // Replacing the list means exactly one best item
                                                         // survives, and the shuffle below has nothing to
                                                         // choose between.
@@ -389,10 +389,10 @@ namespace eltalor
                                                 }
                                                 else
                                                 {
-                                                    if (Math.Abs(Convert.ToInt32(item.Item2) - height) < value)
+                                                    if (Math.Abs(Convert.ToInt32(item.Item2) - height) < tolerance)
                                                     {
                                                         procedureLevel = 189;
-                                                        value = Math.Abs(Convert.ToInt32(item.Item2) - height);
+                                                        tolerance = Math.Abs(Convert.ToInt32(item.Item2) - height);
                                                         fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                                         fit_lstPersonalizationItemsBGOnly_filtered.Add(item);
                                                     }
@@ -505,7 +505,7 @@ namespace eltalor
                                                 procedureLevel = 269;
                                                 //try find best fit within the list according to Width and Height Difference
                                                 List<Tuple<String, String, String, String, String, String, Tuple<String, String>>> fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-                                                int value = int.MaxValue;
+                                                int tolerance = int.MaxValue;
                                                 foreach (var item in lstPersonalizationItemsBGOnly_filtered)
                                                 {
                                                     // The closest-size rule is the same as in Phase 2.
@@ -514,20 +514,20 @@ namespace eltalor
                                                     // image wins (difference 320 vs 640).
                                                     if (width >= height)
                                                     {
-                                                        if (Math.Abs(Convert.ToInt32(item.Item1) - width) < value)
+                                                        if (Math.Abs(Convert.ToInt32(item.Item1) - width) < tolerance)
                                                         {
                                                             procedureLevel = 274;
-                                                            value = Math.Abs(Convert.ToInt32(item.Item1) - width);
+                                                            tolerance = Math.Abs(Convert.ToInt32(item.Item1) - width);
                                                             fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                                             fit_lstPersonalizationItemsBGOnly_filtered.Add(item);
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        if (Math.Abs(Convert.ToInt32(item.Item2) - height) < value)
+                                                        if (Math.Abs(Convert.ToInt32(item.Item2) - height) < tolerance)
                                                         {
                                                             procedureLevel = 277;
-                                                            value = Math.Abs(Convert.ToInt32(item.Item2) - height);
+                                                            tolerance = Math.Abs(Convert.ToInt32(item.Item2) - height);
                                                             fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                                             fit_lstPersonalizationItemsBGOnly_filtered.Add(item);
                                                         }
@@ -623,7 +623,7 @@ namespace eltalor
                                                     procedureLevel = 369;
                                                     //try find best fit within the list according to Width and Height Difference
                                                     List<Tuple<String, String, String, String, String, String, Tuple<String, String>>> fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
-                                                    int value = int.MaxValue;
+                                                    int tolerance = int.MaxValue;
                                                     foreach (var item in lstPersonalizationItemsBGOnly_filtered)
                                                     {
                                                         // The orientation of the screen alone decides
@@ -631,20 +631,20 @@ namespace eltalor
                                                         // the image has the opposite orientation.
                                                         if (width >= height)
                                                         {
-                                                            if (Math.Abs(Convert.ToInt32(item.Item1) - width) < value)
+                                                            if (Math.Abs(Convert.ToInt32(item.Item1) - width) < tolerance)
                                                             {
                                                                 procedureLevel = 374;
-                                                                value = Math.Abs(Convert.ToInt32(item.Item1) - width);
+                                                                tolerance = Math.Abs(Convert.ToInt32(item.Item1) - width);
                                                                 fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                                                 fit_lstPersonalizationItemsBGOnly_filtered.Add(item);
                                                             }
                                                         }
                                                         else
                                                         {
-                                                            if (Math.Abs(Convert.ToInt32(item.Item2) - height) < value)
+                                                            if (Math.Abs(Convert.ToInt32(item.Item2) - height) < tolerance)
                                                             {
                                                                 procedureLevel = 377;
-                                                                value = Math.Abs(Convert.ToInt32(item.Item2) - height);
+                                                                tolerance = Math.Abs(Convert.ToInt32(item.Item2) - height);
                                                                 fit_lstPersonalizationItemsBGOnly_filtered = new List<Tuple<string, string, string, string, string, string, Tuple<string, string>>>();
                                                                 fit_lstPersonalizationItemsBGOnly_filtered.Add(item);
                                                             }
