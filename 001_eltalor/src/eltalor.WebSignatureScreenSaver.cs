@@ -600,7 +600,7 @@ namespace eltalor
 						if(boolLandscapeItemSet == true)
 						{
 							intTrackStatus = 832;
-							if (!(System.IO.File.Exists(myLandscapeTargetPath)))
+							if (!System.IO.File.Exists(myLandscapeTargetPath))
 							{
 								cLogger.WriteToFileThreadSafe("Error : Screensaver video for landscape screen not found after copy. Level " + intTrackStatus.ToString() + ".", logToFile);
 								cLogger.WriteToFileThreadSafe("Exiting the screensaver management engine. Level " + intTrackStatus.ToString() + ".", logToFile);
@@ -616,7 +616,7 @@ namespace eltalor
 						if(boolPortraitItemSet == true)
 						{
 							intTrackStatus = 832;
-							if (!(System.IO.File.Exists(myPortraitTargetPath)))
+							if (!System.IO.File.Exists(myPortraitTargetPath))
 							{
 								cLogger.WriteToFileThreadSafe("Error : Screensaver video for portrait screen not found after copy. Level " + intTrackStatus.ToString() + ".", logToFile);
 								cLogger.WriteToFileThreadSafe("Exiting the screensaver management engine. Level " + intTrackStatus.ToString() + ".", logToFile);

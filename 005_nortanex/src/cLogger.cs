@@ -30,7 +30,7 @@ namespace nortanex
             {
                 if (isLoggingEnabled())
                 {
-                    if ((path.Trim() == ""))
+                    if (path.Trim() == "")
                     {
                         return;
                     }
@@ -40,7 +40,7 @@ namespace nortanex
 
                     try
                     {
-                        if (!(File.Exists(path)))
+                        if (!File.Exists(path))
                         {
                             // Create a file to write to. 
                             File.Create(path).Dispose();
@@ -51,7 +51,7 @@ namespace nortanex
                         // Past 2,000,000 bytes the file is renamed to its "_" name beside it, for
                         // example "App.log" becomes "App_.log". The next append then starts a new
                         // file.
-                        if ((fi.Length > 2000000L))
+                        if (fi.Length > 2000000L)
                         {
                             // The old backup is removed first because File.Move will not overwrite an
                             // existing file.
@@ -88,7 +88,7 @@ namespace nortanex
 
                 if (isLoggingEnabled())
                 {
-                    if ((path.Trim() == ""))
+                    if (path.Trim() == "")
                     {
                         return;
                     }
@@ -97,7 +97,7 @@ namespace nortanex
 
                     try
                     {
-                        if (!(File.Exists(path)))
+                        if (!File.Exists(path))
                         {
                             // Create a file to write to. 
                             File.Create(path).Dispose();
