@@ -86,7 +86,7 @@ namespace nortanex
 	                			Process procEltaLor = new Process();
 
 	                			// Set up the process to run silently in the working directory of the Single EltaLor binary and configuration file
-	                			procEltaLor.StartInfo.FileName = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
+	                			procEltaLor.StartInfo.FileName = eltalorExePath;
 	                			// This argument picks the reply-signature action inside the
 	                			// helper. The Web method passes "signature-web" and the
 	                			// screensaver method passes "screensaver".
@@ -497,7 +497,7 @@ namespace nortanex
 									Process procEltaLor = new Process();
 
 									// Set up the process to run silently in the working directory of the Single EltaLor binary and configuration file
-									procEltaLor.StartInfo.FileName = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
+									procEltaLor.StartInfo.FileName = eltalorExePath;
 									// This argument selects the Web signature action.
 									procEltaLor.StartInfo.Arguments = "signature-web";
 									procEltaLor.StartInfo.WorkingDirectory = SingleEltaLorWorkingDirectory;      // Package directory
@@ -876,7 +876,7 @@ namespace nortanex
 	                			Process procEltaLor = new Process();
 
 	                			// Set up the process to run silently in the working directory of the Single EltaLor binary and configuration file
-	                			procEltaLor.StartInfo.FileName = Path.Combine(SingleEltaLorWorkingDirectory, "eltalor.exe");
+	                			procEltaLor.StartInfo.FileName = eltalorExePath;
 	                			// This argument selects the screensaver action.
 	                			procEltaLor.StartInfo.Arguments = "screensaver";
 	                			procEltaLor.StartInfo.WorkingDirectory = SingleEltaLorWorkingDirectory;      // Package directory
